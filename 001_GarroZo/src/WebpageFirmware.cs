@@ -5,7 +5,7 @@ using System.Collections;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 
-using WebServer;
+using static GarroZo.WebServer;
 
 namespace GarroZo
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using WebServer;
+using static GarroZo.WebServer;
 
 namespace GarroZo
 {

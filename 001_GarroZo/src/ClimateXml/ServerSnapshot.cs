@@ -131,7 +131,7 @@ namespace GarroZo.ClimateXml
                 }
                 catch (Exception ex)
                 {
-                    Logging.Log(LogLevel.Low, "ServerSnapshot Exception {0} : {1}", TheAddress, ex.ToString());                    
+                    Logging.Logger.Log(LogLevel.Low, "ServerSnapshot Exception {0} : {1}", TheAddress, ex.ToString());                    
                     snapshot.State = ClimateXmlState.Other;
                     snapshot.Message = ex.Message;
                     snapshot.PrevState = prevState;

@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlServerCe;
 using GarroZo.ClimateXml;
 using System.IO;
-using Zip;
 
 namespace GarroZo.DataLayer {
     /// <summary>

@@ -1,4 +1,4 @@
-namespace IxriLix {
+namespace GarroZo.ClimateXml.IxriLix {
     using System.Xml.Serialization;
     
     

@@ -1,0 +1,1 @@
+namespace GarroZo { public static class Graph {} }

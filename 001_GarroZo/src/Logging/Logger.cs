@@ -1,0 +1,1 @@
+namespace GarroZo.Logging { public static class Logger {} }

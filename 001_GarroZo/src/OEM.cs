@@ -1,0 +1,1 @@
+namespace OEM { public static class variables {} }
