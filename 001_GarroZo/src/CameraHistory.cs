@@ -228,7 +228,7 @@ namespace GarroZo
 					}
 					else
 					{
-						snapshot.state = e.Message.IndexOf("404")>0 ? CameraState.NotAvailable : CameraState.Exception;
+						snapshot.state = e.Message.IndexOf("404")>0 ? CameraState.NotAvailable : CameraState.Other;
 					}
 					snapshot.image = null;
 					return snapshot;

@@ -412,7 +412,7 @@ namespace GarroZo
                         ClimateXml.ServerSnapshot s = sourceAddress.Xml.LastSnapshot;
                         // Updates are sent only against a snapshot in Normal state. Otherwise the
                         // whole queue is discarded, not kept for a later run.
-                        if (s == null || s.State != ClimateXml.ServerSnapshot.StateEnum.Normal)
+                        if (s == null || s.State != ClimateXml.ClimateXmlState.OK)
                         {
                             Event.Register(EventCategory.ServerAlarmUpdate, EventMsgType.Error,
                                 string.Format("UpdateAlarms {0} : Unable to find recent OK server data", sourceAddress));

@@ -945,7 +945,7 @@ namespace GarroZo
 							CameraHistory.CameraSnapshot snap = cameraObj.History.GetSnapshotById(Int32.Parse(mcam.Groups[2].Value));
 							if (snap != null)
 							{
-								if (snap.State == CameraHistory.CameraState.Good)
+								if (snap.State == CameraState.OK)
 								{
 									WriteHeader(HttpStatusCode.OK, "image/jpeg", false, snap.Image.Length);
 									if (type == 1)

@@ -194,7 +194,7 @@ function highlight_all_entries(v, formNum)
                 else if (ss == null) {
                     problems[addr] = "Server is being contacted";
                 }
-                else if (ss.State != ClimateXml.State.Connected) {
+                else if (ss.State != ClimateXml.ClimateXmlState.OK) {
                     problems[addr] = "Server is busy or cannot be contacted. See 'Servers' tab for details";
                 }
                 else if (ss.Name == "WeatherDuck Server") {
@@ -1141,7 +1141,7 @@ function highlight_all_entries(v, formNum)
                 foreach (ClimateAddr addr in problems.Keys) {
                     string host = null;
                     ClimateXml.ServerSnapshot ss = addr.Xml.LastSnapshot;
-                    if (ss != null && ss.State == ClimateXml.State.Connected) {
+                    if (ss != null && ss.State == ClimateXml.ClimateXmlState.OK) {
                         host = ss.Host;
                     }
                     body.WriteLine("<tr>");

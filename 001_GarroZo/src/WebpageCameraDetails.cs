@@ -113,14 +113,14 @@ namespace GarroZo
 			body.WriteLine("<tr><td style='text-align:right;'>Timestamp:</td><td style='padding-left: 0.5em;'>{0}</td></tr>", Util.GetUtcDateString(cs.FetchTime));
 			// Adds "s" only for timeouts above 1.
 			body.WriteLine("<tr><td style='text-align:right;'>Timeout:</td><td style='padding-left: 0.5em;'>{0} second{1}</td></tr>", cs.Timeout, cs.Timeout > 1 ? "s" : "");
-			if (cs.State != CameraHistory.CameraSnapshotState.OK)
+			if (cs.State != CameraState.OK)
 			{
 				body.WriteLine("<tr><td style='text-align:right;'>Error Message:</td><td style='padding-left: 0.5em;'>{0}</td></tr>", cs.ErrorMsg);
 			}
 			body.WriteLine("</table>");
 
 			// Write image:
-			if (cs.State != CameraHistory.CameraSnapshotState.OK)
+			if (cs.State != CameraState.OK)
 			{
 				// Failed snapshots end after their metadata and error message, with no image.
 				return;

@@ -199,7 +199,7 @@ namespace GarroZo {
 
 				if (snapshot == null)
 					dataState = ServerDataState.NotContacted;
-				else if (snapshot.State != ClimateXml.AlarmState.Clear)
+				else if (snapshot.State != ClimateXml.ClimateXmlState.OK)
 					dataState = ServerDataState.Error;
 				else {
 					dataState = ServerDataState.OK;

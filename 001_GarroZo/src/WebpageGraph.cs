@@ -182,7 +182,7 @@ namespace GarroZo {
 						categoryValues.Add(name, -sn.Value);
 				}
 				catch (Exception ex) {
-					Logger.Log(LogLevel.Normal, "CategoryVAlues.Add threw exception {0}", ex.ToString());
+					Logger.Log(LogLevel.Info, "CategoryVAlues.Add threw exception {0}", ex.ToString());
 				}
 			}
 
@@ -338,7 +338,7 @@ namespace GarroZo {
 						body.WriteLine("<td class=statusName nowrap='nowrap'>&nbsp;</td>");
 						body.WriteLine("<td class=statusName>Trying to contact</td>");
 					}
-					else if (ss.State != ClimateXml.State.Normal) {
+					else if (ss.State != ClimateXml.ClimateXmlState.OK) {
 						body.WriteLine("<td class=statusName valign=top>&nbsp;</td>");
 						body.WriteLine("<td class=statusName nowrap='nowrap'>{0}</td>", Util.GetLocalDateString(ss.FetchTime));
 						body.WriteLine("<td class=statusBad>{0}</td>", Html(ss.Message));

@@ -796,7 +796,7 @@ function OnMouseUp(e)
 
                 if (snapshot == null)
                     this.dataState = ServerDataState.NotContacted;
-                else if (snapshot.State != AlarmState.Clear)
+                else if (snapshot.State != ClimateXmlState.OK)
                     this.dataState = ServerDataState.Error;
                 else
                 {

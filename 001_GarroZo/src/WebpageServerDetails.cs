@@ -49,7 +49,7 @@ namespace GarroZo {
 				body.WriteLine("<tr><td style={0}'>Non-existent record ({1}) referenced</td></tr>", errStyles, TheCameraSnapshot.RecordId);
 			} else {
 				body.WriteLine("<tr><td style='{0}'>{1}</td></tr>", tsStyles, Util.GetLocalDateString(TheCameraHistorySnapshot.FetchTime));
-				if (TheCameraHistorySnapshot.State != BrariLorProtocol.BrarilorHiResults.OK) {
+				if (TheCameraHistorySnapshot.State != CameraState.OK) {
 					body.WriteLine("<tr><td style='{0}'>{1}</td></tr>", errStyles, TheCameraHistorySnapshot.State);
 					body.WriteLine("<tr><td style='{0}'>{1}</td></tr>", errStyles, Html(TheCameraHistorySnapshot.ErrorMsg));
 				} else {
@@ -248,11 +248,11 @@ namespace GarroZo {
 			body.WriteLine("<tr><td style='text-align:right;'>Status:</td><td style='padding-left: 0.5em;'>{0}</td></tr>", snapshot.State);
 			body.WriteLine("<tr><td style='text-align:right;'>Timestamp:</td><td style='padding-left: 0.5em;'>{0}</td></tr>", Util.GetLocalDateString(snapshot.FetchTime));
 			body.WriteLine("<tr><td style='text-align:right;'>Timeout:</td><td style='padding-left: 0.5em;'>{0} second{1}</td></tr>", snapshot.Timeout, (snapshot.Timeout > 1) ? "s" : "");
-			if (snapshot.State != BrariLorProtocol.BrarilorHiResults.OK) {
+			if (snapshot.State != ClimateXml.ClimateXmlState.OK) {
 				body.WriteLine("<tr><td style='text-align:right;'>Message:</td><td style='padding-left: 0.5em;'>{0}</td></tr>", Html(snapshot.Message));
 			}
 			body.WriteLine("</table>");
-			if (snapshot.State != BrariLorProtocol.BrarilorHiResults.OK) {
+			if (snapshot.State != ClimateXml.ClimateXmlState.OK) {
 				// Don't emit any more detail
 				return;
 			}
@@ -345,7 +345,7 @@ namespace GarroZo {
 							if (Util.IsEmDevice(dev.Value)) {
 								//EMlimitType.Warn=0, limitType.Min=0
 								//EMlimitType.Trip=1, limitType.Max=1
-								ltype = (al.LimitType == AlarmEntity.limitType.Min) ? "Warn" : "Trip";
+								ltype = (al.LimitType == LimitType.Low) ? "Warn" : "Trip";
 							}
 							string partialRow = "<tr><td></td><td></td><td></td><td></td><td></td><td></td><td></td><td>{0}</td><td>{1}</td><td>{2}</td></tr>";
 							if (firstRow) {

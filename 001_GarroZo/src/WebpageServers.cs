@@ -131,7 +131,7 @@ namespace GarroZo {
 						body.WriteLine("<td class=statusName nowrap='nowrap'>&nbsp;</td>");
 						body.WriteLine("<td class=statusName>Trying to contact</td>");
 					} else {
-						if (lastFetched.State != BrariLorProtocol.BrarilorHiResults.OK) {
+						if (lastFetched.State != ClimateXml.ClimateXmlState.OK) {
 							body.WriteLine("<td class=statusName valign=top>&nbsp;</td>");
 							body.WriteLine("<td class=statusName nowrap='nowrap'>{0}</td>", Util.GetLocalDateString(lastFetched.FetchTime));
 							body.WriteLine("<td class=statusBad>{0}</td>", Html(lastFetched.Message));

@@ -3,11 +3,8 @@ using System.Windows.Forms;
 using System.Threading;
 using GarroZo;
 using GarroZo.DataLayer;
-using GarroZo.HardwareLayer;
 using System.Data.Odbc;
 using GarroZo.Logging;
-using GarroZo.Settings;
-using GarroZo.Forms;
 
 namespace ConsoleExecutable
 {
@@ -57,22 +54,22 @@ namespace ConsoleExecutable
 					// drop old db and re-create.
 					SqlCeDataLayerUtilities.ForcedToCreateNewSchemaDB(Config.DatabaseFileName);
 					// Re-creation drops the file, so it must be ensured again before the version
-					// is re-read; if the new file is still not version 2, the Embedded case
+					// is re-read; if the new file is still not version 2, the SqlCE case
 					// throws.
 					SqlCeDataLayerUtilities.EnsureDatabaseFileExists(Config.DatabaseFileName);
 					schemaVersion = CommonDatabaseMethods<System.Data.SqlServerCe.SqlCeCommand>.DatabaseVersion();
 				}
 				switch (Config.DataStoreType)
 				{
-					case Config.DataStores.SQLServer:
+					case Config.DataStores.SqlSvr:
 					    SqlSvrDataLayer.EnsureDatabaseExists(Config.SqlSvrConnectionString);
 						schemaVersion = CommonDatabaseMethods<System.Data.SqlClient.SqlCommand>.DatabaseVersion();
 						// Falls through so the SQL Server version just read must also be 2 and the
-						// same startup sequence runs; this only works because the Embedded case
+						// same startup sequence runs; this only works because the SqlCE case
 						// has no guard on the store type.
-						goto case Config.DataStores.Embedded;
+						goto case Config.DataStores.SqlCE;
 						
-					case Config.DataStores.Embedded:
+					case Config.DataStores.SqlCE:
 						// Check for A vanilla or running database. 
 						if (schemaVersion != 2)
 						{
@@ -81,8 +78,8 @@ namespace ConsoleExecutable
 							);
 							throw new ConsoleException(errMsg);
 						}
-						Event.Register(EventCategory.ConsoleStatus, EventMsgType.System, string.Format("Console version {0} - built on {1}", Config.ConsoleVersion, Config.BuildDate.ToLongDateString().Replace(",", "")));
-                        Event.Register(EventCategory.ConsoleStatus, EventMsgType.System, string.Format("Console started on {0} UTC", Config.StartDate));
+						Event.Register(EventCategory.Boot, EventMsgType.InformTerse, string.Format("Console version {0} - built on {1}", Config.ConsoleVersion, Config.BuildDate.ToLongDateString().Replace(",", "")));
+                        Event.Register(EventCategory.Boot, EventMsgType.InformTerse, string.Format("Console started on {0} UTC", Config.StartDate));
                     
                         SqlCeDataLayerUtilities.OpenDBConnection();
 

@@ -81,13 +81,13 @@ namespace GarroZo.ClimateXml
 
                 // test for alert status for server error
                 if (
-                    dataSnapshot.PrevPrevPrevState == ServerSnapshot.StateEnum.Normal
+                    dataSnapshot.PrevPrevPrevState == ClimateXmlState.OK
                     &&
-                    dataSnapshot.PrevPrevState != ServerSnapshot.StateEnum.Normal
+                    dataSnapshot.PrevPrevState != ClimateXmlState.OK
                     &&
-                    dataSnapshot.PrevState != ServerSnapshot.StateEnum.Normal
+                    dataSnapshot.PrevState != ClimateXmlState.OK
                     &&
-                    dataSnapshot.State != ServerSnapshot.StateEnum.Normal
+                    dataSnapshot.State != ClimateXmlState.OK
                     && !dataSnapshot.Message.Contains("There is an error in XML document")
                     &&
                     Config.EmailAlert
@@ -298,7 +298,7 @@ namespace GarroZo.ClimateXml
                     lock (_cacheLock)
                     {
                         _lastSnapshot = TheSnapshot;
-                        if (TheSnapshot.State == ServerSnapshot.StateEnum.Normal)
+                        if (TheSnapshot.State == ClimateXmlState.OK)
                         {
                             _lastGoodSnapshot = TheSnapshot;
                         }

@@ -1,0 +1,17 @@
+namespace GarroZo.ClimateXml
+{
+    /// <summary>
+    /// Buzzer of an Owl device: its action index as the raw string of the XML.
+    /// </summary>
+    internal class BuzzerEntity
+    {
+        internal BuzzerEntity(DeviceSnapshot parentDevice, string actionIndex)
+        {
+            ParentDevice = parentDevice;
+            ActionIndex = actionIndex;
+        }
+
+        public DeviceSnapshot ParentDevice { get; private set; }
+        public string ActionIndex { get; private set; }
+    }
+}
