@@ -1312,7 +1312,7 @@ namespace GarroZo
                                 if (newOverviewImagePath != null)
                                     Config.OverviewImagePath = newOverviewImagePath;
                                 else
-                                    Config.OverviewImagePath = "Static\\sample1.png";
+                                    Config.OverviewImagePath = "static\\sample1.png";
                             }
                             else if (configReader.Name == "time")
                             {
@@ -1515,7 +1515,7 @@ namespace GarroZo
             // Make sure the overview image path still exists.  If not, use what ships with the product.
             if (!File.Exists(Util.InstallationDirectory + '\\' + OverviewImagePath))
             {
-                OverviewImagePath = "Static\\sample1.png";
+                OverviewImagePath = "static\\sample1.png";
             }
 
             // Save the config file to refresh changes after initializing the software.

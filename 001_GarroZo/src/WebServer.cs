@@ -734,7 +734,7 @@ namespace GarroZo
 						// Image paths are aliased to the manual's images.
 						if (keypath.StartsWith("/images/"))
 						{
-							keypath = keypath.Replace("/images/", "/static/Manual/images/");
+							keypath = keypath.Replace("/images/", "/static/manual/images/");
 						}
 
 						// If the file exists, serve it.

@@ -30,7 +30,7 @@ namespace GarroZo {
 		public void WriteResponse(Dictionary<string, string> querystringParms, StreamWriter body) {
 			try {
 				string dir = Util.InstallationDirectory;
-				string fname = dir + "\\Static\\Manual\\web-interface.html";
+				string fname = dir + "\\static\\manual\\web-interface.html";
 				StreamReader sr = File.OpenText(fname);
 				string str = sr.ReadToEnd();
 				sr.Close();

@@ -233,7 +233,7 @@ namespace GarroZo
             body.WriteLine("</style>");
 
             {
-                Image image = Image.FromFile(Util.InstallationDirectory + "\\" + Config.OverviewImagePath);
+                Image image = Image.FromFile((Util.InstallationDirectory + "\\" + Config.OverviewImagePath).Replace('\\', Path.DirectorySeparatorChar));
 
                 body.WriteLine("<div id='pageContainer' style='width: {0}px; height: {1}px; background:url(\"{2}\") no-repeat left top; background-size: {0}px {1}px'>", image.Width, image.Height, Config.OverviewImagePath.Replace('\\', '/'));
 
@@ -352,7 +352,7 @@ namespace GarroZo
                     }
                 }
 
-                if(Config.OverviewImagePath=="Static\\sample1.png")
+                if(Config.OverviewImagePath=="static\\sample1.png")
                     body.WriteLine("You can upload your own background image in Config Page Overview Settings.");
             }
         }
