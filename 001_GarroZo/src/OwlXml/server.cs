@@ -91,6 +91,9 @@ namespace GarroZo.ClimateXml.OwlXml {
     public class serverDevicesDeviceRelaysRelay {
         [XmlAttribute()] public string name { get; set; }
         [XmlAttribute()] public string status { get; set; }
+        [XmlAttribute()] public string act { get; set; }
+        [XmlAttribute()] public string adelay { get; set; }
+        [XmlAttribute()] public string arepeat { get; set; }
         [XmlAttribute()] public string mode { get; set; }
         [XmlAttribute()] public string hold { get; set; }
         [XmlAttribute("energized-name")] public string energizedname { get; set; }
@@ -127,5 +130,8 @@ namespace GarroZo.ClimateXml.OwlXml {
         [XmlAttribute()] public string limit { get; set; }
         [XmlAttribute()] public string limtype { get; set; }
         [XmlAttribute()] public string status { get; set; }
+        [XmlAttribute()] public string act { get; set; }
+        [XmlAttribute()] public string adelay { get; set; }
+        [XmlAttribute()] public string arepeat { get; set; }
     }
 }
