@@ -20,7 +20,7 @@ namespace GarroZo
             } 
             else if (TheDeviceSnapshot.Type.ToLower() == "poweregg2")
             {
-                iconFile = "static/PowerMonitor2-icon.png";
+                iconFile = "static/powermonitor2-icon.png";
             }
             else if (TheDeviceSnapshot.Type.ToLower() == "minirse"
                 || TheDeviceSnapshot.Type.ToLower() == "vsfc"
@@ -40,7 +40,7 @@ namespace GarroZo
                 || TheDeviceSnapshot.Type.ToLower() == "30vdc"
                 || TheDeviceSnapshot.Type.ToLower() == "smokealarm")
             {
-                iconFile = "static/GeneralSensor-icon.png";
+                iconFile = "static/generalsensor-icon.png";
             }
             else
             {
@@ -60,7 +60,7 @@ namespace GarroZo
             else
             {
                 // Any icon missing on disk falls back to the general sensor icon.
-                return "static/GeneralSensor-icon.png";
+                return "static/generalsensor-icon.png";
             }
         }
     }
