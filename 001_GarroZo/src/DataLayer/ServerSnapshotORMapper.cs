@@ -24,7 +24,7 @@ namespace GarroZo.DataLayer
 
             var varList = new[] 
             {    
-                new { Name = "@ServerType",         Type = DbType.String,   MaxSize = 4 },
+                new { Name = "@ServerType",         Type = DbType.String,   MaxSize = 10 },
                 new { Name = "@State",              Type = DbType.String,   MaxSize = 15 },
                 new { Name = "@FetchTime",          Type = DbType.DateTime, MaxSize = 0 },
                 new { Name = "@Timeout",            Type = DbType.Int32,    MaxSize = 0 },
