@@ -7,6 +7,12 @@ namespace GarroZo {
         /// Unidentified is zero, so it is the default for an unset field.
         /// </summary>
         Unidentified = 0,
+        /// <summary>
+        /// Not yet identified; the refresh loop calls Identify. Reported as Trying while the unit's
+        /// last XML poll failed or none has been made.
+        /// </summary>
+        Waiting,
+        Trying,
         NotApplicable,
         Unreachable,
         CredentialFailed,

@@ -265,7 +265,7 @@ namespace GarroZo
 				while (headLen != 1024)
 				{
 					int bytes = zis.Read(header, headLen, 1024 - headLen);
-					if (bytes < 0)
+					if (bytes <= 0)
 						break;
 					headLen += bytes;
 				}
@@ -377,7 +377,7 @@ namespace GarroZo
 					while (len < data.Length)
 					{
 						int bytes = zis2.Read(data, len, data.Length - len);
-						if (bytes < 0)
+						if (bytes <= 0)
 							break;
 						len += bytes;
 					}
@@ -478,7 +478,7 @@ namespace GarroZo
 					while (len < data.Length)
 					{
 						int bytes = zis2.Read(data, len, data.Length - len);
-						if (bytes < 0)
+						if (bytes <= 0)
 							break;
 						len += bytes;
 					}
@@ -642,7 +642,7 @@ namespace GarroZo
 					while (len != fwSize)
 					{
 						int bytes = zis.Read(image, len, fwSize - len);
-						if (bytes < 0)
+						if (bytes <= 0)
 							break;
 						len += bytes;
 					}

@@ -82,6 +82,16 @@ namespace GarroZo {
         NANO_BRIBETRA15,
         NANO_JALREVIA100,
         NANO_JALREVIA15,
-        NANO_UNKNOWN
+        NANO_UNKNOWN,
+        // Appended so the members above keep their values.
+        EM2_CPI,
+        OWL_ITW,
+        OWL_PGEP,
+        OWL_SWIFTBASE,
+        OWL_DPPS,
+        NANO_ITW15,
+        NANO_ITW100,
+        NANO_SWIFTBASE15,
+        NANO_SWIFTBASE100
     }
 }
