@@ -848,10 +848,10 @@ namespace GarroZo
             }
         }
         /// <summary>
-        /// Yields "Archive-SnapshotStore-{0}.sdf", with {0} left for String.Format to fill with the
+        /// Yields "archive-snapshotstore-{0}.sdf", with {0} left for String.Format to fill with the
         /// month stamp.
         /// </summary>
-        public static String LogArchiveDatabaseFilenamePattern { get { return String.Format("Archive-{0}-{1}.sdf", Path.GetFileNameWithoutExtension(Config.DatabaseFileName), "{0}"); } }
+        public static String LogArchiveDatabaseFilenamePattern { get { return String.Format("archive-{0}-{1}.sdf", Path.GetFileNameWithoutExtension(Config.DatabaseFileName).ToLowerInvariant(), "{0}"); } }
         public static void GetYearMonthDayFromLogArchiveDatabaseFilename(string archiveFilename, out int year, out int month, out string addOn)
         {
             // Takes the third dash-separated part, so DatabaseName must contain no '-'. The part

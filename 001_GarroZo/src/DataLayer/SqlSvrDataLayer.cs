@@ -531,7 +531,7 @@ namespace GarroZo.DataLayer {
             if (currentDatabaseSize > MaxDbSize) {
                 // Over the size cap, the cutoff moves one hour past the current time, so any
                 // record can qualify regardless of age, still limited to 300 per call.
-                oldRecordExpirationDate = DateTime.Now.AddHours(1);
+                oldRecordExpirationDate = DateTime.UtcNow.AddHours(1);
             }
             List<int> idsToRemove = new List<int>();
             try {
