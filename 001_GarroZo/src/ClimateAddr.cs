@@ -558,12 +558,16 @@ namespace GarroZo
 
                 int state1 = (int)addr1.State;
                 int state2 = (int)addr2.State;
+                // A unit waiting in a firmware state (retry wait, restart) takes turns with the
+                // units due for a poll, by the time of its last step, so it holds none of them back.
+                if (state1 == (int)ClimateState.FirmwareEvent) state1 = (int)ClimateState.XmlRefresh;
+                if (state2 == (int)ClimateState.FirmwareEvent) state2 = (int)ClimateState.XmlRefresh;
 
                 int result = state1.CompareTo(state2);
 
                 if (result == 0)
                 {
-                    if (state1 == (int)ClimateState.Idle)
+                    if (state1 != (int)ClimateState.AlarmUpdate)
                         return addr1.LastRefreshTime.CompareTo(addr2.LastRefreshTime);
                     else
                         return result;
