@@ -78,8 +78,9 @@ namespace GarroZo
 					if (msg == null && value != listenPortHTTP)
 					{
 						listenPortHTTP = value;
+						if (!restartInitiated)	// one restart takes every change made before it
+							new Thread(new ThreadStart(RestartRoutine)) {Name = "WebServer delayed restart"}.Start();
 						restartInitiated = true;
-						new Thread(new ThreadStart(RestartRoutine)) {Name = "WebServer delayed restart"}.Start();
 					}
 				}
 			}
@@ -99,8 +100,9 @@ namespace GarroZo
 					if (value != connectionType)
 					{
 						connectionType = value;
+						if (!restartInitiated)	// one restart takes every change made before it
+							new Thread(new ThreadStart(RestartRoutine)) {Name = "WebServer delayed restart"}.Start();
 						restartInitiated = true;
-						new Thread(new ThreadStart(RestartRoutine)) {Name = "WebServer delayed restart"}.Start();
 					}
 				}
 			}
@@ -121,8 +123,9 @@ namespace GarroZo
 					if (msg == null && value != listenPortHTTPS)
 					{
 						listenPortHTTPS = value;
+						if (!restartInitiated)	// one restart takes every change made before it
+							new Thread(new ThreadStart(RestartRoutine)) {Name = "WebServer delayed restart"}.Start();
 						restartInitiated = true;
-						new Thread(new ThreadStart(RestartRoutine)) {Name = "WebServer delayed restart"}.Start();
 					}
 				}
 			}
@@ -713,6 +716,7 @@ namespace GarroZo
 								if (loginCookieKey != null)
 								{
 									setLoginCookie = true; // on the way to //WriteHtmlHeader
+									cookie = loginCookieKey;
 								}
 							}
 						}

@@ -131,12 +131,13 @@ namespace GarroZo
 							ConfigChanged = true;
 						}
 						int s = 0;
-						rStr = WebServer.ParseListenPortStr(querystringParms["webPortHTTPS"], ref s, WebServer.ListenPortHTTP);
-						if ((rStr == null) && (s != WebServer.ListenPortHTTPS))
+						string sStr = WebServer.ParseListenPortStr(querystringParms["webPortHTTPS"], ref s, WebServer.ListenPortHTTP);
+						if ((sStr == null) && (s != WebServer.ListenPortHTTPS))
 						{
 							WebServer.ListenPortHTTPS = s;
 							ConfigChanged = true;
 						}
+						rStr = rStr ?? sStr;
 						string sPW = querystringParms["webUsePassword"];
 						if ((sPW == "yes") && (!WebServer.UsePassword))
 						{
@@ -788,7 +789,7 @@ namespace GarroZo
 			body.WriteLine("<td nowrap='nowrap' style='text-align:right'>email alert(s) in </td><td><select style='text-align:left' name='alerttimespan' >");
 			body.WriteLine("<option value={1} {0}>10 minutes</option>", (Config.AlertTimeSpan == 10 ? "selected" : String.Empty), 10);
 			body.WriteLine("<option value={1} {0}>1 hour</option>", (Config.AlertTimeSpan == 60 ? "selected" : String.Empty), 60);
-			body.WriteLine("<option value={1} {0}>8 hours</option>", (Config.AlertTimeSpan == 240 ? "selected" : String.Empty), 240);
+			body.WriteLine("<option value={1} {0}>8 hours</option>", (Config.AlertTimeSpan == 480 ? "selected" : String.Empty), 480);
 			body.WriteLine("<option value={1} {0}>1 day</option>", (Config.AlertTimeSpan == 1440 ? "selected" : String.Empty), 1440);
 			body.WriteLine("<option value={1} {0}>5 days</option>", (Config.AlertTimeSpan == 7200 ? "selected" : String.Empty), 7200);
 			body.WriteLine("</select></td><td> ( to ignore spammer alerts ) </td>");

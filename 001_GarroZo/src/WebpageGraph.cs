@@ -283,7 +283,7 @@ namespace GarroZo {
 				// Every request overwrites the same file, static/plot.png, and refers to it by a
 				// fixed URL.
 				using (Bitmap bm = Graph.GetBitmap(dataTable, ImageWidth, ImageHeight, DuckMeasurement.GetMeasurement(SelSensor).MeasurementSuffix, Color.FromArgb(0xEE, 0xEE, 0xEE), Color.FromArgb(0xEE, 0xEE, 0xEE))) {
-					string fname = Util.InstallationDirectory + "\\static\\plot.png";
+					string fname = (Util.InstallationDirectory + "\\static\\plot.png").Replace('\\', Path.DirectorySeparatorChar);
 					bm.Save(fname, System.Drawing.Imaging.ImageFormat.Png);
 					body.WriteLine("<img src='/static/plot.png' width={0} height={1}>", ImageWidth, ImageHeight);
 				}

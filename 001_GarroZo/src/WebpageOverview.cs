@@ -242,7 +242,7 @@ namespace GarroZo
 
                         foreach (Overview o in niceList)
                         {
-                            ClimateAddr ca = ClimateAddr.GetById(o.ImageId);
+                            ClimateAddr ca = o.Address;
 
                             if (ca != null)
                             {
@@ -271,7 +271,7 @@ namespace GarroZo
 
                         foreach (Overview o in errorList)
                         {
-                            ClimateAddr ca = ClimateAddr.GetById(o.ImageId);
+                            ClimateAddr ca = o.Address;
 
                             if (ca != null)
                             {
@@ -286,7 +286,7 @@ namespace GarroZo
 
                         foreach (Overview o in unavList)
                         {
-                            ClimateAddr ca = ClimateAddr.GetById(o.ImageId);
+                            ClimateAddr ca = o.Address;
 
                             if (ca != null)
                             {
