@@ -212,7 +212,7 @@ namespace GarroZo
 				catch(Exception e)
 				{
 					snapshot.errorMsg = e.Message;
-					if(e.Message.StartsWith("The operation has timed-out"))
+					if(e.Message.StartsWith("The operation has timed out"))
 					{
 						snapshot.state = CameraState.Timeout;
 					}
