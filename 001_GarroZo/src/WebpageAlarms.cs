@@ -203,12 +203,12 @@ function highlight_all_entries(v, formNum)
                 else {
                     if (ss.ServerType == ClimateXml.ServerTypeEnum.Owl) {  // Only Firmware 2.52 seem can support set alarm (OWL-2 only)
                         FirmwareVersionComparer comparer = new FirmwareVersionComparer();
-                        if (comparer.Compare(ss.ProductVersion, "2.52") < 0 && ss.ConsoleID == "wxg")
+                        if (ss.ConsoleID == "wxg" && comparer.Compare(ss.ProductVersion, "2.52") < 0)
                         {
                             problems[addr] = "Alarm update feature requires at least firmware version 2.52";
                             continue;
                         }
-                        else if (comparer.Compare(ss.ProductVersion, "1.48") < 0 && Util.IsEmDevice(ss))
+                        else if (Util.IsEmDevice(ss) && comparer.Compare(ss.ProductVersion, "1.48") < 0)
                         {
                             problems[addr] = "Alarm update feature requires at least firmware version 1.48";
                             continue;
@@ -488,7 +488,7 @@ function highlight_all_entries(v, formNum)
             for (int i = 0; i <= usedAlarmNumbers.Count; ++i) {
                 if (!usedAlarmNumbers.ContainsKey(i)) {
                     if (configureableSensor != null) {   // The unused alarm number has to "exist" on the server before the update.
-                        configureableSensor.Alarms.Add(new ClimateXml.AlarmEntity(i, String.Empty, String.Empty,  ClimateXml.LimitType.Low, 0, ClimateXml.AlarmState.Clear, null, null));
+                        configureableSensor.Alarms.Add(new ClimateXml.AlarmEntity(i, String.Empty, String.Empty,  ClimateXml.LimitType.Low, 0, ClimateXml.AlarmState.Clear, new ClimateXml.AlarmNotificationType(), null));
                     }
                     return i;
                 }
@@ -789,7 +789,7 @@ function highlight_all_entries(v, formNum)
 
             foreach (ClimateXml.ServerSnapshot snapshot in snapshots)
             {
-                if (snapshot.ServerType == ClimateXml.ServerTypeEnum.Owl)
+                if (snapshot.ServerType == ClimateXml.ServerTypeEnum.Fentetor)
                 {
                     foreach (KeyValuePair<string, ClimateXml.DeviceSnapshot> device in snapshot.Devices)
                     {
