@@ -7,11 +7,9 @@ namespace GarroZo.ClimateXml
     {
         internal BuzzerEntity(DeviceSnapshot parentDevice, string actionIndex)
         {
-            ParentDevice = parentDevice;
             ActionIndex = actionIndex;
         }
 
-        public DeviceSnapshot ParentDevice { get; private set; }
         public string ActionIndex { get; private set; }
     }
 }
