@@ -469,8 +469,8 @@ namespace GarroZo
 							string	imageUrl	= reader.GetAttribute("ImageUrl");
 							string	un			= String.Empty;
 							string	pw			= String.Empty;							
-							un = Util.HexStringToByteArray(reader.GetAttribute("Username"));
-							pw = Util.HexStringToByteArray(reader.GetAttribute("Password"));
+							un = CameraAddr.HexStringToByteArray(reader.GetAttribute("Username"));
+							pw = CameraAddr.HexStringToByteArray(reader.GetAttribute("Password"));
 							
 							try {
 								if (address == ipaddress || hostname == address) {

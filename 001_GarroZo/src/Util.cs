@@ -200,32 +200,17 @@ namespace GarroZo
         }
 
         /// <summary>
-        /// Hex of the UTF-8 bytes of the text; null gives "".
+        /// The hex form servers.xml, cameras.xml and config.xml keep credentials in: CameraAddr's,
+        /// with null taken as empty.
         /// </summary>
         public static string ByteArrayToHexString(string text)
         {
-            StringBuilder sb = new StringBuilder();
-            foreach (byte b in Encoding.UTF8.GetBytes(text ?? String.Empty))
-                sb.Append(b.ToString("X2"));
-            return sb.ToString();
+            return CameraAddr.ByteArrayToHexString(text ?? String.Empty);
         }
 
-        /// <summary>
-        /// Inverse of ByteArrayToHexString. null gives ""; text that is not hex is returned as it is.
-        /// </summary>
         public static string HexStringToByteArray(string hex)
         {
-            if (String.IsNullOrEmpty(hex))
-                return String.Empty;
-            if (hex.Length % 2 != 0)
-                return hex;
-            byte[] bytes = new byte[hex.Length / 2];
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                if (!Byte.TryParse(hex.Substring(2 * i, 2), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out bytes[i]))
-                    return hex;
-            }
-            return Encoding.UTF8.GetString(bytes);
+            return String.IsNullOrEmpty(hex) ? String.Empty : CameraAddr.HexStringToByteArray(hex);
         }
 
         private const char maskChar = '*';
