@@ -119,8 +119,12 @@ namespace Tests
 				Assert.Contains("src='cam" + good.Id + "-0'", details);
 				Assert.Contains("Error Message:", ConsoleHost.Render(new WebpageCameraDetails(), "id", failed.Id.ToString(), "snapshotId", "0"));
 
+				// Shown images come with the script that rotates them.
 				Config.ShowDashboardCameras = true;
-				Assert.Contains("cam" + good.Id + "-0", ConsoleHost.Render(new WebpageDashboard()));
+				string dashboard = ConsoleHost.Render(new WebpageDashboard());
+				Assert.Contains("cam" + good.Id + "-0", dashboard);
+				Assert.Contains("<script type='text/javascript'>", dashboard);
+				Assert.Contains("document.getElementById('img'+i)", dashboard);
 				string server = ConsoleHost.Render(new WebpageServerDetails(), "serverId", addr.Id.ToString());
 				Assert.Contains("src='cam" + good.Id + "-0'", server);
 				Assert.Contains("The remote server returned an error: (404) Not Found.", server);
@@ -242,6 +246,16 @@ namespace Tests
 				CameraAddr.LoadCameraAddr(cam.HostName, cam.HostIPAddress, out user, out password);
 				Assert.Equal("camuser", user);
 				Assert.Equal("cam pass", password);
+
+				// Cameras without a reverse name are kept under their IP address, each with its own credentials.
+				var ops = Camera("http://127.0.0.2:" + device.Port + "/cam.jpg");
+				Camera("http://127.0.0.3:" + device.Port + "/cam.jpg");
+				ConsoleHost.Render(new WebpageConfig(), "methodPost", "", "id", ops.Id.ToString(), "camUser", "ops", "camPass", "ops pass");
+				CameraAddr.LoadCameraAddr(ops.HostName, ops.HostIPAddress, out user, out password);
+				Assert.Equal("ops", user);
+				Assert.Contains("Address=\"127.0.0.3\"", File.ReadAllText(Path.Combine(Util.ProductPreferencePath, "cameras.xml")));
+				var error = Assert.Throws<CameraAddrException>(() => CameraAddr.AddCameraAddr("http://nosuchcam.invalid:18426/g.jpg", null, null, null));
+				Assert.Equal("Unable to resolve IP address for nosuchcam.invalid", error.Message);
 
 				// A posted mask leaves the password as it is.
 				ConsoleHost.Render(new WebpageConfig(), "methodPost", "", "id", cam.Id.ToString(), "camUser", "camuser", "camPass", "********");

@@ -4,6 +4,8 @@ using System.Data.SqlClient;
 using System.Data.SqlServerCe;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
@@ -152,6 +154,18 @@ namespace Tests
 				Assert.Equal(ClimateXmlState.Other, snapshot.State);
 				Assert.Contains("There is an error in XML document", snapshot.Message);
 				Assert.Equal(ClimateXmlState.NotFound, ServerSnapshot.GetNewSnapshot(AddServer(empty.Port, "empty"), 5).State);
+
+				// A unit that accepts the connection but never answers.
+				var silent = new TcpListener(IPAddress.Loopback, 0);
+				silent.Start();
+				try
+				{
+					Assert.Equal(ClimateXmlState.Timeout, ServerSnapshot.GetNewSnapshot(AddServer(((IPEndPoint)silent.LocalEndpoint).Port, "silent"), 1).State);
+				}
+				finally
+				{
+					silent.Stop();
+				}
 			}
 			finally
 			{

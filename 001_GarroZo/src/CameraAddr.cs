@@ -355,7 +355,7 @@ namespace GarroZo
 			} else if (Util.ValidHostName(TheAddress)) {
 				HostName = TheAddress;
 				HostIPAddress = Util.ResolveHostName(TheAddress);
-				if (HostIPAddress == null)
+				if (String.IsNullOrEmpty(HostIPAddress))
 					throw new CameraAddrException(
 						String.Format("Unable to resolve IP address for {0}",
 						TheAddress));
@@ -429,7 +429,7 @@ namespace GarroZo
 					foreach (CameraAddr addr in addrList) {
 						writer.WriteStartElement("camera");
 						writer.WriteAttributeString("Address", 
-							!String.IsNullOrEmpty(addr.HostIPAddress) 
+							!String.IsNullOrEmpty(addr.HostName) 
 							? addr.HostName : addr.HostIPAddress);
 						writer.WriteAttributeString("ImageUrl", addr.ImageURI);
 						writer.WriteAttributeString("Username", Util.ByteArrayToHexString(addr.Username));

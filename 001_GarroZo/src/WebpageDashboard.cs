@@ -111,8 +111,7 @@ namespace GarroZo {
 			              "document.getElementById('img'+i).src=imgs[i][count[i]];}}\r\n" +
 			              "setTimeout('rotate();',10000);}\r\nsetTimeout('rotate();',10000);\r\n";
 
-			// The script block is written only when this condition holds.
-			if (!Config.ShowDashboardCameras)
+			if (Config.ShowDashboardCameras)
 				body.WriteLine("<script type='text/javascript'>\n{0}</script>", javascript);
 
 			if (alarmDashboards.Count > 0) {

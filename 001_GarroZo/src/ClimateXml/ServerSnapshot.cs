@@ -739,7 +739,7 @@ namespace GarroZo.ClimateXml
                 }
                 catch (Exception ex)
                 {
-                    if (ex.Message.StartsWith("The operation has timed-out"))
+                    if (ex.Message.StartsWith("The operation has timed out"))
                     {
                         ss.State = ClimateXmlState.Timeout;
                         ss.Message = ex.Message;
