@@ -226,10 +226,13 @@ namespace Tests
 					unit.Firmware.Restarting();
 					Assert.Equal(ClimateFirmwareState.Ready, unit.Firmware.State);
 					Assert.False(unit.Firmware.UpdateScheduled);
-					unit.Addr.Xml.Update(5);
 				}
+				// Right away, before the next poll: the pages read the version the unit now runs.
 				Assert.Contains("Ready<br>v3.30 Lab unit", fentetor.Row(Page()));
+				Assert.Contains("Ready<br>v2.5.0", owl.Row(Page()));
 				Assert.Contains("v2.5.0 UNKNOWN**", owl.Row(Page()));
+				Page("methodPost", "", "fwSelAll", "null", "fwSel" + owl.Addr.Id, "2.5.0");
+				Assert.False(owl.Firmware.UpdateScheduled);
 				string events = Events();
 				Assert.Contains(owl.Addr + " : v2.5.0 uploaded, unit restarting", events);
 				Assert.Contains(fentetor.Addr + " : update to v3.30 ended, unit runs v3.30", events);

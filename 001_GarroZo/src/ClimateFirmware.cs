@@ -331,6 +331,7 @@ namespace GarroZo
         private void Finish(ServerSnapshot TheSnapshot, EventMsgType TheType)
         {
             Register(TheType, "update to v{0} ended, unit runs v{1}", scheduled.Version, TheSnapshot.ProductVersion);
+            address.Xml.CommitRecord(TheSnapshot);
             Version = TheSnapshot.ProductVersion;
             retryAttempts = 0;
             ResetFlag = false;

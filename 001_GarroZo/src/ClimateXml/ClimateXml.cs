@@ -288,7 +288,7 @@ namespace GarroZo.ClimateXml
         /// The caches change only after the store accepts the snapshot. If SerializeServer throws,
         /// LastSnapshot stays at the previous value.
         /// </summary>
-        private void CommitRecord(ServerSnapshot TheSnapshot)
+        internal void CommitRecord(ServerSnapshot TheSnapshot)
         {
             lock (this)
             {
