@@ -484,11 +484,16 @@ namespace GarroZo
 						X509Certificate serverCertificate = WebServer.RequestHandler.GetServerCert();
 						sslStream.ReadTimeout = 5000;
 						sslStream.WriteTimeout = 5000;
-						sslStream.AuthenticateAsServer(serverCertificate, false, SslProtocols.Ssl3, false);
+						sslStream.AuthenticateAsServer(serverCertificate, false, SslProtocols.Tls12, false);
 					}
 					catch (SocketException e)
 					{
 						Console.WriteLine("AuthenticateAsServerException: {0}", e);
+					}
+					catch (Exception)
+					{
+						socket.Close();	// a failed handshake has no request to answer
+						throw;
 					}
 					outbox = new StreamWriter(sslStream);
 				}
@@ -577,7 +582,7 @@ namespace GarroZo
 				{
 					setLoginCookie = false;
 					WebServer.IncrementConnections();
-					if (WebServer.connectionCount >= WebServer.MaxConnections)
+					if (WebServer.connectionCount > WebServer.MaxConnections)
 					{
 						WriteError(HttpStatusCode.ServiceUnavailable, "503 Service Unavailable: Try again later!");
 						return;
@@ -679,7 +684,7 @@ namespace GarroZo
 								}
 								inbox = GetIncomingData();
 
-								while ((line = inbox.ReadLine()) != null)
+								while (line != "" && (line = inbox.ReadLine()) != null)	// skip the headers left over from the first packet
 								{
 									if (line == "")
 										break;
@@ -699,9 +704,9 @@ namespace GarroZo
 							{
 								int eqIx = s.IndexOf('=');
 								if (eqIx > 0)
-									querystringParms.Add(s.Substring(0, eqIx), Util.UrlUTF8Decode(s.Substring(eqIx + 1)));
+									querystringParms[s.Substring(0, eqIx)] = Util.UrlUTF8Decode(s.Substring(eqIx + 1));
 								else
-									querystringParms.Add(s, "");
+									querystringParms[s] = "";
 							}
 						}
 
@@ -834,7 +839,7 @@ namespace GarroZo
 						// Check if the device is logged in, so its realm could be passed via GET (Did this device log into Admin or User?)
 						int realm = 0;
 						if (Login.realm.ContainsKey(cookie)) Login.realm.TryGetValue(cookie, out realm);
-						querystringParms.Add("Realm", realm.ToString());
+						querystringParms["Realm"] = realm.ToString();
 
 						// Do we have a responder for this keypath?
 						var responders = (Hashtable)GetResponders();
@@ -1050,7 +1055,7 @@ namespace GarroZo
 			{
 				WriteHeader(code, "text/html", false, -1); // Not cacheable
 				outbox.Write("<html><head><title>Error {0}</title></head><body>{1}</body></html>\r\n",
-					(int)code, message);
+					(int)code, WebUtility.HtmlEncode(message));
 				outbox.Flush();
 				Dispose();
 			}
