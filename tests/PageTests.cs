@@ -74,13 +74,13 @@ namespace Tests
 				"webControlNewPassword1", "", "webControlNewPassword2", "", "webViewNewPassword1", "", "webViewNewPassword2", "" };
 		}
 
-		// One request as a browser sends it, over TLS or not; retried until the port answers.
-		static string Fetch(int port, bool tls, string request)
+		// One request as a browser sends it, over TLS or not, the later parts in later packets; retried until the port answers.
+		static string Fetch(int port, bool tls, string request, params string[] later)
 		{
 			for (DateTime end = DateTime.Now.AddSeconds(60); ; Thread.Sleep(300))
 				try
 				{
-					using (var client = new TcpClient("127.0.0.1", port))
+					using (var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 20000 })
 					{
 						Stream stream = client.GetStream();
 						if (tls)
@@ -90,6 +90,11 @@ namespace Tests
 							stream = ssl;
 						}
 						stream.Write(Encoding.ASCII.GetBytes(request), 0, request.Length);
+						foreach (string part in later)
+						{
+							Thread.Sleep(500);
+							stream.Write(Encoding.ASCII.GetBytes(part), 0, part.Length);
+						}
 						return new StreamReader(stream).ReadToEnd();
 					}
 				}
@@ -140,11 +145,14 @@ namespace Tests
 			Assert.True(Login.Validate(admin));
 
 			// Admin-only settings and buttons follow the realm the web server passes.
-			string viewPage = ConsoleHost.Render(new WebpageConfig(), "Realm", "2");
+			int perRow = Config.DashboardCamerasPerRow, drag = Config.Draggable;
+			string viewPage = ConsoleHost.Render(new WebpageConfig(), "Realm", "2", "methodPost", "", "camPerRow", perRow == 7 ? "6" : "7");
+			Assert.Equal(perRow, Config.DashboardCamerasPerRow);
 			Assert.Contains("<input disabled type=submit value='Update' />", viewPage);
 			Assert.DoesNotContain("webCurrPassword", viewPage);
 			Assert.Contains("webCurrPassword", ConsoleHost.Render(new WebpageConfig()));
-			Assert.Contains("<input disabled type='radio' name='mode'", ConsoleHost.Render(new WebpageOverview(), "Realm", "1"));
+			Assert.Contains("<input disabled type='radio' name='mode'", ConsoleHost.Render(new WebpageOverview(), "Realm", "1", "mode", drag == 1 ? "display" : "edit"));
+			Assert.Equal(drag, Config.Draggable);
 		}
 
 		[Fact]
@@ -157,6 +165,7 @@ namespace Tests
 			{
 				WebServer.ConnectionType = 1;
 				WebServer.ListenPortHTTP = http;
+				WebServer.MaxConnections = 1;
 				WebServer.Start();
 				Assert.Contains("name='password'", Fetch(http, false, "GET / HTTP/1.0\r\n\r\n"));
 				int stops = Stops();
@@ -166,11 +175,15 @@ namespace Tests
 				string login = LogIn(https, true, "admin");
 				Assert.Contains("Set-Cookie: login=", login);
 				Assert.Contains("licRegTo", login);
+				Assert.Equal("", Fetch(https, false, ""));
 				Assert.Equal(stops + 1, Stops());
 				Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", http).Close());
 				string wrong = LogIn(http2, false, "wrong");
 				Assert.Contains("name='password'", wrong);
 				Assert.DoesNotContain("Set-Cookie", wrong);
+				Assert.Contains("200 OK", Fetch(http2, false, "GET /static/logo.png?v=1&v=2 HTTP/1.0\r\n\r\n"));
+				Assert.Contains("r&amp;d.png</body>", Fetch(http2, false, "GET /static/r&d.png HTTP/1.0\r\n\r\n"));
+				Assert.Contains("Set-Cookie: login=", Fetch(http2, false, "POST /login HTTP/1.0\r\nContent-Length: 28\r\n\r\n", "username=user&password=admin"));
 
 				Post(new WebpageConfig(), WebForm(http2, https, "both", "30", "no"));
 				Assert.Contains("usepassword=\"False\"", Pref("config.xml"));
@@ -192,7 +205,7 @@ namespace Tests
 				new[] { "tempUnit", "2" }, new[] { "defaultHomepage", "0" }, new[] { "imageDir", "static\\logo.png" }, new[] { "gmtOffset", "-05:30" },
 				new[] { "camPerRow", "5" }, new[] { "fwUpdateCnxs", "3", "fwDir", dir }, new[] { "dataDir", dir }, new[] { "memoryModel", "Medium" },
 				new[] { "eventLogArchiveAge", "3", "dataLogArchiveAge", "9", "logArchiveSizeLimitMB", "500", "logCameras", "1", "logArchiveDir", dir },
-				new[] { "vender", "1" }, new[] { "SMTP", "127.0.0.1", "Port", "2525", "SSL", "0", "emailUser", "me", "emailPass", "pw", "dest1", "a@example.org", "dest2", "", "dest3", "", "title", "T" },
+				new[] { "vender", "1" }, new[] { "SMTP", "127.0.0.1", "Port", "2525", "SSL", "0", "emailUser", "me", "emailPass", "pw", "dest1", "a@example.org", "dest2", "", "dest3", "", "title", "T's" },
 				new[] { "emailalert", "on", "alertnumber", "3", "alerttimespan", "480" },
 				WebForm(timeout: "60", current: "admin", admin: "secret"),
 			};
@@ -212,6 +225,7 @@ namespace Tests
 					Assert.Contains(saved[i], Pref("config.xml"));
 					Assert.Contains(shown[i], page);
 				}
+				Assert.Contains("name='title' value='T&#39;s'", ConsoleHost.Render(new WebpageConfig()));
 				Assert.Equal(-330, (int)Math.Round((TimeKeeper.ConvertUTCToLocalTime(DateTime.UtcNow) - DateTime.UtcNow).TotalMinutes));
 				Assert.Contains("password=\"" + Login.ConvertToMD5("secret") + "\"", Pref("config.xml"));
 				Assert.DoesNotContain("default administrator password", ConsoleHost.Render(new WebpageLogin()));
@@ -242,6 +256,7 @@ namespace Tests
 				Assert.Contains("Invalid hour", Post(new WebpageConfig(), "gmtOffset", "13:00"));
 				Assert.Contains("The value '99' is out of range", Post(new WebpageConfig(), "fwUpdateCnxs", "99", "fwDir", FirmwareArchive.ArchiveDirectory));
 				Assert.Contains("logo.pnx does not exist.", Post(new WebpageConfig(), "imageDir", "static\\logo.pnx"));
+				Assert.Contains("R&amp;D.png does not exist.", Post(new WebpageConfig(), "imageDir", "static\\R&D.png"));
 				Assert.Equal(before, Pref("config.xml"));
 			}
 			finally

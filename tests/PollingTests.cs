@@ -83,6 +83,8 @@ namespace Tests
 				Assert.Equal("Lab 8", loaded.Description);
 				Assert.False(loaded.GetSelEmailStatus());
 
+				ConsoleHost.Render(new WebpageServers(), "methodPost", "", "Realm", "1", "remove", loaded.Id.ToString());
+				Assert.Contains(loaded, ClimateAddr.ClimateAddrs);
 				ConsoleHost.Render(new WebpageServers(), "methodPost", "", "remove", loaded.Id.ToString());
 				Assert.DoesNotContain(ClimateAddr.ClimateAddrs, a => a.WebPort == device.Port);
 				Assert.DoesNotContain("port=\"" + device.Port + "\"", ServersXml);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Threading;
 
 namespace GarroZo
@@ -35,7 +36,8 @@ namespace GarroZo
 			string updateCnxsStr = null, dirStr = null, camStr = null, ia = null;
 			lock (typeof(WebpageConfig))
 			{
-				if (querystringParms.ContainsKey("methodPost"))
+				// Settings change only for the administrator; other realms keep the camera form the page leaves them, and a licence as on the licence page.
+				if (querystringParms.ContainsKey("methodPost") && (querystringParms["Realm"].Equals("0") || querystringParms.ContainsKey("camUser") || querystringParms.ContainsKey("licRegTo")))
 				{
 					if (querystringParms.ContainsKey("licRegTo")
 					&& (querystringParms.ContainsKey("licEmail"))
@@ -724,7 +726,7 @@ namespace GarroZo
 			body.WriteLine("<tr>");
 			body.WriteLine(
 			"<td style='text-align: right;'>From Email SMTP Server:<input size=35 type=text name='SMTP' value='{0}' /></td><td colspan='2'>Port:<input size=5 type=text name='Port' value='{1}' /></td>",
-			Config.EmailSMTPServer, Config.EmailSMTPPort);
+			WebUtility.HtmlEncode(Config.EmailSMTPServer), Config.EmailSMTPPort);
 			body.WriteLine("</tr>");
 			body.WriteLine("<tr>");
 			body.WriteLine(
@@ -735,16 +737,16 @@ namespace GarroZo
 			body.WriteLine("<tr>");
 			body.WriteLine(
 			"<td style='text-align: right;'>From Email Username: <input size='35' type=text name='emailUser' value='{0}'/></td><td colspan='2'>Password: <input size='15' type=password name='emailPass' value='{1}'/></td>",
-			Config.EmailUsername, Util.MaskAstring(Config.EmailPassword));
+			WebUtility.HtmlEncode(Config.EmailUsername), Util.MaskAstring(Config.EmailPassword));
 			body.WriteLine("</tr>");
-			body.WriteLine("<tr><td style='text-align: right;'>Config your own email title :<input size='35' type=text name='title' value='{0}' /></td></tr>", Config.EmailTitle);
+			body.WriteLine("<tr><td style='text-align: right;'>Config your own email title :<input size='35' type=text name='title' value='{0}' /></td></tr>", WebUtility.HtmlEncode(Config.EmailTitle));
 			if (Config.EmailVender == 4) //others
 			{
-				body.WriteLine("<tr><td style='text-align: right;'>From Email address :<input size='35' type=text name='fromaddr' value='{0}' /></td></tr>", Config.EmailFromAddress);
+				body.WriteLine("<tr><td style='text-align: right;'>From Email address :<input size='35' type=text name='fromaddr' value='{0}' /></td></tr>", WebUtility.HtmlEncode(Config.EmailFromAddress));
 			}
-			body.WriteLine("<tr><td style='text-align: right;'>To address 1 :<input size='35' type=text name='dest1' value='{0}' /></td></tr>", Config.EmailToAddress1);
-			body.WriteLine("<tr><td style='text-align: right;'>To address 2 :<input size='35' type=text name='dest2' value='{0}' /></td></tr>", Config.EmailToAddress2);
-			body.WriteLine("<tr><td style='text-align: right;'>To address 3 :<input size='35' type=text name='dest3' value='{0}' /></td></tr>", Config.EmailToAddress3);
+			body.WriteLine("<tr><td style='text-align: right;'>To address 1 :<input size='35' type=text name='dest1' value='{0}' /></td></tr>", WebUtility.HtmlEncode(Config.EmailToAddress1));
+			body.WriteLine("<tr><td style='text-align: right;'>To address 2 :<input size='35' type=text name='dest2' value='{0}' /></td></tr>", WebUtility.HtmlEncode(Config.EmailToAddress2));
+			body.WriteLine("<tr><td style='text-align: right;'>To address 3 :<input size='35' type=text name='dest3' value='{0}' /></td></tr>", WebUtility.HtmlEncode(Config.EmailToAddress3));
 			if (emailStr != null)
 			{
 				body.WriteLine("<tr><td colspan=3 style='color: red; text-align: center;'>{0}</td></tr>", emailStr);
@@ -826,10 +828,10 @@ namespace GarroZo
 			body.WriteLine("<form action='/config' enctype='application/x-www-form-urlencoded' method='post'>");
 			body.WriteLine("<table>");
 			body.WriteLine("<tr><td style='font-weight: bold; text-align: left;' colspan=3>change the background image file (put your image in the directory and update)</td></tr>");
-			body.WriteLine("<tr><td style='text-align: right;'>{2}</td><td><input size='60' type=text name='{0}' value='{1}' /></tr>", IMAGE_DIR_PARM, Config.OverviewImagePath, Util.InstallationDirectory + '\\');
+			body.WriteLine("<tr><td style='text-align: right;'>{2}</td><td><input size='60' type=text name='{0}' value='{1}' /></tr>", IMAGE_DIR_PARM, WebUtility.HtmlEncode(Config.OverviewImagePath), Util.InstallationDirectory + '\\');
 			if (!string.IsNullOrEmpty(ia))
 			{
-				body.WriteLine("<tr><td colspan=4 style='color: red; text-align: center;'>{0}</td></tr>", ia);
+				body.WriteLine("<tr><td colspan=4 style='color: red; text-align: center;'>{0}</td></tr>", WebUtility.HtmlEncode(ia));
 			}
 			body.WriteLine("</table>");
 			body.WriteLine("<br>");
@@ -1027,7 +1029,7 @@ namespace GarroZo
 					body.WriteLine("<form action='/config' enctype='application/x-www-form-urlencoded' method='post'>");
 					body.WriteLine("<table cellpadding='5px'>");
 					body.WriteLine("<tr>");
-					body.WriteLine("<td style='text-align: right;'>{0}</td><td>Username: <input size='6' type=text name='camUser' value='{2}'/></td><td>Password: <input size='6' type=password name='camPass' value='{3}'/></td><td><input size='6' type=hidden name='id' value='{1}'/></td>", cameraAddr.HostIPAddress, cameraAddr.Id, cameraAddr.Username, Util.MaskAstring(cameraAddr.Password));
+					body.WriteLine("<td style='text-align: right;'>{0}</td><td>Username: <input size='6' type=text name='camUser' value='{2}'/></td><td>Password: <input size='6' type=password name='camPass' value='{3}'/></td><td><input size='6' type=hidden name='id' value='{1}'/></td>", cameraAddr.HostIPAddress, cameraAddr.Id, WebUtility.HtmlEncode(cameraAddr.Username), Util.MaskAstring(cameraAddr.Password));
 					body.WriteLine("<td><input {0} type=submit value='Update' /></td></tr>", (!Util.LockMode) ? "" : "disabled");
 					if ((camStr != null))
 					{

@@ -77,7 +77,7 @@ namespace GarroZo
                     }
                 }
 
-                if (querystringParms.ContainsKey("mode"))
+                if (querystringParms.ContainsKey("mode") && !Util.LockMode && querystringParms["Realm"].Equals("0"))  // the mode is the administrator's, as its buttons show
                 {
                     if (querystringParms["mode"] == "display" && Config.Draggable != 0)
                     {
@@ -236,6 +236,7 @@ namespace GarroZo
                 Image image = Image.FromFile((Util.InstallationDirectory + "\\" + Config.OverviewImagePath).Replace('\\', Path.DirectorySeparatorChar));
 
                 body.WriteLine("<div id='pageContainer' style='width: {0}px; height: {1}px; background:url(\"{2}\") no-repeat left top; background-size: {0}px {1}px'>", image.Width, image.Height, Config.OverviewImagePath.Replace('\\', '/'));
+                image.Dispose();
 
                 {
                     string ds = (Config.Draggable == 1 ? "" : "cursor:default;");

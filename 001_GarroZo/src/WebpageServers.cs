@@ -66,7 +66,7 @@ namespace GarroZo {
 
 			// we may need to process 'remove' parms
 			if (!Util.LockMode && querystringParms.ContainsKey("methodPost")) {
-				if (querystringParms.ContainsKey("remove")) {
+				if (querystringParms.ContainsKey("remove") && querystringParms["Realm"].Equals("0")) {	// remove and add are the administrator's, as their buttons show
 					int removeId;
 					try {
 						removeId = int.Parse(querystringParms["remove"]);
@@ -83,7 +83,7 @@ namespace GarroZo {
 							ClimateAddr.SaveClimateAddrs();
 						}
 					}
-				} else if ((querystringParms.ContainsKey("addName")) && (querystringParms.ContainsKey("addType")) && (querystringParms.ContainsKey("addPort")) && (querystringParms.ContainsKey("addUser")) && (querystringParms.ContainsKey("addPass")) && (querystringParms.ContainsKey("addDesc"))) {
+				} else if (querystringParms["Realm"].Equals("0") && (querystringParms.ContainsKey("addName")) && (querystringParms.ContainsKey("addType")) && (querystringParms.ContainsKey("addPort")) && (querystringParms.ContainsKey("addUser")) && (querystringParms.ContainsKey("addPass")) && (querystringParms.ContainsKey("addDesc"))) {
 					// we may need to process 'add' parms
 					string newName = querystringParms["addName"];
 					string newType = querystringParms["addType"];
@@ -101,7 +101,8 @@ namespace GarroZo {
 						ClimateAddr.AddClimateAddr(newName, Util.ParseAddressType(newType), newPort, newDescription, newUsername, newPassword, "", newLocation.X, newLocation.Y);
 						ClimateAddr.SaveClimateAddrs();
 					}
-					catch {
+					catch (Exception e) {
+						body.Write("<span class='NoticeMsg'>{0}</span>", Html(string.Format("Unable to add {0}. {1}", newName, e.Message)));
 					}
 				} else {
 					foreach (ClimateAddr cAddr in addrs) {
@@ -116,6 +117,7 @@ namespace GarroZo {
 						}
 					}
 				}
+				addrs = ClimateAddr.NameSortedAddrs;	// list the servers as the post left them
 			}
 			if (addrs.Length == 0) {
 				body.WriteLine("No servers are registered");
