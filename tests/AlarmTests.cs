@@ -142,6 +142,9 @@ namespace Tests
 				Assert.Contains("Notification value is invalid", Alarms(fenForm));
 				fenForm[11] = "warm"; fenForm[13] = "1";
 				Assert.Contains("Trip Limit value is invalid", Alarms(fenForm));
+				// Realm 2 has the buttons disabled, so its post changes nothing.
+				fenForm[11] = "30";
+				Alarms(fenForm.Concat(new[] { "Realm", "2" }).ToArray());
 				Assert.Equal(0, owlAddr.AlarmUpdate.UpdateCount + fenAddr.AlarmUpdate.UpdateCount);
 			}
 			finally { fen.Stop(); owl.Stop(); }

@@ -195,6 +195,11 @@ namespace Tests
 				Assert.Contains("<option value='2.5.0' >v2.5.0", owl.Row(Page()));
 				Assert.Contains("<option value='3.30'>v3.30</option>", Page());
 
+				// Only realm 0 schedules updates, as only it has the Update button.
+				Page("methodPost", "", "Realm", "1", "fwSelAll", "3.30");
+				Page("methodPost", "", "Realm", "1", "fwSelAll", "null", "fwSel" + owl.Addr.Id, "2.5.0");
+				Assert.False(fentetor.Firmware.UpdateScheduled || owl.Firmware.UpdateScheduled);
+
 				// "All" schedules 3.30 where an archive has it: the Fentetor only; the Owl gets 2.5.0 by itself.
 				Page("methodPost", "", "fwSelAll", "3.30");
 				Page("methodPost", "", "fwSelAll", "null", "fwSel" + owl.Addr.Id, "2.5.0");
@@ -287,7 +292,9 @@ namespace Tests
 				Assert.Equal(1, unit.Firmware.RetryAttempts);
 				WaitFor(() => unit.Firmware.State == ClimateFirmwareState.UpdateFail, () => unit.Firmware.State);
 
-				// "Stop Retry" ends them at the next step, and the unit is identified again.
+				// "Stop Retry" ends them at the next step, and the unit is identified again; only realm 0 has the button.
+				Page("methodPost", "", "Realm", "1", "scheReset", "Stop Retry");
+				Assert.False(unit.Firmware.ResetFlag);
 				Page("methodPost", "", "scheReset", "Stop Retry");
 				Assert.True(unit.Firmware.ResetFlag);
 				unit.Firmware.UpdateFirmwareRetry();

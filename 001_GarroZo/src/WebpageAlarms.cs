@@ -249,7 +249,8 @@ function highlight_all_entries(v, formNum)
 
             string alarmErrorMsg = null;
 
-            if (querystringParms.ContainsKey(METHODPOST) && querystringParms.ContainsKey(UPDATESECTION)) {
+            if (querystringParms.ContainsKey(METHODPOST) && querystringParms.ContainsKey(UPDATESECTION)
+                && !Util.LockMode && !querystringParms["Realm"].Equals("2")) {
                 switch (querystringParms[UPDATESECTION]) {
                     case OWL:
                         alarmErrorMsg = HarvestOwlArguments(querystringParms, sensorNameToKeyMap, out postedAlarms);
@@ -301,7 +302,7 @@ function highlight_all_entries(v, formNum)
 
             string owlOrd;
             if (querystringParms.ContainsKey(OWLORD)) {
-                owlOrd = querystringParms[OWLORD];
+                owlOrd = querystringParms[OWLORD].ToLower();
                 if (AreEqual(owlOrd, ASCENDING) || AreEqual(owlOrd, DESCENDING)) { selOwlSortOrder = owlOrd; }
             }
 
@@ -313,7 +314,7 @@ function highlight_all_entries(v, formNum)
 
             string fentetorOrd;
             if (querystringParms.ContainsKey(DIGIORD)) {
-                fentetorOrd = querystringParms[DIGIORD];
+                fentetorOrd = querystringParms[DIGIORD].ToLower();
                 if (AreEqual(fentetorOrd, ASCENDING) || AreEqual(fentetorOrd, DESCENDING)) { selFentetorSortOrder = fentetorOrd; }
             }
 
@@ -443,6 +444,7 @@ function highlight_all_entries(v, formNum)
                             int alarmNumber;
                             if (String.Compare(m.Groups[4].Value, "add", true) == 0) {
                                 // find a number that's not in use
+                                updatingAlarmStatus = true;
                                 if (serverInstance != null) {
                                     serverInstance.AlarmUpdate.WaitForUpdateToFinish(120);
                                     alarmNumber = FindEmptyAlarmNumber(serverInstance.Xml.LastSnapshot);

@@ -245,7 +245,7 @@ namespace GarroZo
 
             // Process any updates
             bool Commit = false;
-            if (querystringParms.ContainsKey("methodPost"))
+            if (querystringParms.ContainsKey("methodPost") && querystringParms["Realm"].Equals("0"))
             {
                 if (!Util.LockMode && querystringParms.ContainsKey("fwSelAll") && (querystringParms["fwSelAll"] != "null"))
                 {   // Comparing against null to see if any selection has been made
@@ -277,7 +277,7 @@ namespace GarroZo
                 }
             }
 
-            if (querystringParms.ContainsKey("scheReset")) 
+            if (querystringParms.ContainsKey("scheReset") && !Util.LockMode && querystringParms["Realm"].Equals("0"))
             {
                 foreach (ClimateAddr ThisAddress in ClimateAddr.ClimateAddrs)
                 {
