@@ -258,6 +258,8 @@ namespace Tests
 			Assert.InRange(page.IndexOf("PageTests Rack 1"), page.IndexOf("Alarm Notifications"), page.IndexOf("Normal Notifications"));
 			Assert.True(page.IndexOf("PageTests Room") > page.IndexOf("Normal Notifications"));
 			Assert.Contains(" on Rack 1</i></td><td style='text-align: right; vertical-align: top;'>35.5</td>", page);
+			// The Owl names no cameras; its block still has its place in the rotation script.
+			Assert.Contains("count[" + Array.IndexOf(ClimateAddr.ClimateAddrs, owl) + "]=-1;", page);
 			try
 			{
 				page = ConsoleHost.Render(new WebpageDashboard(), "cameras", "no", "normals", "no");
@@ -338,6 +340,37 @@ namespace Tests
 			byte[] png = File.ReadAllBytes(plot);
 			Assert.Equal("PNG", Encoding.ASCII.GetString(png, 1, 3));
 			Assert.Equal(550, png[18] << 8 | png[19]);
+
+			// A time scale past the offered ones still plots.
+			Assert.Contains("<img src='/static/plot.png'", ConsoleHost.Render(new WebpageGraph(), "hours", int.MaxValue.ToString()));
+			// A unit moved to another port before its next poll has no history there yet.
+			var moved = Add("host='moved-unit' version='3.2.1' console-id='mx' tempunit='C'", "Moved", "20.0", "40", "min='10' max='30' enabled='1' cid='1'");
+			try
+			{
+				ClimateAddr.ChangeClimateAddrInfo(moved, TypeOfAddress.HTTP, FreePort(), null, null, null);
+				page = ConsoleHost.Render(new WebpageGraph(), "sensor", "tempc", "s" + moved.Id, moved.Id.ToString());
+				Assert.Contains("<p>No sensor history is currently available.</p>", page);
+			}
+			finally { Post(new WebpageServers(), "remove", moved.Id.ToString()); }
+		}
+
+		[Fact]
+		public void ServerDetailsOpensWithoutAServerAndShowsOlderRecords()
+		{
+			// A first visit names no server.
+			Assert.Contains("<p>No server selected</p>", ConsoleHost.Render(new WebpageServerDetails()));
+			// A record from before the unit's device changed shows the device it had then.
+			var unit = Add("host='swap-unit' version='3.2.1' console-id='mx' tempunit='C'", "Swap", "20.0", "40", "min='10' max='30' enabled='1' cid='1'");
+			try
+			{
+				string data = Path.Combine(ConsoleHost.Home, "page-Swap", "data.xml");
+				File.WriteAllText(data, File.ReadAllText(data).Replace("'D1'", "'D2'"));
+				unit.Xml.Update(30);
+				string page = ConsoleHost.Render(new WebpageServerDetails(), "serverId", unit.Id.ToString(), "recordId", unit.Xml.GetPrevSnapshotId(unit.Xml.GetLastSnapshotId()).ToString());
+				Assert.Contains("<div class=heading>Device D1</div>", page);
+				Assert.Contains("<td>TempC</td><td>20</td>", page);
+			}
+			finally { Post(new WebpageServers(), "remove", unit.Id.ToString()); }
 		}
 
 		[Fact]

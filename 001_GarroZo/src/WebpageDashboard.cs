@@ -89,6 +89,8 @@ namespace GarroZo {
 								javascript += string.Format("count[{0}]=0;\n", dash.ImageId);
 						}
 					}
+					else
+						javascript += string.Format("count[{0}]=-1;\n", dash.ImageId); // dont rotate without cameras
 				}
 				else
 					javascript += string.Format("count[{0}]=-1;\n", dash.ImageId); // dont rotate offline camera

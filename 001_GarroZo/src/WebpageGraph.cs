@@ -126,7 +126,7 @@ namespace GarroZo {
 			foreach (ClimateXml.SensorSnapshot sn in sensors)
 				if (sn.Name.ToLower() == SelSensor && sensors2.Count < 20)
 					sensors2.Add(sn);
-			if (sensors2.Count == 0) {
+			if (sensors2.Count == 0 || maxTime == DateTime.MinValue) {
 				body.WriteLine("<p>No sensor history is currently available.</p>");
 				return;
 			}
@@ -391,9 +391,9 @@ namespace GarroZo {
 				}
 				if (querystringParms.ContainsKey("hours")) {
 					try {
-						// A value that fails to parse resets to 2. Any integer is accepted,
-						// including values not in the drop-down.
-						SelHours = int.Parse(querystringParms["hours"]);
+						// A value that fails to parse resets to 2. Any other integer is held
+						// to the drop-down's range, 2 hours to 4 weeks.
+						SelHours = Math.Max(2, Math.Min(672, int.Parse(querystringParms["hours"])));
 					}
 					catch {
 						SelHours = 2;

@@ -46,7 +46,7 @@ namespace GarroZo {
 			body.WriteLine("<table style='{0}' cellspacing=0>", tableStyles);
 			body.WriteLine("<tr><td style='{0}'>{1}</td></tr>", tsStyles, Html(TheCameraSnapshot.SourceAddress.Name));
 			if (TheCameraHistorySnapshot == null) {
-				body.WriteLine("<tr><td style={0}'>Non-existent record ({1}) referenced</td></tr>", errStyles, TheCameraSnapshot.RecordId);
+				body.WriteLine("<tr><td style='{0}'>Non-existent record ({1}) referenced</td></tr>", errStyles, TheCameraSnapshot.RecordId);
 			} else {
 				body.WriteLine("<tr><td style='{0}'>{1}</td></tr>", tsStyles, Util.GetLocalDateString(TheCameraHistorySnapshot.FetchTime));
 				if (TheCameraHistorySnapshot.State != CameraState.OK) {
@@ -73,24 +73,24 @@ namespace GarroZo {
 				try { recordId = int.Parse(querystringParms["recordId"]); } catch { recordId = -1; }
 			} else if (querystringParms.ContainsKey("detailsTS")) {
 				DateTime dt;
-				if (DateTime.TryParse(querystringParms["detailsTS"], out dt)) {
+				if (addr != null && DateTime.TryParse(querystringParms["detailsTS"], out dt)) {
 					recordId = addr.Xml.GetClosestIdByTimeStamp(TimeKeeper.ConvertLocalTimeToUTC(dt));
 				} else {
 					recordId = -1;
 				}
 			}
 			// get climate history record sum cx
-			int recCnt;
-			DateTime firstTime, lastTime;
-			addr.Xml.GetRecordSummary(out recCnt, out firstTime, out lastTime);
-			int maxRecordId = addr.Xml.GetLastSnapshotId();
+			int recCnt = 0;
+			DateTime firstTime = DateTime.MinValue, lastTime = DateTime.MinValue;
+			if (addr != null) addr.Xml.GetRecordSummary(out recCnt, out firstTime, out lastTime);
+			int maxRecordId = (addr != null) ? addr.Xml.GetLastSnapshotId() : -1;
 			if ((recordId < 1) || (recordId > maxRecordId)) {
 				recordId = maxRecordId;
 			}
-			ServerSnapshot snapshot = addr.Xml.GetSnapshotById(recordId);
+			ServerSnapshot snapshot = (addr != null) ? addr.Xml.GetSnapshotById(recordId) : null;
 			// Was the save button pushed?
-			ServerSnapshot lastFetchedResult = addr.Xml.LastSnapshot;
-			if (querystringParms.ContainsKey("methodPost")) {
+			ServerSnapshot lastFetchedResult = (addr != null) ? addr.Xml.LastSnapshot : null;
+			if (addr != null && querystringParms.ContainsKey("methodPost")) {
 				//edit server address info 
 				if (querystringParms.ContainsKey("editPort")
 					&& querystringParms.ContainsKey("editType")
@@ -107,7 +107,7 @@ namespace GarroZo {
 					} catch (Exception ex) {
 						Logger.Log(LogLevel.Info, "In save climate addr, caught exception {0}", ex.ToString());
 					}
-				} else {
+				} else if (lastFetchedResult != null && lastFetchedResult.Devices != null) {
 					//change sensor's status part
 					bool foundDevice = false;
 					ArrayList activedIndex = new ArrayList();
@@ -310,8 +310,8 @@ namespace GarroZo {
 			// devices
 			body.WriteLine("<br>");
 			foreach (KeyValuePair<string, DeviceSnapshot> dev in snapshot.Devices) {
-				DeviceSnapshot latestDeviceSnapshot;
-				lastFetchedResult.Devices.TryGetValue(dev.Key, out latestDeviceSnapshot);
+				DeviceSnapshot latestDeviceSnapshot = null;
+				if (lastFetchedResult != null && lastFetchedResult.Devices != null) lastFetchedResult.Devices.TryGetValue(dev.Key, out latestDeviceSnapshot);
 				body.WriteLine("<div class=heading>Device {0}</div>", Html(dev.Value.DeviceId));
 				body.WriteLine("<form action='/serverdetails' enctype='application/x-www-form-urlencoded' method='post'>");
 				body.WriteLine("<table border=0 cellspacing=2>");
@@ -324,8 +324,8 @@ namespace GarroZo {
 				body.WriteLine("<table border=0 cellspacing=2>");
 				body.WriteLine("<tr style='font-style: italic;'><td>Show</td><td>Key</td><td>Value</td><td>Name</td><td>Min</td><td>Max</td><td>Type</td><td>Trip<br />Type</td><td>Trip<br />Threshold</td><td>Notification</td></tr>");
 				foreach (KeyValuePair<string, SensorSnapshot> sSnapshot in dev.Value.Sensors) {
-					SensorSnapshot latestSensorSnapshot;
-					latestDeviceSnapshot.Sensors.TryGetValue(sSnapshot.Key, out latestSensorSnapshot);
+					SensorSnapshot latestSensorSnapshot = null;
+					if (latestDeviceSnapshot != null) latestDeviceSnapshot.Sensors.TryGetValue(sSnapshot.Key, out latestSensorSnapshot);
 					if (Config.TemperatureUnit == 1 && sSnapshot.Key.ToLower().Contains("tempc")) {
 						continue;
 					} else if (Config.TemperatureUnit == 2 && sSnapshot.Key.ToLower().Contains("tempf")) {
@@ -336,7 +336,7 @@ namespace GarroZo {
 						continue;
 					}
 					body.Write("<tr><td><input type='checkbox' name='d{6}-s{7}' value='0' {8} /></td><td>{0}</td><td>{1}</td><td>{2}</td><td>{3}</td><td>{4}</td><td>{5}</td>",
-						Html(sSnapshot.Value.Name), Html(sSnapshot.Value.Value), Html(sSnapshot.Value.NiceName), Html(sSnapshot.Value.Min), Html(sSnapshot.Value.Max), Html(sSnapshot.Value.Type), dev.Value.Index, sSnapshot.Value.Index, (latestSensorSnapshot.Shown)?" checked='checked'":"");
+						Html(sSnapshot.Value.Name), Html(sSnapshot.Value.Value), Html(sSnapshot.Value.NiceName), Html(sSnapshot.Value.Min), Html(sSnapshot.Value.Max), Html(sSnapshot.Value.Type), dev.Value.Index, sSnapshot.Value.Index, (latestSensorSnapshot != null && latestSensorSnapshot.Shown)?" checked='checked'":"");
 					if (sSnapshot.Value.Alarms.Count > 0) {
 						bool firstRow = true;
 						foreach (AlarmEntity al in sSnapshot.Value.Alarms) {
