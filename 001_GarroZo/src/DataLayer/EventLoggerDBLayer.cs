@@ -54,13 +54,13 @@ namespace GarroZo.DataLayer
             _eventInsertCommand.Parameters.Add("@MessageType", System.Data.SqlDbType.NVarChar, 100);
             _eventInsertCommand.Parameters.Add("@Message", System.Data.SqlDbType.NVarChar, 4000);
 
-            _clearOldEventsCommand = new SqlCeCommand(@"DELETE FROM Events WHERE Timestamp < @Timestamp", _dbConnection);
+            _clearOldEventsCommand = new SqlCeCommand(@"DELETE FROM Events WHERE Timestamp <= @Timestamp", _dbConnection);
             _clearOldEventsCommand.Parameters.Add("@Timestamp", System.Data.SqlDbType.DateTime);
 
             _expiredEventCountCommand = new SqlCeCommand(@"SELECT count(*) AS RecordCount FROM Events WHERE TimeStamp < @ExpirationTime", _dbConnection);
             _expiredEventCountCommand.Parameters.Add("@ExpirationTime", System.Data.SqlDbType.DateTime);
 
-            _fetchExpiredEventsCommand = new SqlCeCommand(@"SELECT Timestamp, MessageCategory, MessageType, Message FROM Events WHERE TimeStamp < @ExpirationTime", _dbConnection);
+            _fetchExpiredEventsCommand = new SqlCeCommand(@"SELECT Timestamp, MessageCategory, MessageType, Message FROM Events WHERE TimeStamp < @ExpirationTime ORDER BY Timestamp", _dbConnection);
             _fetchExpiredEventsCommand.Parameters.Add("@ExpirationTime", System.Data.SqlDbType.DateTime);
 
             _retrieveAllEventsCommand = new SqlCeCommand(@"SELECT Timestamp, MessageCategory, MessageType, Message FROM Events ORDER BY Timestamp", _dbConnection);
@@ -73,10 +73,11 @@ namespace GarroZo.DataLayer
         /// </summary>
         private void SetInitialValues()
         {
+            SqlCeDataReader reader = null;
             try
             {
                 // Fetch the current count of records.
-                SqlCeDataReader reader = _getInitialValuesCommand.ExecuteReader();
+                reader = _getInitialValuesCommand.ExecuteReader();
                 // count(*) always yields exactly one row, so the result of Read is not checked.
                 reader.Read();
                 _recordCount = (int)reader["RecordCount"];
@@ -85,6 +86,11 @@ namespace GarroZo.DataLayer
             {
                 Logging.Logger.Log(Logging.LogLevel.Error, "Unable to complete database record count lookup.  Exception: {0}", e.ToString());
                 throw;
+            }
+            finally
+            {
+                if (reader != null)
+                    reader.Dispose();
             }
         }
 
@@ -206,13 +212,18 @@ namespace GarroZo.DataLayer
 
                     destTrx = destConnection.BeginTransaction();
 
-                    // One pass copies at most 5000 rows. Expired rows beyond that wait for a later
-                    // pass.
+                    // One pass copies the 5000 oldest rows, and any more stamped the same as the
+                    // 5000th. Expired rows beyond that wait for a later pass.
                     const int MAXRECORDSPERARCHIVEFILE = 5000;
                     int recordsArchived = 0;
                     DateTime lastRecordTime = DateTime.MinValue;
                     while (oldRecords.Read())
                     {
+                        // The cap stops only between two timestamps, so the delete below, up to and
+                        // including the last row copied, removes exactly the rows copied.
+                        if (recordsArchived >= MAXRECORDSPERARCHIVEFILE && (DateTime) oldRecords["Timestamp"] != lastRecordTime)
+                            break;
+
                         eventLogInsertCommand.Parameters["@Timestamp"].Value = oldRecords["Timestamp"];
                         eventLogInsertCommand.Parameters["@MessageCategory"].Value = oldRecords["MessageCategory"];
                         eventLogInsertCommand.Parameters["@MessageType"].Value = oldRecords["MessageType"];
@@ -221,9 +232,6 @@ namespace GarroZo.DataLayer
 
                         lastRecordTime = (DateTime) oldRecords["Timestamp"];
                         recordsArchived++;
-
-                        if (recordsArchived >= MAXRECORDSPERARCHIVEFILE)
-                            break;
                     }
 
                     _clearOldEventsCommand.Parameters["@Timestamp"].Value = lastRecordTime;
@@ -286,9 +294,10 @@ namespace GarroZo.DataLayer
         {
             streamToWriteTo.WriteLine("DateTime, Category, Message Type, Message");
 
+            SqlCeDataReader reader = null;
             try
             {
-                SqlCeDataReader reader = _retrieveAllEventsCommand.ExecuteReader();
+                reader = _retrieveAllEventsCommand.ExecuteReader();
                 while (reader.Read())
                 {
                     // "u" writes the universal sortable pattern ending in Z without converting the
@@ -304,6 +313,11 @@ namespace GarroZo.DataLayer
             {
                 Logging.Logger.Log(Logging.LogLevel.Error, "Unable to complete database event stream lookup.  Exception: {0}", e.ToString());
                 throw;
+            }
+            finally
+            {
+                if (reader != null)
+                    reader.Dispose();
             }
         }
     }
