@@ -228,6 +228,7 @@ namespace Tests
 
 				string csv = Written(w => addr.Xml.StreamSensorData(w, 0, last));
 				Assert.Equal("Server,lab-unit,Address,127.0.0.1\nDate,Rack 1:RH,Rack 1:Temp\n" + rows + "\n", csv);
+				Assert.Equal("Server,lab-unit,Address,127.0.0.1\nDate,Rack 1:RH,Rack 1:Temp\n" + rows.Substring(rows.Length / 2) + "\n", Written(w => addr.Xml.StreamSensorData(w, last, last)));
 				Assert.Contains(csv, Written(ClimateAddr.ClimateAddrs[0].Xml.StreamAllSensorData));
 			}
 			finally
@@ -252,13 +253,17 @@ namespace Tests
 					old.FetchTime = DateTime.UtcNow.AddDays(-3).AddMinutes(i);
 					store.SerializeServer(old);
 				}
+				var other = AddServer(2, "Lab 18b");
+				new SqlCeDataLayer(other).SerializeServer(old);
 				string stale = Path.Combine(Config.LogArchiveBasePath, string.Format(Config.LogArchiveDatabaseFilenamePattern, "200001"));
 				File.WriteAllText(stale, "old");
 				Config.DataLogArchiveAge = 1;
 				Config.LogArchiveSizeLimitMB = 0;
 
 				store.ArchiveOldLogRecords();
+				store.Dispose();
 				Assert.Equal(1, new SqlCeDataLayer(addr).GetRecordCount());
+				Assert.Equal(1, new SqlCeDataLayer(other).GetRecordCount());
 				Assert.False(File.Exists(stale));
 
 				// /logs links the archive; the web server maps the lower-cased link back to the file.
@@ -297,7 +302,7 @@ namespace Tests
 			for (int i = 0; i < 100; i++)
 				Event.Register(EventCategory.Boot, EventMsgType.InformTerse, "event " + i);
 			string events = Written(Event.StreamRecords);
-			Assert.DoesNotContain("old event 0\n", events);
+			Assert.DoesNotMatch(@"old event \d", events);
 			Assert.Contains(",Boot,InformTerse,event 99\n", events);
 			using (var archive = SqlCeDataLayerUtilities.OpenDb(Config.CurrentLogArchiveDatabasePathName))
 			{

@@ -65,6 +65,9 @@ namespace GarroZo.DataLayer {
             if (ServerInsertCommand != null) {
                 ServerInsertCommand.Dispose();
             }
+            if (ServerNextIdUpdateCommand != null) {
+                ServerNextIdUpdateCommand.Dispose();
+            }
             if (CameraInsertCommand != null) {
                 CameraInsertCommand.Dispose();
             }

@@ -137,11 +137,15 @@ namespace GarroZo.DataLayer
             this._purgeCommand = new SqlCeCommand("DELETE FROM Servers WHERE ID = @Id", this._dbConnection);
             this._purgeCommand.Parameters.Add("@Id", SqlDbType.Int);
 
-            this._checkExpiredRecordCountCommand = new SqlCeCommand("SELECT COUNT(*) FROM Servers WHERE FetchTime < @FetchTime", this._dbConnection);
+            this._checkExpiredRecordCountCommand = new SqlCeCommand("SELECT COUNT(*) FROM Servers WHERE (FetchTime < @FetchTime) AND (Address = @Address) AND (HostPort = @HostPort)", this._dbConnection);
             this._checkExpiredRecordCountCommand.Parameters.Add("@FetchTime", SqlDbType.DateTime);
+            this._checkExpiredRecordCountCommand.Parameters.Add("@Address", SqlDbType.NVarChar, 100);
+            this._checkExpiredRecordCountCommand.Parameters.Add("@HostPort", SqlDbType.Int);
 
-            this._fetchExpiredRecordsCommand = new SqlCeCommand("SELECT TOP(300) * FROM Servers WHERE FetchTime < @FetchTime", this._dbConnection);
+            this._fetchExpiredRecordsCommand = new SqlCeCommand("SELECT TOP(300) * FROM Servers WHERE (FetchTime < @FetchTime) AND (Address = @Address) AND (HostPort = @HostPort)", this._dbConnection);
             this._fetchExpiredRecordsCommand.Parameters.Add("@FetchTime", SqlDbType.DateTime);
+            this._fetchExpiredRecordsCommand.Parameters.Add("@Address", SqlDbType.NVarChar, 100);
+            this._fetchExpiredRecordsCommand.Parameters.Add("@HostPort", SqlDbType.Int);
 
             this._saveCommands = new CommonDatabaseSerializerCommands<SqlCeCommand>();
 
@@ -195,11 +199,13 @@ namespace GarroZo.DataLayer
 
             part1 = "SELECT Servers.FetchTime, Servers.ID AS ServerID, Devices.Name AS DeviceName, Sensors.Value, Sensors.NiceName AS SensorNiceName";
             part2 = "FROM Servers INNER JOIN Devices ON Servers.ID = Devices.ParentServerId INNER JOIN Sensors ON Devices.ID = Sensors.ParentDeviceId";
-            part3 = "WHERE (Servers.Host + Servers.Address = @HostAndAddress) AND (HostPort = @HostPort)";
+            part3 = "WHERE (Servers.Host + Servers.Address = @HostAndAddress) AND (HostPort = @HostPort) AND (Servers.ID BETWEEN @IDStart AND @IDEnd)";
             dbCommand = string.Format("{0} {1} {2} ORDER BY Servers.FetchTime, DeviceName, SensorNiceName", part1, part2, part3);
             this._getAllSensorValuesByHostNameCommand = new SqlCeCommand(dbCommand, this._dbConnection);
             this._getAllSensorValuesByHostNameCommand.Parameters.Add("@HostAndAddress", SqlDbType.NVarChar, 100);
             this._getAllSensorValuesByHostNameCommand.Parameters.Add("@HostPort", SqlDbType.Int);
+            this._getAllSensorValuesByHostNameCommand.Parameters.Add("@IDStart", SqlDbType.Int);
+            this._getAllSensorValuesByHostNameCommand.Parameters.Add("@IDEnd", SqlDbType.Int);
 
             // Rows with a NULL or empty Host never appear, so they are left out of every CSV
             // export. Host + Address is the key the per-host queries match on.
@@ -348,11 +354,7 @@ namespace GarroZo.DataLayer
                 this._saveCommands.Dispose();
             }
 
-            // Disposes the connection this instance holds, whichever constructor supplied it.
-            if (this._dbConnection != null)
-            {
-                this._dbConnection.Dispose();
-            }
+            // The connection is left open: it is the shared one or the caller's, and others still use it.
         }
 
         #endregion
@@ -381,11 +383,13 @@ namespace GarroZo.DataLayer
                     var oldRecordExpirationDate = DateTime.UtcNow.AddDays(-Config.DataLogArchiveAge);
 
                     this._checkExpiredRecordCountCommand.Parameters["@FetchTime"].Value = oldRecordExpirationDate;
+                    this._checkExpiredRecordCountCommand.Parameters["@Address"].Value = this._sourceAddress.HostIPAddress;
+                    this._checkExpiredRecordCountCommand.Parameters["@HostPort"].Value = this._sourceAddress.WebPort;
                     var expiredRecordCount = (int)this._checkExpiredRecordCountCommand.ExecuteScalar();
 
                     // Archiving starts only when more than 50 rows are past the cutoff, or when
                     // the database file is over the SQL CE limit. Both the count and the fetch
-                    // span every address and port in the Servers table.
+                    // take only this source's address and port, whose snapshots are copied.
                     if (expiredRecordCount > 50 || SqlCeDataLayerUtilities.GetFileSize(Config.FullDatabasePathName) > MaxDbSize)
                     {
                         // Fetches at most 300 rows per call, so a large backlog is drained over
@@ -417,6 +421,7 @@ namespace GarroZo.DataLayer
 
                         archiveInitialValuesReader.Close();
                         archiveInitialValuesReader.Dispose();
+                        archiveInitialValuesCommand.Dispose();
                         
                         archiveDbTransaction = archiveDbConnection.BeginTransaction();
                         var count = 0;
@@ -524,6 +529,8 @@ namespace GarroZo.DataLayer
             }
 
             this._fetchExpiredRecordsCommand.Parameters["@FetchTime"].Value = oldRecordExpirationDate;
+            this._fetchExpiredRecordsCommand.Parameters["@Address"].Value = this._sourceAddress.HostIPAddress;
+            this._fetchExpiredRecordsCommand.Parameters["@HostPort"].Value = this._sourceAddress.WebPort;
             SqlCeDataReader reader = this._fetchExpiredRecordsCommand.ExecuteReader();
 
             return reader;
@@ -798,7 +805,7 @@ namespace GarroZo.DataLayer
 
                         // ignore hosts that don't belong to this source address - we will get called once per host entry,
                         // this time for ALL web ports, so only write address/port who belong to us
-                        if (hostAndAddress.Contains(this._sourceAddress.HostIPAddress) && hostPort == this._sourceAddress.WebPort)
+                        if ((string)hostAddressReader["Address"] == this._sourceAddress.HostIPAddress && hostPort == this._sourceAddress.WebPort)
                         {
                             // print out the host and address
                             streamBuffer.AppendFormat("Server,{0},Address,{1}", hostAddressReader["Host"], hostAddressReader["Address"]);
@@ -824,6 +831,8 @@ namespace GarroZo.DataLayer
                             // get all sensors for the host and address
                             this._getAllSensorValuesByHostNameCommand.Parameters["@HostAndAddress"].Value = hostAndAddress;
                             this._getAllSensorValuesByHostNameCommand.Parameters["@HostPort"].Value = hostPort;
+                            this._getAllSensorValuesByHostNameCommand.Parameters["@IDStart"].Value = startId;
+                            this._getAllSensorValuesByHostNameCommand.Parameters["@IDEnd"].Value = endId;
                             sensorReader = this._getAllSensorValuesByHostNameCommand.ExecuteReader();
                             if (sensorReader.Read())
                             {
@@ -978,6 +987,8 @@ namespace GarroZo.DataLayer
                         // get all sensors for the host and address
                         this._getAllSensorValuesByHostNameCommand.Parameters["@HostAndAddress"].Value = hostAndAddress;
                         this._getAllSensorValuesByHostNameCommand.Parameters["@HostPort"].Value = hostPort;
+                        this._getAllSensorValuesByHostNameCommand.Parameters["@IDStart"].Value = 0;
+                        this._getAllSensorValuesByHostNameCommand.Parameters["@IDEnd"].Value = int.MaxValue;
                         sensorReader = this._getAllSensorValuesByHostNameCommand.ExecuteReader();
                         // A host with no sensor values still gets its server line and header row.
                         if (sensorReader.Read())
@@ -1090,6 +1101,12 @@ namespace GarroZo.DataLayer
                             ids.Add((int)idListReader["ID"]);
                             sampleItem = sampleItem + step;
                         }
+                    }
+
+                    // No record in the window: an empty IN list would not parse.
+                    if (ids.Count == 0)
+                    {
+                        return values.ToArray();
                     }
 
                     // now we have the set of IDs we need, create a string to build the query
@@ -1277,6 +1294,7 @@ namespace GarroZo.DataLayer
                         {
                             streamBuffer.AppendFormat(",{0}:{1}", deviceSensorReader["DeviceName"], deviceSensorReader["SensorNiceName"]);  // these are just column headers
                         }
+                        deviceSensorReader.Close();
 
                         streamBuffer.Append(Environment.NewLine);
 
@@ -1307,6 +1325,7 @@ namespace GarroZo.DataLayer
                                 streamBuffer.Append(Environment.NewLine);
                             }
                         }
+                        sensorReader.Close();
 
                         streamToWrite.WriteLine(streamBuffer.ToString());
                     }
@@ -1335,6 +1354,18 @@ namespace GarroZo.DataLayer
                 if (sensorReader != null)
                 {
                     sensorReader.Dispose();
+                }
+                if (hostAddressCommand != null)
+                {
+                    hostAddressCommand.Dispose();
+                }
+                if (deviceSensorNamesCommand != null)
+                {
+                    deviceSensorNamesCommand.Dispose();
+                }
+                if (sensorValuesCommand != null)
+                {
+                    sensorValuesCommand.Dispose();
                 }
                 if (con != null)
                 {

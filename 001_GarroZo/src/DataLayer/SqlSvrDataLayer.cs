@@ -240,11 +240,15 @@ namespace GarroZo.DataLayer {
             _purgeCommand = new SqlCommand(@"DELETE FROM Servers WHERE ID = @Id");
             this._purgeCommand.Parameters.Add("@Id", SqlDbType.Int);
 
-            _checkExpiredRecordCountCommand = new SqlCommand(@"SELECT COUNT(*) FROM Servers WHERE FetchTime < @FetchTime");
+            _checkExpiredRecordCountCommand = new SqlCommand(@"SELECT COUNT(*) FROM Servers WHERE (FetchTime < @FetchTime) AND (Address = @Address) AND (HostPort = @HostPort)");
             this._checkExpiredRecordCountCommand.Parameters.Add("@FetchTime", SqlDbType.DateTime);
+            this._checkExpiredRecordCountCommand.Parameters.Add("@Address", SqlDbType.NVarChar, 100);
+            this._checkExpiredRecordCountCommand.Parameters.Add("@HostPort", SqlDbType.Int);
 
-            _fetchExpiredRecordsCommand = new SqlCommand(@"SELECT TOP(300) * FROM Servers WHERE FetchTime < @FetchTime");
+            _fetchExpiredRecordsCommand = new SqlCommand(@"SELECT TOP(300) * FROM Servers WHERE (FetchTime < @FetchTime) AND (Address = @Address) AND (HostPort = @HostPort)");
             this._fetchExpiredRecordsCommand.Parameters.Add("@FetchTime", SqlDbType.DateTime);
+            this._fetchExpiredRecordsCommand.Parameters.Add("@Address", SqlDbType.NVarChar, 100);
+            this._fetchExpiredRecordsCommand.Parameters.Add("@HostPort", SqlDbType.Int);
 
             _fetchDatabaseSizeCommand = new SqlCommand(@"exec sp_spaceused");
 
@@ -430,6 +434,8 @@ namespace GarroZo.DataLayer {
                     // find out how may old records there are we should archive
                     this._checkExpiredRecordCountCommand.Connection = readingSqlConnection;
                     this._checkExpiredRecordCountCommand.Parameters["@FetchTime"].Value = oldRecordExpirationDate;
+                    this._checkExpiredRecordCountCommand.Parameters["@Address"].Value = this._sourceAddress.HostIPAddress;
+                    this._checkExpiredRecordCountCommand.Parameters["@HostPort"].Value = this._sourceAddress.WebPort;
                     int expiredRecordCount = (int)this._checkExpiredRecordCountCommand.ExecuteScalar();
                     // Archiving runs only when more than 50 records are past the archive age or
                     // the database is over MaxDbSize. Otherwise nothing is opened on the archive
@@ -459,6 +465,7 @@ namespace GarroZo.DataLayer {
                         DateTime lastTimestamp = summaryReader["LastTimestamp"] == DBNull.Value ? DateTime.MinValue : (DateTime)summaryReader["LastTimestamp"];
                         summaryReader.Close();
                         summaryReader.Dispose();
+                        GetInitialValueCommand.Dispose();
                         int archivedRecordCount = 0;
                         // All snapshots are read from SQL Server before anything is deleted, so
                         // the delete loop works only on ids whose data has already been copied.
@@ -537,6 +544,8 @@ namespace GarroZo.DataLayer {
             try {
                 this._fetchExpiredRecordsCommand.Connection = dbConnection;
                 this._fetchExpiredRecordsCommand.Parameters["@FetchTime"].Value = oldRecordExpirationDate;
+                this._fetchExpiredRecordsCommand.Parameters["@Address"].Value = this._sourceAddress.HostIPAddress;
+                this._fetchExpiredRecordsCommand.Parameters["@HostPort"].Value = this._sourceAddress.WebPort;
                 using (SqlDataReader recordReader = this._fetchExpiredRecordsCommand.ExecuteReader()) {
                     if (recordReader != null) {
                         while (recordReader.Read()) { idsToRemove.Add((int)recordReader["ID"]); }
@@ -698,7 +707,9 @@ namespace GarroZo.DataLayer {
                 // priorClosestTimestamp is at or after timeStamp, because the "prior" queries use
                 // FetchTime >= @FetchTime. nextClosestTimestamp is before it, because the "next"
                 // queries use FetchTime < @FetchTime. The id with the smaller gap is returned, and
-                // an equal gap returns priorClosestId.
+                // an equal gap returns priorClosestId. With nothing at or after timeStamp, the
+                // earlier snapshot (or -1 when there is none) is the only candidate.
+                if (priorClosestId == -1) { return nextClosestId; }
                 if ((priorClosestTimestamp - timeStamp) > (timeStamp - nextClosestTimestamp)) {
                     // the next server's time gap is less than the prior one.
                     return nextClosestId;
@@ -1015,6 +1026,8 @@ namespace GarroZo.DataLayer {
                     }
                     recordReader.Close();
                 }
+                // No record in the window: an empty IN list would not parse.
+                if (_sampledRecordIds.Count == 0) { return sampledValues.ToArray(); }
 
 
                 // The capacity assumes about 14 characters per id including the separator; the
@@ -1166,6 +1179,7 @@ namespace GarroZo.DataLayer {
                         while (deviceSensorReader.Read()) {
                             climateBuilder.AppendFormat(",{0}:{1}",deviceSensorReader["DeviceName"],deviceSensorReader["SensorNiceName"]);
                         }
+                        deviceSensorReader.Close();
 
                         climateBuilder.Append(Environment.NewLine);
 
@@ -1186,6 +1200,7 @@ namespace GarroZo.DataLayer {
                                 climateBuilder.Append(Environment.NewLine);
                             }
                         }
+                        sensorValuesReader.Close();
                         streamToWrite.WriteLine(climateBuilder.ToString());
                     }
                 }
@@ -1203,6 +1218,9 @@ namespace GarroZo.DataLayer {
                 if (sensorValuesReader != null) {
                     sensorValuesReader.Dispose();
                 }
+                if (getAllHostNamesCommand != null) { getAllHostNamesCommand.Dispose(); }
+                if (getDeviceSensorNamesByHostNameCommand != null) { getDeviceSensorNamesByHostNameCommand.Dispose(); }
+                if (getAllSensorValuesByHostNameCommand != null) { getAllSensorValuesByHostNameCommand.Dispose(); }
                 if (connection != null) {
                     connection.Dispose();
                 }
