@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using GarroZo;
 using ICSharpCode.SharpZipLib.Zip;
 using Peers;
@@ -83,6 +84,26 @@ namespace Tests
 			try { probe.Start(); return true; }
 			catch (SocketException) { return false; }
 			finally { probe.Stop(); }
+		}
+
+		// An FTP service on port 21 for one session, whose greeting runs past one read and which
+		// answers QUIT with quitReply; it ends once the console closes the connection.
+		static Task FtpSession(string quitReply)
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 21);
+			listener.Start();
+			return Task.Run(() =>
+			{
+				using (TcpClient client = listener.AcceptTcpClient())
+				{
+					listener.Stop();
+					var reader = new StreamReader(client.GetStream());
+					var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+					writer.Write("220 Climate unit FTP service ready, firmware uploads are taken here\r\n");
+					for (string line; (line = reader.ReadLine()) != null; )
+						writer.Write(line.StartsWith("USER") ? "331 password please\r\n" : line.StartsWith("PASS") ? "230 logged in\r\n" : line.StartsWith("QUIT") ? quitReply : "200 ok\r\n");
+				}
+			});
 		}
 
 		static DeviceFtp StartFtp(string folder)
@@ -169,16 +190,31 @@ namespace Tests
 			Zip(Path.Combine(folder, "notes.zip"), "notes.txt", new byte[2000]);
 			Zip(Path.Combine(folder, "no-version.zip"), "firmware.pkg", OwlImage, "readme.txt", Encoding.ASCII.GetBytes("no version here"));
 			Zip(Path.Combine(folder, "itw.zip"), "itw-firmware.pkg", OwlImage, "readme.txt", Encoding.ASCII.GetBytes("Version 1.02.3"));
+			Zip(Path.Combine(folder, "untagged.zip"), "image.bin", new byte[2000]);
 			FirmwareArchive.ArchiveDirectory = folder;
 			FirmwareArchive.RefreshKnownArchives();
 			Hashtable known = FirmwareArchive.KnownArchives;
 			Assert.Equal(new[] { "OWL_ITW", "all" }, known.Keys.Cast<string>().OrderBy(k => k, StringComparer.Ordinal));
 			Assert.Equal("1.2.3", ((FirmwareArchive)((ArrayList)known["OWL_ITW"])[0]).Version);
+			Assert.Equal(new[] { "1.2.3" }, ((ArrayList)known["all"]).Cast<string>());
 
 			// A folder that does not exist is refused and the previous one stays.
 			Assert.NotNull(FirmwareArchive.ParseArchiveDirectory(folder + "-missing"));
 			FirmwareArchive.ArchiveDirectory = folder + "-missing";
 			Assert.Equal(folder, FirmwareArchive.ArchiveDirectory);
+
+			// An image in a subfolder, and an archive cut off half way: loading the image fails, every time.
+			string other = NewFolder();
+			Zip(Path.Combine(other, "folder.zip"), "fw/image.bin", FentetorImage);
+			Zip(Path.Combine(other, "cut.zip"), "image.bin", FentetorImage);
+			byte[] cut = File.ReadAllBytes(Path.Combine(other, "cut.zip"));
+			File.WriteAllBytes(Path.Combine(other, "cut.zip"), cut.Take(cut.Length / 2).ToArray());
+			FirmwareArchive.ArchiveDirectory = other;
+			FirmwareArchive.RefreshKnownArchives();
+			var archives = ((ArrayList)FirmwareArchive.KnownArchives["UNKNOWN"]).Cast<FirmwareArchive>().OrderBy(a => a.Filename).ToArray();
+			Assert.Throws<FirmwareArchiveException>(() => archives[1].LoadImage());
+			Assert.ThrowsAny<Exception>(() => archives[0].LoadImage());
+			Assert.ThrowsAny<Exception>(() => archives[0].LoadImage());
 		}
 
 		[Fact]
@@ -312,6 +348,12 @@ namespace Tests
 			{
 				// No FTP service: unreachable.
 				Assert.Contains("Firmware service not reachable", unit.Row(Page()));
+
+				// A service with a long greeting is logged in to, and its connection is closed though QUIT fails.
+				Task session = FtpSession("500 not now\r\n");
+				unit.Identify();
+				Assert.Equal(ClimateFirmwareState.Ready, unit.Firmware.State);
+				Assert.True(session.Wait(10000));
 
 				string ftpFolder = NewFolder();
 				DeviceFtp ftp = StartFtp(ftpFolder);

@@ -227,6 +227,12 @@ using GarroZo.Logging;
                      for (int Index = 0; Index < TheRestBytesLength; ++Index)
                         TheStream.WriteByte (TheRestBytes[Index]); // Reimplement the file...
                      TheStream.Close();
+                     // The values after the new one moved up one place, so a cached index may be
+                     // stale.
+                     lock(cacheLock)
+                        {
+                        lastLookupIndex = -1;
+                        }
                      }
                   else
                      { // Inserting at the end...

@@ -170,14 +170,21 @@ namespace GarroZo
 			// sock.Receive locks up unless blocking is true.
 			Sock.Blocking = true;
 
-			// This is one Receive call, not a loop. The buffer is always DataSize bytes, with zero
-			// bytes after whatever arrived. This overload reports socket failures through
-			// errorCode instead of throwing, so a failed or timed-out read just fails the reply
-			// test.
+			// The reply is read up to the end of its line, so a reply that is long or comes in
+			// pieces leaves nothing behind for the next command. The buffer is always DataSize
+			// bytes: bytes past that are dropped, and zero bytes follow a shorter line. This
+			// overload reports socket failures through errorCode instead of throwing, so a failed
+			// or timed-out read just fails the reply test.
 			Buffer = new byte[DataSize];
 
 			SocketError errorCode;
-			Sock.Receive(Buffer,0,DataSize,SocketFlags.None,out errorCode);
+			byte[] received = new byte[1];
+			int length = 0;
+			while ((Sock.Receive(received,0,1,SocketFlags.None,out errorCode) == 1) && (received[0] != '\n'))
+			{
+				if (length < DataSize)
+					Buffer[length++] = received[0];
+			}
 		}
 	
 		private static void SendData(Socket Sock, byte[] Buffer,int DataSize,int Offset)
@@ -604,13 +611,14 @@ namespace GarroZo
 			}
 			catch (Exception ex)
 			{
-				Close();
+				// A failing QUIT must not hide the error that ended the session.
+				try { Close(); } catch (Exception) { }
 
 				// Only this exact message wording becomes FTPConnectionRefusedException. Any other
 				// failure is rethrown unchanged after the cleanup above.
 				if (ex.Message.StartsWith("A request to send or receive data was disallowed"))
 				{
-					throw new FTPConnectionRefusedException(theAddress);
+					throw new FTPConnectionRefusedException(TheAddress);
 				}
 				else
 				{
@@ -631,16 +639,23 @@ namespace GarroZo
 		/// </summary>
 		public void Close(bool isEMfirmwareImage)
 		{
-			Logout(isEMfirmwareImage);
+			// The sockets are killed and the state reset even when the logout fails.
+			try
+			{
+				Logout(isEMfirmwareImage);
+			}
+			finally
+			{
+				Util.SocketKill(commSock);
+				Util.SocketKill(listSock);
 
-			Util.SocketKill(commSock);
-			Util.SocketKill(listSock);
-
-			active = false;
-			theAddress = null;
-			localIPAddr = null;
-			localPort = -1;
-			listening = false;
+				active = false;
+				loggedIn = false;
+				theAddress = null;
+				localIPAddr = null;
+				localPort = -1;
+				listening = false;
+			}
 		}
 
 		public string GetTag(bool isFentetor)
@@ -684,7 +699,9 @@ namespace GarroZo
 			}
 			else
 			{
-				// Blocks until the device opens the data connection.
+				// Waits until the device opens the data connection, for timeoutStandard seconds.
+				if (!listSock.Poll(timeoutStandard * 1000000, SelectMode.SelectRead))
+					throw new FTPConnectionTimeoutException(string.Format("Timeout expired on Accept from address '{0}'", theAddress));
 				ourSock = listSock.Accept();
 			}
 

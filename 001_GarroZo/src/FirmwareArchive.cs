@@ -297,6 +297,8 @@ namespace GarroZo
 							int startOfVersion = match.Groups[2].Value.IndexOf('_') + 1;
 							buildStr = match.Groups[2].Value.Substring(startOfVersion, match.Groups[2].Value.Length - startOfVersion);
 						}
+						else
+							throw new FirmwareArchiveException(string.Format("Could not determine firmware version of {0}.", filename));
 					}
 				}
 				else if (type == HardwareType.EM)
@@ -596,6 +598,8 @@ namespace GarroZo
 			{
 				if (zis != null)
 					zis.Close();
+				if (zis2 != null)
+					zis2.Close();
 			}
 		}
 
@@ -632,16 +636,18 @@ namespace GarroZo
 							(entry.Name.Contains("firmware.bb")))
 							break;
 					}
+					if (entry == null)
+						throw new FirmwareArchiveException(string.Format("No firmware image found in firmware archive {0}", filename));
 					// Convert.ToInt32 throws OverflowException for an entry larger than
 					// int.MaxValue bytes.
 					int fwSize = Convert.ToInt32(entry.Size);
-					image = new byte[fwSize];
+					byte[] data = new byte[fwSize];
 
 					// RETRIEVE THE FIRMWARE IMAGE
 					int len = 0;
 					while (len != fwSize)
 					{
-						int bytes = zis.Read(image, len, fwSize - len);
+						int bytes = zis.Read(data, len, fwSize - len);
 						if (bytes <= 0)
 							break;
 						len += bytes;
@@ -652,6 +658,8 @@ namespace GarroZo
 					{
 						throw new FirmwareArchiveException(string.Format("Failed to read complete image from firmware archive {0}", filename));
 					}
+					// Kept only once complete, so a failed read is tried again on the next call.
+					image = data;
 				}
 				finally
 				{

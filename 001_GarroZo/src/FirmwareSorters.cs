@@ -140,10 +140,18 @@ namespace GarroZo
                 return 0;
 
             }
+            else if ((match1.Success || officialMatch1.Success) && (match2.Success || officialMatch2.Success))
+            {
+                // Mixed forms compare the four-part one by its major and minor, and at a tie the
+                // four-part one comes first, so the order stays the same whatever the list holds.
+                int order = match1.Success
+                    ? Compare(version1, officialMatch2.Groups[1].Value + "." + officialMatch2.Groups[2].Value)
+                    : Compare(officialMatch1.Groups[1].Value + "." + officialMatch1.Groups[2].Value, version2);
+                return (order != 0) ? order : (match1.Success ? 1 : -1);
+            }
             else
             {
-                // Mixed forms, or strings matching neither pattern, compare as equal and keep no
-                // defined order between them.
+                // Strings matching neither pattern compare as equal and keep no defined order.
                 return 0;
             }           
         }

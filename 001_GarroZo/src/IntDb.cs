@@ -244,6 +244,12 @@ namespace GarroZo
                             stream.WriteByte(tail[i]);
                         }
                         stream.Close();
+                        // The entries after the new one moved up one place, so a cached index may
+                        // be stale.
+                        lock (cacheLock)
+                        {
+                            lastLookupIndex = -1;
+                        }
                     }
                     else
                     {

@@ -27,7 +27,8 @@ public class SetInt : IEnumerable
 
     public IEnumerator GetEnumerator()
     {
-        return list.GetEnumerator();
+        // Walks a copy taken under the lock, so other threads may change the set meanwhile.
+        return Values.GetEnumerator();
     }
 
     public void AddMember(int Value)
@@ -112,8 +113,13 @@ public class SetInt : IEnumerable
         {
             lock (list)
             {
+                // The member at index is replaced by value, which takes its own place in the
+                // order and is dropped if already present.
                 if (index < list.Count)
-                    list[index] = value;
+                {
+                    list.RemoveAt(index);
+                    AddMember(value);
+                }
             }
         }
     }

@@ -308,6 +308,12 @@ namespace GarroZo
                         }
                         indexStream.Close();
                         dataStream.Close();
+                        // The entries after the new one moved up one place, so a cached index may
+                        // be stale.
+                        lock (cacheLock)
+                        {
+                            lastLookupIndex = -1;
+                        }
                     }
                     else
                     {

@@ -1,7 +1,7 @@
 using System;
 namespace GarroZo
 	{
-	public class Timestamp
+	public class Timestamp : IComparable
 		{
     public DateTime TheDateTime { get; private set ; }
     public int RelativeOrder { get; private set ; }
