@@ -148,11 +148,15 @@ namespace Tests
 				Config.LogCameras = 1;
 				Assert.Equal(0, cam.History.Update(30));
 				File.WriteAllBytes(Path.Combine(device.Folder, "cam.jpg"), green);
+				System.Threading.Thread.Sleep(1000); // records keep their time to the second
 				Assert.Equal(1, cam.History.Update(30));
 				Assert.Equal(2, cam.History.Update(30));
 				Assert.Equal(3, cam.History.GetNextExpectedSnapshotId());
 				Assert.Equal(new[] { -1, 0, 1 }, new[] { cam.History.GetPrevSnapshotId(0), cam.History.GetPrevSnapshotId(1), cam.History.GetPrevSnapshotId(2) });
 				Assert.Equal(new[] { 1, 2, -1 }, new[] { cam.History.GetNextSnapshotId(0), cam.History.GetNextSnapshotId(1), cam.History.GetNextSnapshotId(2) });
+				// A sampled window between two records holds none of them.
+				DateTime t0 = cam.History.GetSnapshotById(0).FetchTime, t1 = cam.History.GetSnapshotById(1).FetchTime;
+				Assert.Empty(cam.History.GetSampledSnapshotRange(t0.AddTicks(1), t1.AddTicks(-1), 2));
 
 				// A restart reads the files back.
 				var restarted = new CameraHistory(cam);
@@ -254,6 +258,10 @@ namespace Tests
 				CameraAddr.LoadCameraAddr(ops.HostName, ops.HostIPAddress, out user, out password);
 				Assert.Equal("ops", user);
 				Assert.Contains("Address=\"127.0.0.3\"", File.ReadAllText(Path.Combine(Util.ProductPreferencePath, "cameras.xml")));
+				// Credentials given as a camera is added are kept, though cameras.xml does not list it.
+				var own = CameraAddr.AddCameraAddr("http://127.0.0.4:" + device.Port + "/cam.jpg", null, "own", "own pass");
+				Assert.Equal("own", own.Username);
+				Assert.Equal("own pass", own.Password);
 				var error = Assert.Throws<CameraAddrException>(() => CameraAddr.AddCameraAddr("http://nosuchcam.invalid:18426/g.jpg", null, null, null));
 				Assert.Equal("Unable to resolve IP address for nosuchcam.invalid", error.Message);
 

@@ -97,6 +97,22 @@ namespace Tests
 					Assert.StartsWith("Console started on", (string)reader[0]);
 				}
 			}
+
+			// A config file whose emails element lacks a string attribute is read and saved whole.
+			ConsoleHost.Start();
+			string config = Path.Combine(GarroZo.Util.ProductPreferencePath, "config.xml");
+			string before = File.ReadAllText(config);
+			try
+			{
+				File.WriteAllText(config, before.Replace(" emailTitle=", " title="));
+				GarroZo.Config.Init();
+				Assert.Contains("<memory", File.ReadAllText(config));
+			}
+			finally
+			{
+				File.WriteAllText(config, before);
+				GarroZo.Config.LoadConfigFile(false);
+			}
 		}
 	}
 }

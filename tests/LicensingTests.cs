@@ -46,5 +46,12 @@ namespace Tests
 			Assert.Contains("upgrades until", LicensingAPI.ValidateLicenseCode("Test Site", "test@example.org", Create(3, DateTime.MaxValue, new DateTime(2009, 1, 1)), 3, Build));
 			Assert.Null(LicensingAPI.ValidateLicenseCode("Test Site", "test@example.org", Create(3, DateTime.MaxValue, new DateTime(2011, 1, 1)), 3, Build));
 		}
+
+		[Fact]
+		public void BytesWithoutPreambleAreReadAsUtf8WhenWellFormed()
+		{
+			string text = "Rack \u00b0C \U0001F321";
+			Assert.Equal(text, Transform.GetStringFromBytes(System.Text.Encoding.UTF8.GetBytes(text), System.Text.Encoding.ASCII));
+		}
 	}
 }

@@ -164,8 +164,8 @@ namespace GarroZo
 					addr = new CameraAddr(uri.Host, uri.Port);
 					// camera was created add it to the list.
 					addrList.Add(addr);
-					// load username and password from the data file if it exists
-					if (File.Exists(Path.Combine(Util.ProductPreferencePath, addrFile))) {
+					// load username and password from the data file if it exists and none were given
+					if (TheUsername == null && ThePassword == null && File.Exists(Path.Combine(Util.ProductPreferencePath, addrFile))) {
 						CameraAddr.LoadCameraAddr (addr.HostName, addr.HostIPAddress, out TheUsername, out ThePassword);
 					}
 					// set user name and password

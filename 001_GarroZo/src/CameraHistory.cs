@@ -686,7 +686,7 @@ namespace GarroZo
 						}
 					}
 
-					if (endPos == -1)
+					if (endPos == -1 || endInd < startInd)
 					{
 						timeFile.Close();
 						return array;

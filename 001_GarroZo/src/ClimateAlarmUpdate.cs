@@ -146,8 +146,7 @@ namespace GarroZo
 
                     bool status = false;
 
-                    // The major number is captured as a single digit.
-                    Match match = Regex.Match(version, @"(\d)\.(\d+)\.(\d+)");
+                    Match match = Regex.Match(version, @"(\d+)\.(\d+)\.(\d+)");
                     if (match.Success)
                     {
                         int major = Convert.ToInt32(match.Groups[1].Value);

@@ -1065,10 +1065,10 @@ namespace GarroZo
 
                     configWriter.WriteStartElement("emails");
                     configWriter.WriteAttributeString("emailVender", EmailVender.ToString());
-                    configWriter.WriteAttributeString("emailSMTPserver", EmailSMTPServer.ToString());
+                    configWriter.WriteAttributeString("emailSMTPserver", EmailSMTPServer);
                     configWriter.WriteAttributeString("emailSMTPPort", EmailSMTPPort.ToString());
                     configWriter.WriteAttributeString("emailSSLEnabled", EmailSSLEnabled.ToString());
-                    configWriter.WriteAttributeString("emailUsername", EmailUsername.ToString());
+                    configWriter.WriteAttributeString("emailUsername", EmailUsername);
                     // Stored hex-encoded. LoadConfigFile decodes it with
                     // Util.HexStringToByteArray, so the two must change together.
                     configWriter.WriteAttributeString("emailPassword", Util.ByteArrayToHexString(EmailPassword.ToString()));
@@ -1078,10 +1078,10 @@ namespace GarroZo
                     {
                         configWriter.WriteAttributeString("emailFromAddress", EmailFromAddress.ToString());
                     }
-                    configWriter.WriteAttributeString("emailToAddress1", EmailToAddress1.ToString());
-                    configWriter.WriteAttributeString("emailToAddress2", EmailToAddress2.ToString());
-                    configWriter.WriteAttributeString("emailToAddress3", EmailToAddress3.ToString());
-                    configWriter.WriteAttributeString("emailTitle", EmailTitle.ToString());
+                    configWriter.WriteAttributeString("emailToAddress1", EmailToAddress1);
+                    configWriter.WriteAttributeString("emailToAddress2", EmailToAddress2);
+                    configWriter.WriteAttributeString("emailToAddress3", EmailToAddress3);
+                    configWriter.WriteAttributeString("emailTitle", EmailTitle);
                     configWriter.WriteAttributeString("emailAlert", EmailAlert ? "True" : "False");
                     configWriter.WriteAttributeString("alertNumber", AlertNumber.ToString());
                     configWriter.WriteAttributeString("alertTimeSpan", AlertTimeSpan.ToString());

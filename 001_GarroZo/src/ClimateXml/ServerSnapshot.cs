@@ -393,7 +393,8 @@ namespace GarroZo.ClimateXml
                     else if (int.Parse(dev.order) >= 0)
                     {
                         useIndexField = true;
-                        indexList.Add(int.Parse(dev.order));
+                        if (!indexList.Contains(int.Parse(dev.order)))
+                            indexList.Add(int.Parse(dev.order));
                     }
                 }
                 

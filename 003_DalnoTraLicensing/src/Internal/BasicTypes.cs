@@ -288,7 +288,7 @@ namespace DalnoTra.Licensing.Internal
 
                 if (chSize != 0)
                 {
-                    if (chSize >= 4)
+                    if (chSize > 4)
                     {
                         return false;
                     }
@@ -361,6 +361,7 @@ namespace DalnoTra.Licensing.Internal
         public void Reset()
         {
             _inner.Reset();
+            _count = 0;
         }
     }
 
@@ -492,7 +493,7 @@ namespace DalnoTra.Licensing.Internal
 
         public int IndexOf(object x, int offset, int n)
         {
-            for (int i = offset; i < n; i++)
+            for (int i = offset; i < offset + n; i++)
             {
                 if (this[i].Equals(x))
                 {
