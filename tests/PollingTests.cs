@@ -200,6 +200,8 @@ namespace Tests
 					Details(addr, "methodPost", "", "editPort", addr.WebPort.ToString(), "editType", "HTTP", "editUser", "admin", "editPass", password, "editDesc", "Edited 9");
 				Assert.Equal("secret", addr.Password);
 				Assert.Contains("description=\"Edited 9\" selEmail=\"True\" Username=\"" + Util.ByteArrayToHexString("admin") + "\"", ServersXml);
+				Details(addr, "methodPost", "", "Realm", "1", "editPort", addr.WebPort.ToString(), "editType", "HTTP", "editUser", "admin", "editPass", "secret", "editDesc", "Viewer");
+				Assert.Equal("Edited 9", addr.Description);
 
 				// Only the checked sensors stay shown, also in the next fetch.
 				Details(addr, "methodPost", "", "d0-s0", "0");

@@ -885,7 +885,7 @@ namespace GarroZo
 			{
 				body.WriteLine("<tr><td colspan=3 style='color: red; text-align: center;'>{0}</td></tr>", updateCnxsStr);
 			}
-			body.WriteLine("<tr><td style='text-align: right;'>Archive Directory:</td><td><input type=text name='fwDir' value='{0}' /></td><td style='color:green;'>Click 'Update' to rescan</td></tr>", FirmwareArchive.ArchiveDirectory);
+			body.WriteLine("<tr><td style='text-align: right;'>Archive Directory:</td><td><input type=text name='fwDir' value='{0}' /></td><td style='color:green;'>Click 'Update' to rescan</td></tr>", WebUtility.HtmlEncode(FirmwareArchive.ArchiveDirectory));
 			if ((dirStr != null))
 			{
 				body.WriteLine("<tr><td colspan=3 style='color: red; text-align: center;'>{0}</td></tr>", dirStr);
@@ -927,7 +927,7 @@ namespace GarroZo
 			body.WriteLine("<form action='/config' enctype='application/x-www-form-urlencoded' method='post'>");
 			body.WriteLine("<table>");
 			body.WriteLine("<tr><td style='font-weight: bold; text-align: left;' colspan=3>Data Storage Settings</td></tr>");
-			body.WriteLine("<tr><td style='text-align: right;'>Data Storage Directory:</td><td colspan='2'><input size='100' type=text name='{0}' value='{1}' /></tr>", DATA_DIR_PARM, (String.IsNullOrEmpty(Config.NewDataPath) ? Config.DataPath : Config.NewDataPath));
+			body.WriteLine("<tr><td style='text-align: right;'>Data Storage Directory:</td><td colspan='2'><input size='100' type=text name='{0}' value='{1}' /></tr>", DATA_DIR_PARM, WebUtility.HtmlEncode(String.IsNullOrEmpty(Config.NewDataPath) ? Config.DataPath : Config.NewDataPath));
 			if (!String.IsNullOrEmpty(dStr))
 			{
 				body.WriteLine("<tr><td colspan=3 style='color: red; text-align: center;'>{0}</td></tr>", dStr);
@@ -966,7 +966,7 @@ namespace GarroZo
 			
 			body.WriteLine("<tr><td style='font-weight: bold; text-align: left;' colspan=3>Log Settings</td></tr>");
 
-			body.WriteLine("<tr><td style='text-align: right;'>Log Archive Directory:</td><td colspan='2'><input size='60' type=text name='{0}' value='{1}' /></tr>", LOG_ARCHIVE_DIR_PARM, Config.LogArchiveBasePath);
+			body.WriteLine("<tr><td style='text-align: right;'>Log Archive Directory:</td><td colspan='2'><input size='60' type=text name='{0}' value='{1}' /></tr>", LOG_ARCHIVE_DIR_PARM, WebUtility.HtmlEncode(Config.LogArchiveBasePath));
 			if (null != logDirStr)
 			{
 				body.WriteLine("<tr><td colspan=3 style='color: red; text-align: center;'>{0}</td></tr>", logDirStr);

@@ -99,7 +99,7 @@ namespace GarroZo {
 					&& querystringParms.ContainsKey("editDesc")) {
 					int newPort;
 					try { newPort = int.Parse(querystringParms["editPort"]); } catch { newPort = -1; }
-					if (!Util.LockMode) try {
+					if (!Util.LockMode && querystringParms["Realm"].Equals("0")) try {	// the administrator's, as its button shows
 						string passwd = querystringParms["editPass"];
 						if (Util.StringIsMask(passwd)) passwd = addr.Password;
 						ClimateAddr.ChangeClimateAddrInfo(addr, Util.ParseAddressType(querystringParms["editType"]), newPort, querystringParms["editDesc"], querystringParms["editUser"], passwd);

@@ -18,10 +18,9 @@ namespace GarroZo.ClimateXml
 
 
         /// <summary>
-        /// Static, so the 60-second archive throttle in Update is shared by every instance. Only
-        /// the first instance to call after the interval archives.
+        /// The 60-second archive throttle in Update; each instance archives its own unit's records.
         /// </summary>
-        private static DateTime _lastArchiveTime = DateTime.Now;
+        private DateTime _lastArchiveTime = DateTime.Now;
 
         // State
         private readonly ClimateAddr _sourceAddress;
@@ -65,8 +64,8 @@ namespace GarroZo.ClimateXml
         {
             lock (this)
             {
-                // Old log records are archived at most once per 60 seconds across all instances,
-                // and no sooner than 60 seconds after the type is first used.
+                // Each unit archives its old log records at most once per 60 seconds,
+                // and no sooner than 60 seconds after it is created.
                 if ((DateTime.Now - _lastArchiveTime).TotalSeconds > 60)
                 {
                     _lastArchiveTime = DateTime.Now;
