@@ -1076,7 +1076,7 @@ namespace GarroZo
                     // null.
                     if (EmailFromAddress != null)
                     {
-                        configWriter.WriteAttributeString("emailFromAddress", EmailFromAddress.ToString());
+                        configWriter.WriteAttributeString("emailFromAddress", EmailFromAddress);
                     }
                     configWriter.WriteAttributeString("emailToAddress1", EmailToAddress1);
                     configWriter.WriteAttributeString("emailToAddress2", EmailToAddress2);
