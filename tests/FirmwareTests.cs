@@ -86,7 +86,7 @@ namespace Tests
 			finally { probe.Stop(); }
 		}
 
-		// An FTP service on port 21 for one session, whose greeting runs past one read and which
+		// An FTP service on port 21 for one session, whose greeting runs over two lines and past one read, and which
 		// answers QUIT with quitReply; it ends once the console closes the connection.
 		static Task FtpSession(string quitReply)
 		{
@@ -99,7 +99,7 @@ namespace Tests
 					listener.Stop();
 					var reader = new StreamReader(client.GetStream());
 					var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
-					writer.Write("220 Climate unit FTP service ready, firmware uploads are taken here\r\n");
+					writer.Write("220-Climate unit FTP service ready, firmware uploads are taken here\r\n220 ready\r\n");
 					for (string line; (line = reader.ReadLine()) != null; )
 						writer.Write(line.StartsWith("USER") ? "331 password please\r\n" : line.StartsWith("PASS") ? "230 logged in\r\n" : line.StartsWith("QUIT") ? quitReply : "200 ok\r\n");
 				}

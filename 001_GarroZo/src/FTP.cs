@@ -170,21 +170,29 @@ namespace GarroZo
 			// sock.Receive locks up unless blocking is true.
 			Sock.Blocking = true;
 
-			// The reply is read up to the end of its line, so a reply that is long or comes in
-			// pieces leaves nothing behind for the next command. The buffer is always DataSize
-			// bytes: bytes past that are dropped, and zero bytes follow a shorter line. This
-			// overload reports socket failures through errorCode instead of throwing, so a failed
-			// or timed-out read just fails the reply test.
-			Buffer = new byte[DataSize];
-
+			// The reply is read up to the end of its line, and a multi-line reply ("220-" up to
+			// "220 ") through its last line, which the buffer keeps; so a reply that is long or
+			// comes in pieces leaves nothing behind for the next command. The buffer is always
+			// DataSize bytes: bytes past that are dropped, and zero bytes follow a shorter line.
+			// This overload reports socket failures through errorCode instead of throwing, so a
+			// failed or timed-out read just fails the reply test.
 			SocketError errorCode;
 			byte[] received = new byte[1];
-			int length = 0;
-			while ((Sock.Receive(received,0,1,SocketFlags.None,out errorCode) == 1) && (received[0] != '\n'))
+			string lastLineStart = null;
+			int length;
+			do
 			{
-				if (length < DataSize)
-					Buffer[length++] = received[0];
+				Buffer = new byte[DataSize];
+				length = 0;
+				while ((Sock.Receive(received,0,1,SocketFlags.None,out errorCode) == 1) && (received[0] != '\n'))
+				{
+					if (length < DataSize)
+						Buffer[length++] = received[0];
+				}
+				if (lastLineStart == null && length > 3 && Buffer[3] == '-')
+					lastLineStart = Encoding.ASCII.GetString(Buffer, 0, 3) + " ";
 			}
+			while (lastLineStart != null && length > 0 && !Encoding.ASCII.GetString(Buffer, 0, length).StartsWith(lastLineStart));
 		}
 	
 		private static void SendData(Socket Sock, byte[] Buffer,int DataSize,int Offset)

@@ -1,6 +1,5 @@
 // Stand-in for a climate-monitor device, used to run and test the console here: its FTP server,
-// which takes firmware uploads. Each reply is one short line in one write, as FTP.cs reads every
-// reply with a single Receive of at most 64 bytes.
+// which takes firmware uploads. Each reply is one short line.
 using System;
 using System.IO;
 using System.Net;
