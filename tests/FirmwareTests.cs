@@ -173,10 +173,11 @@ namespace Tests
 			Assert.Equal(folder, FirmwareArchive.ArchiveDirectory);
 			Hashtable known = FirmwareArchive.KnownArchives;
 			Assert.Equal(new[] { "2.5.0", "3.30" }, ((ArrayList)known["all"]).Cast<string>().OrderBy(v => v));
-			FirmwareArchive fentetor = (FirmwareArchive)((ArrayList)known["UNKNOWN"])[0];
+			FirmwareArchive fentetor = (FirmwareArchive)((ArrayList)known["RSM_ZALBEZO"])[0];
 			FirmwareArchive owl = (FirmwareArchive)((ArrayList)known["OWL_UNKNOWN"])[0];
 			Assert.Equal("3.30", fentetor.Version);
 			Assert.Equal("123_RSM_ZALBEZO", fentetor.BuildStr);
+			Assert.Equal(FirmwareBuild.RSM_ZALBEZO, fentetor.Build);
 			Assert.Equal("2.5.0", owl.Version);
 			owl.LoadImage();
 			Assert.Equal(OwlImage, owl.Image);
@@ -211,7 +212,7 @@ namespace Tests
 			File.WriteAllBytes(Path.Combine(other, "cut.zip"), cut.Take(cut.Length / 2).ToArray());
 			FirmwareArchive.ArchiveDirectory = other;
 			FirmwareArchive.RefreshKnownArchives();
-			var archives = ((ArrayList)FirmwareArchive.KnownArchives["UNKNOWN"]).Cast<FirmwareArchive>().OrderBy(a => a.Filename).ToArray();
+			var archives = ((ArrayList)FirmwareArchive.KnownArchives["RSM_ZALBEZO"]).Cast<FirmwareArchive>().OrderBy(a => a.Filename).ToArray();
 			Assert.Throws<FirmwareArchiveException>(() => archives[1].LoadImage());
 			Assert.ThrowsAny<Exception>(() => archives[0].LoadImage());
 			Assert.ThrowsAny<Exception>(() => archives[0].LoadImage());

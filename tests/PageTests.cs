@@ -148,6 +148,9 @@ namespace Tests
 			int perRow = Config.DashboardCamerasPerRow, drag = Config.Draggable;
 			string viewPage = ConsoleHost.Render(new WebpageConfig(), "Realm", "2", "methodPost", "", "camPerRow", perRow == 7 ? "6" : "7");
 			Assert.Equal(perRow, Config.DashboardCamerasPerRow);
+			// The camera form's fields, which every realm may post, carry no other setting with them.
+			ConsoleHost.Render(new WebpageConfig(), "Realm", "2", "methodPost", "", "camPerRow", perRow == 7 ? "6" : "7", "id", "0", "camUser", "x", "camPass", "x");
+			Assert.Equal(perRow, Config.DashboardCamerasPerRow);
 			Assert.Contains("<input disabled type=submit value='Update' />", viewPage);
 			Assert.DoesNotContain("webCurrPassword", viewPage);
 			Assert.Contains("webCurrPassword", ConsoleHost.Render(new WebpageConfig()));

@@ -115,7 +115,7 @@ namespace GarroZo
                     foreach (FirmwareArchive fa in (ArrayList)entry.Value)
                     {
                         // Same family, and the same build unless one side has only its family's
-                        // unknown build (Fentetor archives always have UNKNOWN).
+                        // unknown build (Fentetor units, which give no tag, always have UNKNOWN).
                         string a = fa.Build.ToString(), d = build.ToString();
                         if ((Family(fa.Build) == Family(build)) && ((a == d) || a.EndsWith("UNKNOWN") || d.EndsWith("UNKNOWN")))
                             list.Add(fa);

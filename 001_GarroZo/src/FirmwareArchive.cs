@@ -296,6 +296,11 @@ namespace GarroZo
 							// SUBSTRING AFTER THE FIRST UNDERSCORE
 							int startOfVersion = match.Groups[2].Value.IndexOf('_') + 1;
 							buildStr = match.Groups[2].Value.Substring(startOfVersion, match.Groups[2].Value.Length - startOfVersion);
+
+							// THE BUILD NAMED AFTER THE THREE DIGITS, WHEN IT IS ONE WE KNOW
+							Match buildMatch = Regex.Match(buildStr, @"^\d{3}_(.+)$");
+							if (buildMatch.Success && Enum.IsDefined(typeof(FirmwareBuild), buildMatch.Groups[1].Value))
+								build = (FirmwareBuild)Enum.Parse(typeof(FirmwareBuild), buildMatch.Groups[1].Value);
 						}
 						else
 							throw new FirmwareArchiveException(string.Format("Could not determine firmware version of {0}.", filename));

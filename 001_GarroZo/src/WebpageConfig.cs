@@ -37,7 +37,8 @@ namespace GarroZo
 			lock (typeof(WebpageConfig))
 			{
 				// Settings change only for the administrator; other realms keep the camera form the page leaves them, and a licence as on the licence page.
-				if (querystringParms.ContainsKey("methodPost") && (querystringParms["Realm"].Equals("0") || querystringParms.ContainsKey("camUser") || querystringParms.ContainsKey("licRegTo")))
+				bool admin = querystringParms["Realm"].Equals("0");
+				if (querystringParms.ContainsKey("methodPost"))
 				{
 					if (querystringParms.ContainsKey("licRegTo")
 					&& (querystringParms.ContainsKey("licEmail"))
@@ -53,17 +54,17 @@ namespace GarroZo
 								newLicense = new LicenseGroup();
 						}
 					}
-					else if ((querystringParms.ContainsKey("tempUnit")))
+					else if (admin && (querystringParms.ContainsKey("tempUnit")))
 					{
 						Config.TemperatureUnit = int.Parse(querystringParms["tempUnit"]);
 						Config.SaveConfigFile();
 					}
-					else if ((querystringParms.ContainsKey("defaultHomepage")))
+					else if (admin && (querystringParms.ContainsKey("defaultHomepage")))
 					{
 						Config.NewHomepage = int.Parse(querystringParms["defaultHomepage"]);
 						Config.SaveConfigFile();
 					}
-					else if (querystringParms.ContainsKey(IMAGE_DIR_PARM))
+					else if (admin && querystringParms.ContainsKey(IMAGE_DIR_PARM))
 					{
 						string newOverviewImgDirValue = querystringParms[IMAGE_DIR_PARM];
 						if (newOverviewImgDirValue != Config.OverviewImagePath)
@@ -84,7 +85,7 @@ namespace GarroZo
 						}
 						Config.SaveConfigFile();
 					}
-					else if ((querystringParms.ContainsKey("xyLocation")))
+					else if (admin && (querystringParms.ContainsKey("xyLocation")))
 					{
 						Config.Draggable = int.Parse(querystringParms["xyLocation"]);
 						if (1 == Config.Draggable)
@@ -93,7 +94,7 @@ namespace GarroZo
 						}
 						Config.SaveConfigFile();
 					}
-					else if (querystringParms.ContainsKey("resetOverview"))
+					else if (admin && querystringParms.ContainsKey("resetOverview"))
 					{
 						temp = 0;
 						foreach (ClimateAddr c in ClimateAddr.ClimateAddrs)
@@ -107,7 +108,7 @@ namespace GarroZo
 						Config.ShowOverviewCameras = "never";
 						Config.SaveConfigFile();
 					}
-					else if ((querystringParms.ContainsKey("webPortHTTP")) && (querystringParms.ContainsKey("webPortHTTPS")) && (querystringParms.ContainsKey("webCnxs")) && (querystringParms.ContainsKey("webTimeout")) && (querystringParms.ContainsKey("webUsePassword")) && (querystringParms.ContainsKey("connectionType")))
+					else if (admin && (querystringParms.ContainsKey("webPortHTTP")) && (querystringParms.ContainsKey("webPortHTTPS")) && (querystringParms.ContainsKey("webCnxs")) && (querystringParms.ContainsKey("webTimeout")) && (querystringParms.ContainsKey("webUsePassword")) && (querystringParms.ContainsKey("connectionType")))
 					{
 						ConfigChanged = false;
 
@@ -272,7 +273,7 @@ namespace GarroZo
 							Config.SaveConfigFile();
 						}
 					}
-					else if (querystringParms.ContainsKey("gmtOffset"))
+					else if (admin && querystringParms.ContainsKey("gmtOffset"))
 					{
 						ConfigChanged = false;
 						cpStr = TimeKeeper.WebUpdateGMTOffset(querystringParms["gmtOffset"]);
@@ -285,7 +286,7 @@ namespace GarroZo
 							Config.SaveConfigFile();
 						}
 					}
-					else if (querystringParms.ContainsKey("camPerRow"))
+					else if (admin && querystringParms.ContainsKey("camPerRow"))
 					{
 						int newCamPerRow = int.Parse(querystringParms["camPerRow"]);
 						if (newCamPerRow >= 3 && newCamPerRow <= 7)
@@ -321,7 +322,7 @@ namespace GarroZo
 							CameraAddr.SaveCameraAddr();
 						}
 					}
-					else if ((querystringParms.ContainsKey("fwUpdateCnxs")) && (querystringParms.ContainsKey("fwDir")))
+					else if (admin && (querystringParms.ContainsKey("fwUpdateCnxs")) && (querystringParms.ContainsKey("fwDir")))
 					{
 						ConfigChanged = false;
 						int u = 0;
@@ -344,7 +345,7 @@ namespace GarroZo
 							Config.SaveConfigFile();
 						}
 					}
-					else if (querystringParms.ContainsKey(DATA_DIR_PARM))
+					else if (admin && querystringParms.ContainsKey(DATA_DIR_PARM))
 					{
 						dStr = Config.ParseDirectoryNameValidity(querystringParms[DATA_DIR_PARM]);
 
@@ -355,13 +356,13 @@ namespace GarroZo
 							Config.SaveConfigFile();
 						}
 					}
-					else if (querystringParms.ContainsKey(MEMORY_MODEL_PARM))
+					else if (admin && querystringParms.ContainsKey(MEMORY_MODEL_PARM))
 					{
 						MemoryModelChoice = querystringParms[MEMORY_MODEL_PARM];
 						Config.MemoryModel = (Config.MemoryModels)Enum.Parse(typeof(Config.MemoryModels), MemoryModelChoice);
 						Config.SaveConfigFile();
 					}
-					else if (querystringParms.ContainsKey(EVENT_LOG_ARCHIVE_AGE_PARM))
+					else if (admin && querystringParms.ContainsKey(EVENT_LOG_ARCHIVE_AGE_PARM))
 					{
 						bool bNonRestartChange = false;
 						newCeStr = Config.ParseEventLogArchiveAge(querystringParms[EVENT_LOG_ARCHIVE_AGE_PARM], out storedValue);
@@ -413,7 +414,7 @@ namespace GarroZo
 							Config.SaveConfigFile();
 						}
 					}
-					else if (querystringParms.ContainsKey("vender"))
+					else if (admin && querystringParms.ContainsKey("vender"))
 					{
 						int vendor = int.Parse(querystringParms["vender"]);
 						if (vendor != Config.EmailVender)
@@ -458,7 +459,7 @@ namespace GarroZo
 							Config.SaveConfigFile();
 						}
 					}
-					else if (querystringParms.ContainsKey("SMTP"))
+					else if (admin && querystringParms.ContainsKey("SMTP"))
 					{
 						bool tempchanged = false;
 						string tempstr = querystringParms["SMTP"];
@@ -548,13 +549,13 @@ namespace GarroZo
 							Config.SaveConfigFile();
 						}
 					}
-					else if (querystringParms.ContainsKey("testemail")) // test email from here.
+					else if (admin && querystringParms.ContainsKey("testemail")) // test email from here.
 					{
 						Thread testEmail = new Thread(this.SendTestEmail);	//Thread
 						testEmail.Name = String.Format("send a test email");  //naming it
 						testEmail.Start();
 					}
-					else if (querystringParms.ContainsKey("emailalert"))
+					else if (admin && querystringParms.ContainsKey("emailalert"))
 					{
 						Util.PurgeTimeList();
 						string checkboxvalue = querystringParms["emailalert"];
