@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Threading;
 using GarroZo;
 using GarroZo.DataLayer;
-using System.Data.Odbc;
 using GarroZo.Logging;
 
 namespace ConsoleExecutable
@@ -49,7 +48,7 @@ namespace ConsoleExecutable
 
 				// If the schema version does not match, the database
 				// is dropped and re-created.
-				if (schemaVersion != 2)
+				if (schemaVersion != Config.CurrentlySupportedDatabaseVersion)
 				{
 					// drop old db and re-create.
 					SqlCeDataLayerUtilities.ForcedToCreateNewSchemaDB(Config.DatabaseFileName);
@@ -71,10 +70,10 @@ namespace ConsoleExecutable
 						
 					case Config.DataStores.SqlCE:
 						// Check for A vanilla or running database. 
-						if (schemaVersion != 2)
+						if (schemaVersion != Config.CurrentlySupportedDatabaseVersion)
 						{
 							var errMsg = string.Format("Unsupported database schema version {0}.  Current Console supports database schema " +
-								" version {1}.", schemaVersion, 2
+								" version {1}.", schemaVersion, Config.CurrentlySupportedDatabaseVersion
 							);
 							throw new ConsoleException(errMsg);
 						}
