@@ -312,21 +312,21 @@ namespace GarroZo
             }
         }
 
-        private static int emailVender = 4;
-        public static int EmailVender
+        private static int emailVendor = 4;
+        public static int EmailVendor
         {
             get
             {
                 lock (typeof(Config))
                 {
-                    return emailVender;
+                    return emailVendor;
                 }
             }
             set
             {
                 lock (typeof(Config))
                 {
-                    emailVender = value;
+                    emailVendor = value;
                 }
             }
         }
@@ -924,14 +924,14 @@ namespace GarroZo
             {
                 lock (typeof(Config))
                 {
-                    String scratch = _dataPath;
+                    String dataPath = _dataPath;
                     // The check and create happen under the lock so concurrent readers do not race
                     // on creation.
-                    if (!Directory.Exists(scratch))
+                    if (!Directory.Exists(dataPath))
                     {
-                        Directory.CreateDirectory(scratch);
+                        Directory.CreateDirectory(dataPath);
                     }
-                    return scratch;
+                    return dataPath;
                 }
             }
             set
@@ -1033,7 +1033,7 @@ namespace GarroZo
                     configWriter.WriteAttributeString("cameras", ShowDashboardCameras ? "True" : "False");
                     configWriter.WriteAttributeString("normals", ShowDashboardNormals ? "True" : "False");
                     configWriter.WriteAttributeString("alarms", ShowOverviewAlarms ? "True" : "False");
-                    configWriter.WriteAttributeString("overviewcameras", ShowOverviewCameras.ToString());
+                    configWriter.WriteAttributeString("overviewcameras", ShowOverviewCameras);
                     configWriter.WriteAttributeString("camerasperrow", DashboardCamerasPerRow.ToString());
                     configWriter.WriteEndElement();
 
@@ -1051,7 +1051,7 @@ namespace GarroZo
                     configWriter.WriteAttributeString("sessiontimeout", Login.SessionTimeout.ToString());
 
                     configWriter.WriteAttributeString("defaultHomepage", newHomepage.ToString());
-                    configWriter.WriteAttributeString("overviewImagePath", OverviewImagePath.ToString());
+                    configWriter.WriteAttributeString("overviewImagePath", OverviewImagePath);
                     configWriter.WriteAttributeString("draggable", draggable.ToString());
                     configWriter.WriteEndElement();
 
@@ -1064,14 +1064,14 @@ namespace GarroZo
                     configWriter.WriteEndElement();
 
                     configWriter.WriteStartElement("emails");
-                    configWriter.WriteAttributeString("emailVender", EmailVender.ToString());
+                    configWriter.WriteAttributeString("emailVender", EmailVendor.ToString());
                     configWriter.WriteAttributeString("emailSMTPserver", EmailSMTPServer);
                     configWriter.WriteAttributeString("emailSMTPPort", EmailSMTPPort.ToString());
                     configWriter.WriteAttributeString("emailSSLEnabled", EmailSSLEnabled.ToString());
                     configWriter.WriteAttributeString("emailUsername", EmailUsername);
                     // Stored hex-encoded. LoadConfigFile decodes it with
                     // Util.HexStringToByteArray, so the two must change together.
-                    configWriter.WriteAttributeString("emailPassword", Util.ByteArrayToHexString(EmailPassword.ToString()));
+                    configWriter.WriteAttributeString("emailPassword", Util.ByteArrayToHexString(EmailPassword));
                     // When null, the attribute is omitted, and the loader then reads it back as
                     // null.
                     if (EmailFromAddress != null)
@@ -1326,7 +1326,7 @@ namespace GarroZo
                             {
                                 // The numeric attributes here must all be present and numeric, or
                                 // parsing throws. Absent string attributes become null.
-                                EmailVender = Int32.Parse(configReader.GetAttribute("emailVender"));
+                                EmailVendor = Int32.Parse(configReader.GetAttribute("emailVender"));
                                 EmailSMTPServer = configReader.GetAttribute("emailSMTPserver");
                                 EmailSMTPPort = Int32.Parse(configReader.GetAttribute("emailSMTPPort"));
                                 EmailSSLEnabled = Int32.Parse(configReader.GetAttribute("emailSSLEnabled"));

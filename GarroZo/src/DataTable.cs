@@ -89,7 +89,6 @@ namespace GarroZo {
         /// has a value. Y values are truncated toward zero, so 2.9 counts as 2.
         /// </summary>
         private static void AutoAxis(IList rows, out int minX, out int maxX, out int minY, out int maxY){
-            double v;
             minX = int.MaxValue;
             maxX = int.MinValue;
             minY = int.MaxValue;
@@ -98,10 +97,9 @@ namespace GarroZo {
                 minX = Math.Min(minX, row.x);
                 maxX = Math.Max(maxX, row.x);
                 foreach (double aY in row.y){
-                    v = aY;
-                    if (v != double.MinValue){
-                        minY = Math.Min(minY, (int)v);
-                        maxY = Math.Max(maxY, (int)v);
+                    if (aY != double.MinValue){
+                        minY = Math.Min(minY, (int)aY);
+                        maxY = Math.Max(maxY, (int)aY);
                     }
                 }
             }
@@ -347,14 +345,14 @@ namespace GarroZo {
 
         public override int GetGoodDelta(int delta) 
         {
-            int v = 60;
-            if (range > Range.Minute) v *= 60;
-            if (range > Range.Hour) v *= 24;
-            if (range > Range.Day) v *= 30;
+            int stepSeconds = 60;
+            if (range > Range.Minute) stepSeconds *= 60;
+            if (range > Range.Hour) stepSeconds *= 24;
+            if (range > Range.Day) stepSeconds *= 30;
             // Rounds delta up to whole minutes, hours, days or 30-day months, depending on range.
             // In Day range 100000 gives 172800, which is two days, and a delta of 0 gives one
             // step.
-            return ((delta - 1) / v + 1) * v;
+            return ((delta - 1) / stepSeconds + 1) * stepSeconds;
         }
 
         protected override void RangeChanged() {

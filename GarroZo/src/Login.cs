@@ -88,13 +88,13 @@ namespace GarroZo
 		public static string Validate(string user, string pwd)
 		{
 			string hash = ConvertToMD5(pwd);
-			int r;
+			int matchedRealm;
 			if (hash == Password)
-				r = 0;
+				matchedRealm = 0;
 			else if (hash == ControlPassword)
-				r = 1;
+				matchedRealm = 1;
 			else if (hash == ViewPassword)
-				r = 2;
+				matchedRealm = 2;
 			else
 				return null;
 
@@ -107,7 +107,7 @@ namespace GarroZo
 				rng.GetBytes(bytes);
 				string key = BitConverter.ToString(bytes).Replace("-", "");
 				keys[key] = DateTime.UtcNow;
-				realm[key] = r;
+				realm[key] = matchedRealm;
 				return key;
 			}
 		}

@@ -430,7 +430,7 @@ namespace GarroZo
         {
             try
             {
-                string from = (Config.EmailVender == 4 && !String.IsNullOrEmpty(Config.EmailFromAddress)) ? Config.EmailFromAddress : Config.EmailUsername;
+                string from = (Config.EmailVendor == 4 && !String.IsNullOrEmpty(Config.EmailFromAddress)) ? Config.EmailFromAddress : Config.EmailUsername;
                 using (MailMessage mail = new MailMessage())
                 using (SmtpClient client = new SmtpClient(Config.EmailSMTPServer, Config.EmailSMTPPort > 0 ? Config.EmailSMTPPort : 25))
                 {

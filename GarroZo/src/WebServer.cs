@@ -521,8 +521,7 @@ namespace GarroZo
 			private static X509Certificate GetServerCert()
 			{
 				string certPath = Util.InstallationDirectory + "\\" + Util.ProductCertificate;
-				X509Certificate cert = new X509Certificate(certPath);
-				return cert;
+				return new X509Certificate(certPath);
 			}
 
 			public void Dispose()
@@ -1000,13 +999,13 @@ namespace GarroZo
 				if (Util.LockMode)
 					moreTitle = @"<span style='color: red;'>&nbsp;(Demo Mode)</span>";
 
-				string versionStr = Util.ProductConsoleNameHtml;
+				string consoleNameHtml = Util.ProductConsoleNameHtml;
 
-				var tt = TimeKeeper.ConvertUTCToLocalTime(DateTime.UtcNow);
-				string currtime = String.Format("{2}-{0:00}-{1:00} at {3:00}:{4:00}:{5:00}", tt.Month, tt.Day, tt.Year, tt.Hour, tt.Minute, tt.Second);
+				var localNow = TimeKeeper.ConvertUTCToLocalTime(DateTime.UtcNow);
+				string currtime = String.Format("{2}-{0:00}-{1:00} at {3:00}:{4:00}:{5:00}", localNow.Month, localNow.Day, localNow.Year, localNow.Hour, localNow.Minute, localNow.Second);
 
 				outbox.Write(htmlHeader, Util.ProductConsoleName + ": " + title,
-					versionStr,
+					consoleNameHtml,
 					Util.ProductVersion,
 					Environment.MachineName + moreTitle,
 					currtime,
@@ -1016,14 +1015,14 @@ namespace GarroZo
 				// Insert the navigation tabs into the yellow column.
 				if (-1 != actor.Order)
 				{
-					var l = new ArrayList(GetResponders().Values);
-					l.Sort(new TabSorter());
-					foreach (IPageResponder responder in l)
+					var sortedResponders = new ArrayList(GetResponders().Values);
+					sortedResponders.Sort(new TabSorter());
+					foreach (IPageResponder responder in sortedResponders)
 					{
 						if (!(-1 == responder.Order))
 						{
 							outbox.WriteLine(@"<td nowrap='nowrap' class='{0}' onclick=""location='{1}'""><a class=tab href='{1}'>{2}</a></td>",
-								((IPageResponder)responder != (IPageResponder)actor
+								(responder != actor
 									? "tab"
 									: "tabSel"), responder.KeyPath,
 								responder.Heading);

@@ -417,9 +417,9 @@ namespace GarroZo
 					else if (admin && querystringParms.ContainsKey("vender"))
 					{
 						int vendor = int.Parse(querystringParms["vender"]);
-						if (vendor != Config.EmailVender)
+						if (vendor != Config.EmailVendor)
 						{
-							Config.EmailVender = vendor;
+							Config.EmailVendor = vendor;
 
 							if (vendor == 1)// set values for gmail server
 							{
@@ -534,7 +534,7 @@ namespace GarroZo
 							tempchanged = true;
 						}
 
-						if (Config.EmailVender == 4) // others, fromaddress can be configured.
+						if (Config.EmailVendor == 4) // others, fromaddress can be configured.
 						{
 							tempstr = querystringParms["fromaddr"];
 							if (tempstr != Config.EmailFromAddress)
@@ -708,10 +708,10 @@ namespace GarroZo
 			body.WriteLine("<tr>");
 			body.WriteLine(
 			"<td colspan='2'><input type='radio' name='vender' id='gmail' value='1' {0} /><label for='gmail'> Gmail</label><input type='radio' name='vender' id='yahoo' value='2' {1} /><label for='yahoo'> Yahoo Mail </label><input type='radio' name='vender' id='hotmail' value='3' {2} /><label for='hotmail'> Hotmail</label><input type='radio' name='vender' id='others' value='4' {3} /><label for='others'> Others</label></td>",
-			Config.EmailVender == 1 ? "checked='checked' " : "",
-			Config.EmailVender == 2 ? "checked='checked' " : "",
-			Config.EmailVender == 3 ? "checked='checked' " : "",
-			Config.EmailVender == 4 ? "checked='checked' " : "");
+			Config.EmailVendor == 1 ? "checked='checked' " : "",
+			Config.EmailVendor == 2 ? "checked='checked' " : "",
+			Config.EmailVendor == 3 ? "checked='checked' " : "",
+			Config.EmailVendor == 4 ? "checked='checked' " : "");
 			body.WriteLine("</tr>");
 			body.WriteLine("</table>");
 			// Submit pressed will save the default newSelection.
@@ -741,7 +741,7 @@ namespace GarroZo
 			WebUtility.HtmlEncode(Config.EmailUsername), Util.MaskAstring(Config.EmailPassword));
 			body.WriteLine("</tr>");
 			body.WriteLine("<tr><td style='text-align: right;'>Config your own email title :<input size='35' type=text name='title' value='{0}' /></td></tr>", WebUtility.HtmlEncode(Config.EmailTitle));
-			if (Config.EmailVender == 4) //others
+			if (Config.EmailVendor == 4) //others
 			{
 				body.WriteLine("<tr><td style='text-align: right;'>From Email address :<input size='35' type=text name='fromaddr' value='{0}' /></td></tr>", WebUtility.HtmlEncode(Config.EmailFromAddress));
 			}
