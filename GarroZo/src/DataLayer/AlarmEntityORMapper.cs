@@ -27,13 +27,13 @@ namespace GarroZo.DataLayer {
                 new { Name = "@DeviceID", Type = DbType.String, MaxSize = 100 },
                 new { Name = "@SensorField", Type = DbType.String, MaxSize = 100 }
             };
-            foreach (var arString in ArrangeLikeSqlValues) {
+            foreach (var column in ArrangeLikeSqlValues) {
                 var p = insertCommand.CreateParameter();
-                p.ParameterName = arString.Name;
-                p.DbType = arString.Type;
+                p.ParameterName = column.Name;
+                p.DbType = column.Type;
                 p.Direction = ParameterDirection.Input;
-                if (arString.Type == DbType.String) {
-                    p.Size = arString.MaxSize;
+                if (column.Type == DbType.String) {
+                    p.Size = column.MaxSize;
                 }
                 insertCommand.Parameters.Add(p);
             }
@@ -60,7 +60,7 @@ namespace GarroZo.DataLayer {
         /// column read here throws on the cast.
         /// </summary>
         internal static AlarmEntity ConvertRowToObject(DbDataReader alarmRow) {
-            var Rc = new AlarmEntity(
+            return new AlarmEntity(
                 (int)alarmRow["AlarmNumber"],
                 (string)alarmRow["DeviceID"],
                 (string)alarmRow["SensorField"],
@@ -70,7 +70,6 @@ namespace GarroZo.DataLayer {
                 DataLayerUtilities.StringToNotificationType((string)alarmRow["NotificationType"]),
                 string.Empty
             );
-            return Rc;
         }
     }
 }

@@ -22,13 +22,13 @@ namespace GarroZo.DataLayer {
                 new { Name = "@Model", Type = DbType.String, MaxSize = 100 },
                 new { Name = "@RecordId", Type = DbType.Int32, MaxSize = 0 }
             };
-            foreach (var arString in ArrangeLikeSqlValues) {
+            foreach (var column in ArrangeLikeSqlValues) {
                 var p = insertCommand.CreateParameter();
-                p.ParameterName = arString.Name;
-                p.DbType = arString.Type;
+                p.ParameterName = column.Name;
+                p.DbType = column.Type;
                 p.Direction = ParameterDirection.Input;
-                if (arString.Type == DbType.String) {
-                    p.Size = arString.MaxSize;
+                if (column.Type == DbType.String) {
+                    p.Size = column.MaxSize;
                 }
                 insertCommand.Parameters.Add(p);
             }
@@ -51,13 +51,12 @@ namespace GarroZo.DataLayer {
         /// ParentServerId.
         /// </summary>
         internal static CameraSnapshot ConvertRowToObject(DbDataReader row, ServerSnapshot parentServer) {
-            var Rc = new CameraSnapshot(
+            return new CameraSnapshot(
                 parentServer,
                 (string)row["ImageURI"],
                 (string)row["Model"],
                 (int)row["RecordId"]
             );
-            return Rc;
         }
     }
 }

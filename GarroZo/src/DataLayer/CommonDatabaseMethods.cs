@@ -191,8 +191,8 @@ namespace GarroZo.DataLayer {
                 lastServerId = newServerId;
                 lastTimestamp = snapshot.FetchTime;
             } catch (Exception tryException) {
-                var sbException = string.Format("Got error while serializing server to database.  Exception: {0}", tryException);
-                Logger.Log(LogLevel.Error, sbException);
+                var errorMessage = string.Format("Got error while serializing server to database.  Exception: {0}", tryException);
+                Logger.Log(LogLevel.Error, errorMessage);
                 if (Transaction != null) {
                     Transaction.Rollback();
                 }
@@ -303,7 +303,7 @@ namespace GarroZo.DataLayer {
                 if (typeof(DbCommandType) == typeof(SqlCeCommand)) {
                     Connection = SqlCeDataLayerUtilities.OpenDb(Config.FullDatabasePathName);
                 } else if (typeof(DbCommandType) == typeof(SqlCommand)) {
-                    Connection = SqlSvrDataLayer.OpenDb(Config.SqlSvrConnectionString, "SnapshotStore");
+                    Connection = SqlSvrDataLayer.OpenDb(Config.SqlSvrConnectionString, Config.DatabaseName);
                 } else {
                     throw new ConsoleException("Unrecognized database command type: " + typeof(DbCommandType).FullName);
                 }

@@ -25,13 +25,13 @@ namespace GarroZo.DataLayer {
                 new { Name = "@Available", Type = DbType.Boolean, MaxSize = 0 },
                 new { Name = "@Index", Type = DbType.Int32, MaxSize = 0 }
             };
-            foreach (var arString in ArrangeLikeSqlValues) {
+            foreach (var column in ArrangeLikeSqlValues) {
                 var p = insertCommand.CreateParameter();
-                p.ParameterName = arString.Name;
-                p.DbType = arString.Type;
+                p.ParameterName = column.Name;
+                p.DbType = column.Type;
                 p.Direction = ParameterDirection.Input;
-                if (arString.Type == DbType.String) {
-                    p.Size = arString.MaxSize;
+                if (column.Type == DbType.String) {
+                    p.Size = column.MaxSize;
                 }
                 insertCommand.Parameters.Add(p);
             }
@@ -62,11 +62,10 @@ namespace GarroZo.DataLayer {
                 ((bool)row["Available"]).ToString(),
                 ((int)row["Index"]).ToString()
             );
-            var Rc = new DeviceSnapshot(
+            return new DeviceSnapshot(
                 parentServer,
                 tempDevice
             );
-            return Rc;
         }
     }
 }

@@ -77,9 +77,7 @@ namespace GarroZo.DataLayer
                    ((int)row["Sensors_Type"]).ToString(),
                    true);
 
-            var sensorSnapshot = new SensorSnapshot(sensorEntity);
-
-            return sensorSnapshot;
+            return new SensorSnapshot(sensorEntity);
         }
     }
 }

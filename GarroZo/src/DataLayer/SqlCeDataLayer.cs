@@ -406,8 +406,8 @@ namespace GarroZo.DataLayer
                         archiveSaveCommands = new CommonDatabaseSerializerCommands<SqlCeCommand>();
 
                         // Obtain the insert data from the archive file
-                        var getAchiveInsertDataCommand = "SELECT COUNT(*) AS RecordCount, MAX(ID) AS LastServerId, MAX(FetchTime) AS LastTimestamp FROM Servers WHERE (Address = @Address) AND (HostPort = @HostPort)";
-                        var archiveInitialValuesCommand = new SqlCeCommand(getAchiveInsertDataCommand, archiveDbConnection);
+                        var archiveInitialValuesSql = "SELECT COUNT(*) AS RecordCount, MAX(ID) AS LastServerId, MAX(FetchTime) AS LastTimestamp FROM Servers WHERE (Address = @Address) AND (HostPort = @HostPort)";
+                        var archiveInitialValuesCommand = new SqlCeCommand(archiveInitialValuesSql, archiveDbConnection);
                         archiveInitialValuesCommand.Parameters.Add("@Address", SqlDbType.NVarChar, 100).Value = this._sourceAddress.HostIPAddress;
                         archiveInitialValuesCommand.Parameters.Add("@HostPort", SqlDbType.Int).Value = this._sourceAddress.WebPort;
                         var archiveInitialValuesReader = archiveInitialValuesCommand.ExecuteReader();
@@ -531,9 +531,7 @@ namespace GarroZo.DataLayer
             this._fetchExpiredRecordsCommand.Parameters["@FetchTime"].Value = oldRecordExpirationDate;
             this._fetchExpiredRecordsCommand.Parameters["@Address"].Value = this._sourceAddress.HostIPAddress;
             this._fetchExpiredRecordsCommand.Parameters["@HostPort"].Value = this._sourceAddress.WebPort;
-            SqlCeDataReader reader = this._fetchExpiredRecordsCommand.ExecuteReader();
-
-            return reader;
+            return this._fetchExpiredRecordsCommand.ExecuteReader();
         }
 
         /// <summary>
@@ -1229,11 +1227,9 @@ namespace GarroZo.DataLayer
             SqlCeCommand deviceSensorNamesCommand = null;
             SqlCeCommand sensorValuesCommand = null;
 
-            string dbFile = dbPath;
-
             // The archive file gets its own connection, so this export does not go through
             // _dbConnection.
-            con = SqlCeDataLayerUtilities.OpenDb(dbFile);
+            con = SqlCeDataLayerUtilities.OpenDb(dbPath);
 
             var part1 = "SELECT DISTINCT  Host, Address, HostPort, Host + Address AS HostAndAddress";
             var part2 = "FROM Servers";

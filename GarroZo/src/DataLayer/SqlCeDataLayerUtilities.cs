@@ -238,7 +238,7 @@ namespace GarroZo.DataLayer
         {
             string directory = Path.GetDirectoryName(archiveFilePathName);
             string filenameWithoutExtension = Path.GetFileNameWithoutExtension(archiveFilePathName);
-            string extention = Path.GetExtension(archiveFilePathName);
+            string extension = Path.GetExtension(archiveFilePathName);
 
             string[] lpad = new string[] { string.Empty, 
                                            "a", "b", "c", "d", "e", "f", "g", "h", "i", "j", "k", "l", "m", "n", "o", "p", "q", "r", "s", "t", "u", "v", "w", "x", "y", "z"
@@ -254,7 +254,7 @@ namespace GarroZo.DataLayer
                         // name. It always exists here, so the first name actually returned is
                         // "<name>a<ext>", then "b" and so on. Different slot combinations can
                         // yield the same name, and the existence check simply skips repeats.
-                        string newFileName = string.Format("{0}\\{1}{2}{3}{4}{5}", directory, filenameWithoutExtension, lpad1, lpad2, lpad3, extention);
+                        string newFileName = string.Format("{0}\\{1}{2}{3}{4}{5}", directory, filenameWithoutExtension, lpad1, lpad2, lpad3, extension);
 
                         if (File.Exists(newFileName))
                             continue;

@@ -147,7 +147,7 @@ namespace GarroZo.DataLayer {
                 connection = OpenDb(connectionString, "master");
                 // db_id returns NULL when the database is missing, which ExecuteScalar reports as
                 // DBNull.Value. Only then is the creation script run.
-                using (SqlCommand command = new SqlCommand(string.Format("select db_id('{0}')", "SnapshotStore"), connection)) {
+                using (SqlCommand command = new SqlCommand(string.Format("select db_id('{0}')", Config.DatabaseName), connection)) {
                     object result = command.ExecuteScalar();
                     if (result == DBNull.Value) {
                         string script = DataLayerUtilities.GetResourceContents("GarroZo.DataLayer.SqlSvrDatabaseCreationScript-V2009-06-30.sql");
@@ -158,7 +158,7 @@ namespace GarroZo.DataLayer {
                             if (!string.IsNullOrEmpty(commandText)) {
                                 // replace the database name/path with the right values
                                 command.CommandText =
-                                  commandText.Replace("{$DatabaseName$}", "SnapshotStore").Replace("{$DataFilePath$}", Config.DataPath);
+                                  commandText.Replace("{$DatabaseName$}", Config.DatabaseName).Replace("{$DataFilePath$}", Config.DataPath);
                                 command.ExecuteNonQuery();
                             }
                         }
@@ -173,7 +173,7 @@ namespace GarroZo.DataLayer {
             }
         }
         private SqlConnection OpenDb() {
-            return OpenDb(this._dbConnectionString, "SnapshotStore");
+            return OpenDb(this._dbConnectionString, Config.DatabaseName);
         }
         public static SqlConnection OpenDb(string dbConnectionString, string defaultDatabase) {
             string connectionString
@@ -804,7 +804,7 @@ namespace GarroZo.DataLayer {
                     foreach (KeyValuePair<string, DeviceSnapshot> deviceSnapshotById in serverSnapshots[serverSnapshotIndex].Devices) {
                         foreach (KeyValuePair<string, SensorSnapshot> sensorSnapshotByKey in deviceSnapshotById.Value.Sensors) {
                             string key = string.Format("{0}:{1}", deviceSnapshotById.Value.DeviceId, sensorSnapshotByKey.Value.Name);
-                            int internalIdToOsIndex = (int)deviceSensorIdsToOsIndex[key];
+                            int internalIdToOsIndex = deviceSensorIdsToOsIndex[key];
                             // double.MaxValue marks a device that was unavailable and is written
                             // as "unavailable". For example, three sensors with the second missing
                             // and the third unavailable give "date,21.5,,unavailable".
@@ -1007,7 +1007,7 @@ namespace GarroZo.DataLayer {
                 DateTime lastWaitTime = startTimeUTC;
                 recordReader = this._getIdAndFetchTimeCommand.ExecuteReader();
                 List<double> fullDbSampledValues = new List<double>();
-                List<int> _sampledRecordIds = new List<int>();
+                List<int> sampledRecordIds = new List<int>();
 
                 if (recordReader != null) {
                     while (recordReader.Read()) {
@@ -1021,20 +1021,20 @@ namespace GarroZo.DataLayer {
                             continue;
                         }
 
-                        _sampledRecordIds.Add((int)recordReader["ID"]);
+                        sampledRecordIds.Add((int)recordReader["ID"]);
                         lastWaitTime += incrementalTime;
                     }
                     recordReader.Close();
                 }
                 // No record in the window: an empty IN list would not parse.
-                if (_sampledRecordIds.Count == 0) { return sampledValues.ToArray(); }
+                if (sampledRecordIds.Count == 0) { return sampledValues.ToArray(); }
 
 
                 // The capacity assumes about 14 characters per id including the separator; the
                 // builder grows past it if needed.
-                StringBuilder idRanges = new StringBuilder(_sampledRecordIds.Count * 14);
+                StringBuilder idRanges = new StringBuilder(sampledRecordIds.Count * 14);
 
-                foreach (int id in _sampledRecordIds) {
+                foreach (int id in sampledRecordIds) {
                     // Produces a comma separated id list such as "12, 15, 19", which is placed
                     // inline in the IN clause. Only integers read from the ID column go into it,
                     // never caller text.
@@ -1062,18 +1062,18 @@ namespace GarroZo.DataLayer {
                 while (recordReader.Read()) {
 
                     object val = recordReader["Value"];
-                    double tmpConvert = 0;
+                    double sampleValue = 0;
                     // A NULL sensor value repeats the previous value so the series has no gaps. A
                     // NULL in the first row becomes 0.
                     if (val == DBNull.Value || val == null) {
                         if (fullDbSampledValues.Count > 0) {
-                            tmpConvert = fullDbSampledValues[fullDbSampledValues.Count - 1];
+                            sampleValue = fullDbSampledValues[fullDbSampledValues.Count - 1];
                         }
                     } else {
-                        tmpConvert = (double)val;
+                        sampleValue = (double)val;
                     }
 
-                    fullDbSampledValues.Add(tmpConvert);
+                    fullDbSampledValues.Add(sampleValue);
                 }
 
                 // When the database already returned one value per requested sample, the values
@@ -1093,9 +1093,9 @@ namespace GarroZo.DataLayer {
                 // samples the step is 0.6 and the offsets are 0, 1, 1, 2, 2, so the result always
                 // has exactly sampleCount entries.
                 int[] offsets = new int[sampleCount];
-                double incr = ((double)fullDbSampledValues.Count / (double)sampleCount);
+                double incr = ((double)fullDbSampledValues.Count / sampleCount);
                 for (int offsetIndex = 0; offsetIndex < sampleCount; offsetIndex++) {
-                    offsets[offsetIndex] = (int)Math.Floor((double)offsetIndex * incr);
+                    offsets[offsetIndex] = (int)Math.Floor(offsetIndex * incr);
                 }
 
                 int lastUsedOffset = -1;
@@ -1134,11 +1134,10 @@ namespace GarroZo.DataLayer {
             SqlCeCommand getAllHostNamesCommand = null;
             SqlCeCommand getDeviceSensorNamesByHostNameCommand = null;
             SqlCeCommand getAllSensorValuesByHostNameCommand = null;
-            string filePath = dbPath;
             // Opening the file and building the commands happen outside the try block, so those
             // failures reach the caller. Failures while reading or writing are logged and
             // swallowed.
-            connection = SqlCeDataLayerUtilities.OpenDb(filePath);
+            connection = SqlCeDataLayerUtilities.OpenDb(dbPath);
             getAllHostNamesCommand = new SqlCeCommand(@"SELECT DISTINCT  Host, Address, HostPort, Host + Address AS HostAndAddress FROM Servers WHERE (Host IS NOT NULL) AND (Host <> '') ORDER BY HostAndAddress", connection);
             String query1 = @"SELECT DISTINCT Devices.Name AS DeviceName, Sensors.NiceName AS SensorNiceName";
             String query2 = @"FROM Servers INNER JOIN Devices ON Servers.ID = Devices.ParentServerId INNER JOIN Sensors ON Devices.ID = Sensors.ParentDeviceId";
