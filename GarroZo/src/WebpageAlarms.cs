@@ -53,7 +53,7 @@ function highlight_all_entries(v, formNum)
 ";
         private const string UPKEY = "upkey";
         private const string DELAY = "delay";
-        private const string REPAET = "repeat";
+        private const string REPEAT = "repeat";
 
         private const string UPTRIPTYPE = "uptriptype";
         private const string UPTRIPLIMIT = "uptriplimit";
@@ -352,7 +352,7 @@ function highlight_all_entries(v, formNum)
                 SortedList<int, byte> relayList = new SortedList<int, byte>();
 
                 int remainTrippedFor = -1;
-                int repeateVery = -1;
+                int repeatEvery = -1;
 
                 if (settingNewAlarm) {
                     try {
@@ -384,16 +384,14 @@ function highlight_all_entries(v, formNum)
 
                     string tmpStr = String.Empty;
                     tmpStr = querystringParms[DELAY];
-                    int tmpStrInt;
-                    try { tmpStrInt = Int32.Parse(tmpStr); }
-                    catch { tmpStrInt = -1; }
-                    remainTrippedFor = tmpStrInt;
+                    try { remainTrippedFor = Int32.Parse(tmpStr); }
+                    catch { remainTrippedFor = -1; }
 
-                    tmpStr = querystringParms[REPAET];
-                    if (tmpStr == "No repeat") { repeateVery = 0; }
-                    else if (tmpStr == "10min") { repeateVery = 10; }
-                    else if (tmpStr == "30min") { repeateVery = 30; }
-                    else if (tmpStr == "60min") { repeateVery = 60; }
+                    tmpStr = querystringParms[REPEAT];
+                    if (tmpStr == "No repeat") { repeatEvery = 0; }
+                    else if (tmpStr == "10min") { repeatEvery = 10; }
+                    else if (tmpStr == "30min") { repeatEvery = 30; }
+                    else if (tmpStr == "60min") { repeatEvery = 60; }
                 }
                 else {
                     buzzerList.Clear(); buzzerList.Add(-1, (byte)ClimateXml.TargetName.Disable);
@@ -423,7 +421,7 @@ function highlight_all_entries(v, formNum)
                     }
 
                     alarmNotificationType.remainTrippedFor = remainTrippedFor;
-                    alarmNotificationType.repeatEvery = repeateVery;
+                    alarmNotificationType.repeatEvery = repeatEvery;
 
 
                     // iterate through the set of query parameters
@@ -476,21 +474,21 @@ function highlight_all_entries(v, formNum)
         private static int FindEmptyAlarmNumber(ClimateXml.ServerSnapshot serverSnapshot)
         {
             SortedList<int, byte> usedAlarmNumbers = new SortedList<int, byte>(50);
-            ClimateXml.SensorSnapshot configureableSensor = null;
+            ClimateXml.SensorSnapshot configurableSensor = null;
 
             foreach (KeyValuePair<string, ClimateXml.DeviceSnapshot> device in serverSnapshot.Devices) {
                 foreach (KeyValuePair<string, ClimateXml.SensorSnapshot> sensor in device.Value.Sensors) {
                     foreach (ClimateXml.AlarmEntity a in sensor.Value.Alarms) {
                         usedAlarmNumbers.Add(a.AlarmNumber, 0);
                     }
-                    configureableSensor = sensor.Value;  // last configurable sensor in server
+                    configurableSensor = sensor.Value;  // last configurable sensor in server
                 }
             }
 
             for (int i = 0; i <= usedAlarmNumbers.Count; ++i) {
                 if (!usedAlarmNumbers.ContainsKey(i)) {
-                    if (configureableSensor != null) {   // The unused alarm number has to "exist" on the server before the update.
-                        configureableSensor.Alarms.Add(new ClimateXml.AlarmEntity(i, String.Empty, String.Empty,  ClimateXml.LimitType.Low, 0, ClimateXml.AlarmState.Clear, new ClimateXml.AlarmNotificationType(), null));
+                    if (configurableSensor != null) {   // The unused alarm number has to "exist" on the server before the update.
+                        configurableSensor.Alarms.Add(new ClimateXml.AlarmEntity(i, String.Empty, String.Empty,  ClimateXml.LimitType.Low, 0, ClimateXml.AlarmState.Clear, new ClimateXml.AlarmNotificationType(), null));
                     }
                     return i;
                 }
@@ -667,22 +665,21 @@ function highlight_all_entries(v, formNum)
                     body.WriteLine("<span style='cursor: pointer; cursor: hand; color: #00e;' onclick=\"highlight_all_entries(2, {0})\">Invert</span>", formNumber);
                     body.WriteLine("<table class='alarmMain' cellpadding=0 cellspacing=0>");
                     body.WriteLine("<tr><th style='text-align: center;'><br />&nbsp;</th>");
-                    string f="";
-                    f = string.Format("{0}={1}&{2}={3}&{4}={5}&{6}={7}&{8}={9}", KEY, Util.UrlEncode(selSensorKey), LOC, selSensorLocation, DIGICAT, selFentetorSortCategory, DIGIORD, selFentetorSortOrder, UPDATESECTION, OWL);
+                    string linkQuery = string.Format("{0}={1}&{2}={3}&{4}={5}&{6}={7}&{8}={9}", KEY, Util.UrlEncode(selSensorKey), LOC, selSensorLocation, DIGICAT, selFentetorSortCategory, DIGIORD, selFentetorSortOrder, UPDATESECTION, OWL);
                     if (postedAlarms) {
-                        body.WriteLine("<script>document.location = \"/alarms?{0}&{1}={2}&{3}={4}\";</script>", f, OWLCAT, selOwlSortCategory, OWLORD, selOwlSortOrder);
-                        body.WriteLine("<META HTTP-EQUIV=\"Refresh\" CONTENT=\"0;URL=/alarms?{0}&{1}={2}&{3}={4}\">", f, OWLCAT, selOwlSortCategory, OWLORD, selOwlSortOrder);
+                        body.WriteLine("<script>document.location = \"/alarms?{0}&{1}={2}&{3}={4}\";</script>", linkQuery, OWLCAT, selOwlSortCategory, OWLORD, selOwlSortOrder);
+                        body.WriteLine("<META HTTP-EQUIV=\"Refresh\" CONTENT=\"0;URL=/alarms?{0}&{1}={2}&{3}={4}\">", linkQuery, OWLCAT, selOwlSortCategory, OWLORD, selOwlSortOrder);
                     }
                     body.WriteLine("<th nowrap='nowrap' style='text-align: center;'>{0}<a href='/alarms?{1}&{2}={3}&{4}={5}'>Sensor</a>{6}</th>",
-                        selOwlSortCategory == NAME ? "[ " : String.Empty, f, OWLCAT, NAME, OWLORD, nSort, selOwlSortCategory == NAME ? " ]" : String.Empty);
+                        selOwlSortCategory == NAME ? "[ " : String.Empty, linkQuery, OWLCAT, NAME, OWLORD, nSort, selOwlSortCategory == NAME ? " ]" : String.Empty);
                     body.WriteLine("<th nowrap='nowrap' style='text-align: center;'>{0}<a href='/alarms?{1}&{2}={3}&{4}={5}'>Current Value</a>{6}</th>",
-                        selOwlSortCategory == VALUE ? "[ " : String.Empty, f, OWLCAT, VALUE, OWLORD, oSort, selOwlSortCategory == VALUE ? " ]" : String.Empty);
+                        selOwlSortCategory == VALUE ? "[ " : String.Empty, linkQuery, OWLCAT, VALUE, OWLORD, oSort, selOwlSortCategory == VALUE ? " ]" : String.Empty);
                     body.WriteLine("<th nowrap='nowrap' style='text-align: center;'>{0}<a href='/alarms?{1}&{2}={3}&{4}={5}'>Trip Type</a>{6}</th>",
-                        selOwlSortCategory == TRIPTYPE ? "[ " : String.Empty, f, OWLCAT, TRIPTYPE, OWLORD, tySort, selOwlSortCategory == TRIPTYPE ? " ]" : String.Empty);
+                        selOwlSortCategory == TRIPTYPE ? "[ " : String.Empty, linkQuery, OWLCAT, TRIPTYPE, OWLORD, tySort, selOwlSortCategory == TRIPTYPE ? " ]" : String.Empty);
                     body.WriteLine("<th nowrap='nowrap' style='text-align: center;'>{0}<a href='alarms?{1}&{2}={3}&{4}={5}'>Trip Limit</a>{6}</th>",
-                        selOwlSortCategory == TRIPLIMIT ? "[ " : String.Empty, f, OWLCAT, TRIPLIMIT, OWLORD, tlSort, selOwlSortCategory == TRIPLIMIT ? " ]" : String.Empty);
+                        selOwlSortCategory == TRIPLIMIT ? "[ " : String.Empty, linkQuery, OWLCAT, TRIPLIMIT, OWLORD, tlSort, selOwlSortCategory == TRIPLIMIT ? " ]" : String.Empty);
                     body.WriteLine("<th nowrap='nowrap' colspan='5' style='text-align: center;'>{0}<a href='/alarms?{1}&{2}={3}&{4}={5}'>Notifications</a>{6}<br/></th>",
-                        selOwlSortCategory == NOTITYPE ? "[ " : String.Empty, f, OWLCAT, NOTITYPE, OWLORD, ntSort, selOwlSortCategory == NOTITYPE ? " ]" : String.Empty);
+                        selOwlSortCategory == NOTITYPE ? "[ " : String.Empty, linkQuery, OWLCAT, NOTITYPE, OWLORD, ntSort, selOwlSortCategory == NOTITYPE ? " ]" : String.Empty);
                     body.WriteLine("</tr>");
 
                     body.WriteLine("<tr>");
@@ -746,7 +743,7 @@ function highlight_all_entries(v, formNum)
                     body.WriteLine("<td class='alarmMain' style='border-bottom:0px'><input id='{0}' type='checkbox' name='{0}'/><input id='{1}' type='checkbox' name='{1}'/><input id='{2}' type='checkbox' name='{2}'/><input id='{3}' type='checkbox' name='{3}'/><input id='{4}' type='checkbox' name='{4}'/></td>", UPNOTIEM1, UPNOTIEM2, UPNOTIEM3, UPNOTIEM4, UPNOTIEM5);
                     body.WriteLine("<td class='alarmMain' style='border-bottom:0px'><input id='{0}' type='checkbox' name='{0}'/><input id='{1}' type='checkbox' name='{1}'/></td>", UPNOTITR1, UPNOTITR2);
                     body.WriteLine("<td style='text-align:center; padding: 5px 5px 5px 5px;'><input size='2' type='text' name='{0}'/>&nbsp;min</td>", DELAY);
-                    body.WriteLine("<td style='text-align:center; padding: 5px 5px 5px 5px;'><select name='{0}'/>", REPAET);
+                    body.WriteLine("<td style='text-align:center; padding: 5px 5px 5px 5px;'><select name='{0}'/>", REPEAT);
                     body.WriteLine("<option value='{0}' selected >{0}</option>", "No repeat");
                     body.WriteLine("<option value='{0}'>{0}</option>", "10min");
                     body.WriteLine("<option value='{0}'>{0}</option>", "30min");
@@ -898,23 +895,22 @@ function highlight_all_entries(v, formNum)
                     body.WriteLine("<span style='cursor: pointer; cursor: hand; color: #00e;' onclick=\"highlight_all_entries(2, {0})\">Invert</span>", formNumber);
                     body.WriteLine("<table class='alarmMain' cellpadding=0 cellspacing=0>");
                     body.WriteLine("<tr><th style='text-align: center;'>&nbsp;</th>");
-                    string f;
-                    f = string.Format("{0}={1}&{2}={3}&{4}={5}&{6}={7}&{8}={9}", KEY, Util.UrlEncode(selSensorKey), LOC, selSensorLocation, OWLCAT, selOwlSortCategory, OWLORD, selOwlSortOrder, UPDATESECTION, FENTETOR);
+                    string linkQuery = string.Format("{0}={1}&{2}={3}&{4}={5}&{6}={7}&{8}={9}", KEY, Util.UrlEncode(selSensorKey), LOC, selSensorLocation, OWLCAT, selOwlSortCategory, OWLORD, selOwlSortOrder, UPDATESECTION, FENTETOR);
                     if (postedAlarms)
                     {
-                        body.WriteLine("<script>document.location = \"/alarms?{0}&{1}={2}&{3}={4}\";</script>", f, DIGICAT, selFentetorSortCategory, DIGIORD, selFentetorSortOrder);
-                        body.WriteLine("<META HTTP-EQUIV=\"Refresh\" CONTENT=\"0;URL=/alarms?{0}&{1}={2}&{3}={4}\">", f, DIGICAT, selFentetorSortCategory, DIGIORD, selFentetorSortOrder);
+                        body.WriteLine("<script>document.location = \"/alarms?{0}&{1}={2}&{3}={4}\";</script>", linkQuery, DIGICAT, selFentetorSortCategory, DIGIORD, selFentetorSortOrder);
+                        body.WriteLine("<META HTTP-EQUIV=\"Refresh\" CONTENT=\"0;URL=/alarms?{0}&{1}={2}&{3}={4}\">", linkQuery, DIGICAT, selFentetorSortCategory, DIGIORD, selFentetorSortOrder);
                     }
                     body.WriteLine("<th nowrap='nowrap' style='text-align: center;'>{0}<a href='/alarms?{1}&{2}={3}&{4}={5}'>Sensor</a>{6}</th>",
-                        selFentetorSortCategory == NAME ? "[ " : String.Empty, f, DIGICAT, NAME, DIGIORD, nSort, selFentetorSortCategory == NAME ? " ]" : String.Empty);
+                        selFentetorSortCategory == NAME ? "[ " : String.Empty, linkQuery, DIGICAT, NAME, DIGIORD, nSort, selFentetorSortCategory == NAME ? " ]" : String.Empty);
                     body.WriteLine("<th nowrap='nowrap' style='text-align: center;'>{0}<a href='/alarms?{1}&{2}={3}&{4}={5}'>Current Value</a>{6}</th>",
-                        selFentetorSortCategory == VALUE ? "[ " : String.Empty, f, DIGICAT, VALUE, DIGIORD, oSort, selFentetorSortCategory == VALUE ? " ]" : String.Empty);
+                        selFentetorSortCategory == VALUE ? "[ " : String.Empty, linkQuery, DIGICAT, VALUE, DIGIORD, oSort, selFentetorSortCategory == VALUE ? " ]" : String.Empty);
                     body.WriteLine("<th nowrap='nowrap' style='text-align: center;'>{0}<a href='/alarms?{1}&{2}={3}&{4}={5}'>Trip Type</a>{6}</th>",
-                        selFentetorSortCategory == TRIPTYPE ? "[ " : String.Empty, f, DIGICAT, TRIPTYPE, DIGIORD, tySort, selFentetorSortCategory == TRIPTYPE ? " ]" : String.Empty);
+                        selFentetorSortCategory == TRIPTYPE ? "[ " : String.Empty, linkQuery, DIGICAT, TRIPTYPE, DIGIORD, tySort, selFentetorSortCategory == TRIPTYPE ? " ]" : String.Empty);
                     body.WriteLine("<th nowrap='nowrap' style='text-align: center;'>{0}<a href='alarms?{1}&{2}={3}&{4}={5}'>Trip Limit</a>{6}</th>",
-                        selFentetorSortCategory == TRIPLIMIT ? "[ " : String.Empty, f, DIGICAT, TRIPLIMIT, DIGIORD, tlSort, selFentetorSortCategory == TRIPLIMIT ? " ]" : String.Empty);
+                        selFentetorSortCategory == TRIPLIMIT ? "[ " : String.Empty, linkQuery, DIGICAT, TRIPLIMIT, DIGIORD, tlSort, selFentetorSortCategory == TRIPLIMIT ? " ]" : String.Empty);
                     body.WriteLine("<th nowrap='nowrap' colspan='3' style='text-align: center;'>{0}<a href='/alarms?{1}&{2}={3}&{4}={5}'>Notifications</a>{6}<br/></th>",
-                        selFentetorSortCategory == NOTITYPE ? "[ " : String.Empty, f, DIGICAT, NOTITYPE, DIGIORD, ntSort, selFentetorSortCategory == NOTITYPE ? " ]" : String.Empty);
+                        selFentetorSortCategory == NOTITYPE ? "[ " : String.Empty, linkQuery, DIGICAT, NOTITYPE, DIGIORD, ntSort, selFentetorSortCategory == NOTITYPE ? " ]" : String.Empty);
                     body.WriteLine("</tr>");
 
                     // emit table rows

@@ -27,13 +27,13 @@ namespace GarroZo
 		public void WriteResponse(Dictionary<string, string> querystringParms, StreamWriter body)
 		{
 			bool ConfigChanged;
-			int temp, storedValue;
-			string rStr = null, tStr = null, cvStr = null, vcStr = null, cpStr = null;
+			int offset, storedValue;
+			string rStr = null, tStr = null, cvStr = null, vcStr = null, gmtOffsetStr = null;
 			string wcnStr = null, wpStr = null, wpsStr = null, dStr = null, emailStr = null;
-			string newCeStr = null, archAgeStr = null, sizeLimStr = null, logDirStr = null;
+			string eventLogAgeStr = null, archAgeStr = null, sizeLimStr = null, logDirStr = null;
 			string webCurrPW;
 			string webNewPW1, webNewPW2, controlNewPW1, controlNewPW2, viewNewPW1, viewNewPW2, MemoryModelChoice, valueHolder;
-			string updateCnxsStr = null, dirStr = null, camStr = null, ia = null;
+			string updateCnxsStr = null, dirStr = null, camStr = null, imageStr = null;
 			lock (typeof(WebpageConfig))
 			{
 				// Settings change only for the administrator; other realms keep the camera form the page leaves them, and a licence as on the licence page.
@@ -72,13 +72,13 @@ namespace GarroZo
 							// only change this value if something has actually changed
 							if (File.Exists(Util.InstallationDirectory + '\\' + querystringParms[IMAGE_DIR_PARM]))
 							{
-								ia = null;
+								imageStr = null;
 							}
 							else
 							{
-								ia = "Image file " + Util.InstallationDirectory + '\\' + querystringParms[IMAGE_DIR_PARM] + " does not exist.";
+								imageStr = "Image file " + Util.InstallationDirectory + '\\' + querystringParms[IMAGE_DIR_PARM] + " does not exist.";
 							}
-							if (string.IsNullOrEmpty(ia)) // if everything is fine, save it to the Config file.
+							if (string.IsNullOrEmpty(imageStr)) // if everything is fine, save it to the Config file.
 							{
 								Config.OverviewImagePath = newOverviewImgDirValue;
 							}
@@ -96,12 +96,12 @@ namespace GarroZo
 					}
 					else if (admin && querystringParms.ContainsKey("resetOverview"))
 					{
-						temp = 0;
+						offset = 0;
 						foreach (ClimateAddr c in ClimateAddr.ClimateAddrs)
 						{
-							c.overview_x = (temp % 500) + 100;
-							c.overview_y = 30 * (temp / 500) + 300;
-							temp += 100;
+							c.overview_x = (offset % 500) + 100;
+							c.overview_y = 30 * (offset / 500) + 300;
+							offset += 100;
 						}
 						ClimateAddr.SaveClimateAddrs();
 						Config.Draggable = 1;
@@ -276,8 +276,8 @@ namespace GarroZo
 					else if (admin && querystringParms.ContainsKey("gmtOffset"))
 					{
 						ConfigChanged = false;
-						cpStr = TimeKeeper.WebUpdateGMTOffset(querystringParms["gmtOffset"]);
-						if (cpStr == null)
+						gmtOffsetStr = TimeKeeper.WebUpdateGMTOffset(querystringParms["gmtOffset"]);
+						if (gmtOffsetStr == null)
 						{
 							ConfigChanged = true;
 						}
@@ -365,8 +365,8 @@ namespace GarroZo
 					else if (admin && querystringParms.ContainsKey(EVENT_LOG_ARCHIVE_AGE_PARM))
 					{
 						bool bNonRestartChange = false;
-						newCeStr = Config.ParseEventLogArchiveAge(querystringParms[EVENT_LOG_ARCHIVE_AGE_PARM], out storedValue);
-						if (null == newCeStr && storedValue != Config.EventLogArchiveAge)
+						eventLogAgeStr = Config.ParseEventLogArchiveAge(querystringParms[EVENT_LOG_ARCHIVE_AGE_PARM], out storedValue);
+						if (null == eventLogAgeStr && storedValue != Config.EventLogArchiveAge)
 						{
 							Config.EventLogArchiveAge = storedValue;
 							bNonRestartChange = true;
@@ -461,12 +461,12 @@ namespace GarroZo
 					}
 					else if (admin && querystringParms.ContainsKey("SMTP"))
 					{
-						bool tempchanged = false;
+						bool emailSettingsChanged = false;
 						string tempstr = querystringParms["SMTP"];
 						if (tempstr != Config.EmailSMTPServer)
 						{
 							Config.EmailSMTPServer = tempstr;
-							tempchanged = true;
+							emailSettingsChanged = true;
 						}
 
 						int tempint = 0;
@@ -483,55 +483,55 @@ namespace GarroZo
 						if (tempint != Config.EmailSMTPPort)
 						{
 							Config.EmailSMTPPort = tempint;
-							tempchanged = true;
+							emailSettingsChanged = true;
 						}
 						tempint = int.Parse(querystringParms["SSL"]);
 						if (tempint != Config.EmailSSLEnabled)
 						{
 							Config.EmailSSLEnabled = tempint;
-							tempchanged = true;
+							emailSettingsChanged = true;
 						}
 
 						tempstr = querystringParms["emailUser"];
 						if (tempstr != Config.EmailUsername)
 						{
 							Config.EmailUsername = tempstr;
-							tempchanged = true;
+							emailSettingsChanged = true;
 						}
 
 						tempstr = querystringParms["emailPass"];
 						if (!Util.StringIsMask(tempstr) && tempstr != Config.EmailPassword)
 						{
 							Config.EmailPassword = tempstr;
-							tempchanged = true;
+							emailSettingsChanged = true;
 						}
 
 						tempstr = querystringParms["dest1"];
 						if (tempstr != Config.EmailToAddress1)
 						{
 							Config.EmailToAddress1 = tempstr;
-							tempchanged = true;
+							emailSettingsChanged = true;
 						}
 
 						tempstr = querystringParms["dest2"];
 						if (tempstr != Config.EmailToAddress2)
 						{
 							Config.EmailToAddress2 = tempstr;
-							tempchanged = true;
+							emailSettingsChanged = true;
 						}
 
 						tempstr = querystringParms["dest3"];
 						if (tempstr != Config.EmailToAddress3)
 						{
 							Config.EmailToAddress3 = tempstr;
-							tempchanged = true;
+							emailSettingsChanged = true;
 						}
 
 						tempstr = querystringParms["title"];
 						if (tempstr != Config.EmailTitle)
 						{
 							Config.EmailTitle = tempstr;
-							tempchanged = true;
+							emailSettingsChanged = true;
 						}
 
 						if (Config.EmailVendor == 4) // others, fromaddress can be configured.
@@ -540,11 +540,11 @@ namespace GarroZo
 							if (tempstr != Config.EmailFromAddress)
 							{
 								Config.EmailFromAddress = tempstr;
-								tempchanged = true;
+								emailSettingsChanged = true;
 							}
 						}
 
-						if (tempchanged)
+						if (emailSettingsChanged)
 						{
 							Config.SaveConfigFile();
 						}
@@ -552,7 +552,7 @@ namespace GarroZo
 					else if (admin && querystringParms.ContainsKey("testemail")) // test email from here.
 					{
 						Thread testEmail = new Thread(this.SendTestEmail);	//Thread
-						testEmail.Name = String.Format("send a test email");  //naming it
+						testEmail.Name = "send a test email";  //naming it
 						testEmail.Start();
 					}
 					else if (admin && querystringParms.ContainsKey("emailalert"))
@@ -568,11 +568,9 @@ namespace GarroZo
 							Config.EmailAlert = false;
 						}
 
-						int nofmail = int.Parse(querystringParms["alertnumber"]);
-						Config.AlertNumber = nofmail;
+						Config.AlertNumber = int.Parse(querystringParms["alertnumber"]);
 
-						int alerttimespan = int.Parse(querystringParms["alerttimespan"]);
-						Config.AlertTimeSpan = alerttimespan;
+						Config.AlertTimeSpan = int.Parse(querystringParms["alerttimespan"]);
 
 						Config.SaveConfigFile();
 					}
@@ -686,9 +684,9 @@ namespace GarroZo
 			body.WriteLine("<tr>");
 			body.WriteLine("<td style='text-align: right;'>Offset from GMT/UTC:</td><td><input size='6' type=text name='gmtOffset' value='{0}'/></td><td>Format (+/-)hh:mm</td>", TimeKeeper.GMTOffsetString);
 			body.WriteLine("</tr>");
-			if ((cpStr != null))
+			if ((gmtOffsetStr != null))
 			{
-				body.WriteLine("<tr><td colspan=3 style='color: red; text-align: center;'>{0}</td></tr>", cpStr);
+				body.WriteLine("<tr><td colspan=3 style='color: red; text-align: center;'>{0}</td></tr>", gmtOffsetStr);
 			}
 			body.WriteLine("</table>");
 			body.WriteLine("<br>");
@@ -830,9 +828,9 @@ namespace GarroZo
 			body.WriteLine("<table>");
 			body.WriteLine("<tr><td style='font-weight: bold; text-align: left;' colspan=3>change the background image file (put your image in the directory and update)</td></tr>");
 			body.WriteLine("<tr><td style='text-align: right;'>{2}</td><td><input size='60' type=text name='{0}' value='{1}' /></tr>", IMAGE_DIR_PARM, WebUtility.HtmlEncode(Config.OverviewImagePath), Util.InstallationDirectory + '\\');
-			if (!string.IsNullOrEmpty(ia))
+			if (!string.IsNullOrEmpty(imageStr))
 			{
-				body.WriteLine("<tr><td colspan=4 style='color: red; text-align: center;'>{0}</td></tr>", WebUtility.HtmlEncode(ia));
+				body.WriteLine("<tr><td colspan=4 style='color: red; text-align: center;'>{0}</td></tr>", WebUtility.HtmlEncode(imageStr));
 			}
 			body.WriteLine("</table>");
 			body.WriteLine("<br>");
@@ -979,9 +977,9 @@ namespace GarroZo
 				Config.EventLogArchiveAge,
 				Config.EventLogArchiveAgeLowerBound, Config.EventLogArchiveAgeUpperBound);
 			body.WriteLine("</tr>");
-			if (null != newCeStr)
+			if (null != eventLogAgeStr)
 			{
-				body.WriteLine("<tr><td colspan=3 style='color: red; text-align: center;'>{0}</td></tr>", newCeStr);
+				body.WriteLine("<tr><td colspan=3 style='color: red; text-align: center;'>{0}</td></tr>", eventLogAgeStr);
 			}
 
 			body.WriteLine("<tr>");

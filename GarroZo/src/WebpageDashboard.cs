@@ -193,10 +193,10 @@ namespace GarroZo {
 				snapshot = address.Xml.LastSnapshot;
 				highestAlarmState = ClimateXml.AlarmState.Clear;
 
-				var AnyErrors = new System.Collections.Generic.List<ClimateXml.SensorSnapshot>();
+				var clearSensors = new System.Collections.Generic.List<ClimateXml.SensorSnapshot>();
 				var NearTrips = new System.Collections.Generic.List<ClimateXml.SensorSnapshot>();
 				var Trips = new System.Collections.Generic.List<ClimateXml.SensorSnapshot>();
-				var AllSensors = new System.Collections.Generic.List<ClimateXml.SensorSnapshot>();
+				var allSensorsList = new System.Collections.Generic.List<ClimateXml.SensorSnapshot>();
 
 				if (snapshot == null)
 					dataState = ServerDataState.NotContacted;
@@ -218,7 +218,7 @@ namespace GarroZo {
 								if (Config.TemperatureUnit == 3 && ((sens.Key.ToLower().Contains("tempf") && snapshot.TemperatureUnit == "C") || (sens.Key.ToLower().Contains("tempc") && snapshot.TemperatureUnit == "F")))
 									continue;
 								var state = sens.Value.State;
-								AllSensors.Add(sens.Value);
+								allSensorsList.Add(sens.Value);
 								// This relies on AlarmState values rising with severity.
 								if (state > highestAlarmState)
 									highestAlarmState = state;
@@ -227,13 +227,13 @@ namespace GarroZo {
 								else if (state == ClimateXml.AlarmState.NearTrip)
 									NearTrips.Add(sens.Value);
 								else
-									AnyErrors.Add(sens.Value);
+									clearSensors.Add(sens.Value);
 							}
 						}
 					}
 				}
 
-				allSensors = AllSensors.ToArray();
+				allSensors = allSensorsList.ToArray();
 			}
 
 			#region Properties
@@ -288,11 +288,11 @@ namespace GarroZo {
 		}
 
 		/// <summary>
-		/// showAlarms receives the "show normals" setting. When it is false, the header is coloured
+		/// showNormals is the "show normals" setting. When it is false, the header is coloured
 		/// and only Trip and NearTrip rows are listed. When it is true, the header is plain and
 		/// every row is listed.
 		/// </summary>
-		private static void EmitDashboardBlock(Dashboard TheDashboard, System.IO.StreamWriter body, bool showCameras, bool showAlarms) {
+		private static void EmitDashboardBlock(Dashboard TheDashboard, System.IO.StreamWriter body, bool showCameras, bool showNormals) {
 			string Color;
 			// The gray placeholder is kept when the server is not OK or no camera has an image
 			// file.
@@ -354,7 +354,7 @@ namespace GarroZo {
 			}
 
 			body.WriteLine("<td style='vertical-align: top; text-align: center;' width='{0}'>", imageWidth);
-			body.WriteLine("<div style='{3}'><a href='{2}' style='text-decoration: none; color: rgb(0, 0, 0);'><div style='font-size: 115%; font-weight: bold;'>{0}<br /><i style='font-size: 85%; font-weight: normal;'>{1}</i></div></a></div>", Html(Label[0]), Html(Label[1]), Html(TheDashboard.Address.WebURI), showAlarms ? "" : "background-color: rgb(" + Color + "); border: 1px solid black;");
+			body.WriteLine("<div style='{3}'><a href='{2}' style='text-decoration: none; color: rgb(0, 0, 0);'><div style='font-size: 115%; font-weight: bold;'>{0}<br /><i style='font-size: 85%; font-weight: normal;'>{1}</i></div></a></div>", Html(Label[0]), Html(Label[1]), Html(TheDashboard.Address.WebURI), showNormals ? "" : "background-color: rgb(" + Color + "); border: 1px solid black;");
 			if (showCameras)
 				body.WriteLine("<div><a href='{0}'><img src='{1}' style='border: 1px solid black; margin-top: 5px;' width='{2}' height='{3}' id='{4}' /></a></div>", Html(TheDashboard.Address.WebURI), Html(URI), imageWidth, imageHeight, "img" + TheDashboard.ImageId);
 
@@ -374,7 +374,7 @@ namespace GarroZo {
 			}
 			// With normals hidden, a block whose worst reading is only NearTrip gets the empty
 			// table instead.
-			if (showAlarms || anyTrip) {
+			if (showNormals || anyTrip) {
 				// The width of 242 is the 240-pixel image plus its 1-pixel border on each side.
 				body.WriteLine("<table border='0' cellspacing='0' cellpadding='5' style='border: 1px solid black; margin-top: 5px;' width='{0}'>", imageWidth + 2);
 				foreach (var sens in TheDashboard.AllSensors) {
@@ -398,7 +398,7 @@ namespace GarroZo {
 						rowcolor = "255, 250, 205"; // yellow
 					}
 					else {
-						if (!showAlarms)
+						if (!showNormals)
 							continue;
 						rowcolor = "144, 238, 144"; // green
 					}

@@ -149,9 +149,9 @@ namespace GarroZo
             
             body.WriteLine("</div></form>");
 
-            List<Overview> niceList = new List<Overview>();
+            List<Overview> alarmList = new List<Overview>();
             List<Overview> errorList = new List<Overview>();
-            List<Overview> unavList = new List<Overview>();
+            List<Overview> normalList = new List<Overview>();
 
             int currentOrder = 0;
 
@@ -203,11 +203,11 @@ namespace GarroZo
                 }
                 else if (overview.DataState == Overview.ServerDataState.NotContacted || overview.HighestAlarmState == AlarmState.Clear)
                 {
-                    unavList.Add(overview);
+                    normalList.Add(overview);
                 }                
                 else
                 {
-                    niceList.Add(overview);
+                    alarmList.Add(overview);
                 }
             }
 
@@ -241,7 +241,7 @@ namespace GarroZo
                 {
                     string ds = (Config.Draggable == 1 ? "" : "cursor:default;");
 
-                        foreach (Overview o in niceList)
+                        foreach (Overview o in alarmList)
                         {
                             ClimateAddr ca = o.Address;
 
@@ -285,7 +285,7 @@ namespace GarroZo
                             }
                         }
 
-                        foreach (Overview o in unavList)
+                        foreach (Overview o in normalList)
                         {
                             ClimateAddr ca = o.Address;
 
@@ -833,7 +833,7 @@ function OnMouseUp(e)
 
                                 allSensorsList.Add(ss.Value);                                
 
-                                if ((int)state > (int)highestAlarmState)
+                                if (state > highestAlarmState)
                                     highestAlarmState = state;
 
                                 if (state == AlarmState.Trip)
