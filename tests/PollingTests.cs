@@ -199,7 +199,7 @@ namespace Tests
 				foreach (string password in new[] { "secret", Util.MaskAstring("secret") })
 					Details(addr, "methodPost", "", "editPort", addr.WebPort.ToString(), "editType", "HTTP", "editUser", "admin", "editPass", password, "editDesc", "Edited 9");
 				Assert.Equal("secret", addr.Password);
-				Assert.Contains("description=\"Edited 9\" selEmail=\"True\" Username=\"" + Util.ByteArrayToHexString("admin") + "\"", ServersXml);
+				Assert.Contains("description=\"Edited 9\" selEmail=\"True\" Username=\"" + Util.StringToHexString("admin") + "\"", ServersXml);
 				Details(addr, "methodPost", "", "Realm", "1", "editPort", addr.WebPort.ToString(), "editType", "HTTP", "editUser", "admin", "editPass", "secret", "editDesc", "Viewer");
 				Assert.Equal("Edited 9", addr.Description);
 

@@ -74,8 +74,7 @@ namespace GarroZo
                     foreach(CameraAddr cam in addrList)
 				        if (cam.Id == TheId)
                         {
-					        result = cam;
-                            return result;
+                            return cam;
 				        }
                 result = null;
 			}
@@ -378,7 +377,7 @@ namespace GarroZo
 			return buf.ToString();
 		}
 
-		public static string ByteArrayToHexString(string input)
+		public static string StringToHexString(string input)
 		{
 			char[] values = input.ToCharArray();
 			StringBuilder hex = new StringBuilder();
@@ -392,7 +391,7 @@ namespace GarroZo
 			return hex.ToString();
 		}
 
-		public static string HexStringToByteArray(string Hex)
+		public static string HexStringToString(string Hex)
 		{
 			Hex = Hex.Substring(1);
 
@@ -432,8 +431,8 @@ namespace GarroZo
 							!String.IsNullOrEmpty(addr.HostName) 
 							? addr.HostName : addr.HostIPAddress);
 						writer.WriteAttributeString("ImageUrl", addr.ImageURI);
-						writer.WriteAttributeString("Username", Util.ByteArrayToHexString(addr.Username));
-						writer.WriteAttributeString("Password", Util.ByteArrayToHexString(addr.Password));
+						writer.WriteAttributeString("Username", Util.StringToHexString(addr.Username));
+						writer.WriteAttributeString("Password", Util.StringToHexString(addr.Password));
 						writer.WriteEndElement();
 					}
 					writer.WriteEndElement();
@@ -469,8 +468,8 @@ namespace GarroZo
 							string	imageUrl	= reader.GetAttribute("ImageUrl");
 							string	un			= String.Empty;
 							string	pw			= String.Empty;							
-							un = CameraAddr.HexStringToByteArray(reader.GetAttribute("Username"));
-							pw = CameraAddr.HexStringToByteArray(reader.GetAttribute("Password"));
+							un = CameraAddr.HexStringToString(reader.GetAttribute("Username"));
+							pw = CameraAddr.HexStringToString(reader.GetAttribute("Password"));
 							
 							try {
 								if (address == ipaddress || hostname == address) {

@@ -92,7 +92,7 @@ namespace GarroZo
 
 			public static void SerializeToStream(Stream TheStream, CameraSnapshot TheSnapshot)
 			{
-				TheStream.WriteByte((byte)(int)TheSnapshot.state);
+				TheStream.WriteByte((byte)TheSnapshot.state);
 				RawDateTime.SerializeToStream(TheStream, TheSnapshot.fetchTime);
 				RawInt.SerializeToStream(TheStream, TheSnapshot.timeout);
 				RawString.SerializeToStream(TheStream, TheSnapshot.errorMsg);
@@ -122,7 +122,7 @@ namespace GarroZo
 				return snapshot;
 			}
 
-			public static CameraSnapshot GetNewSnapshot(CameraAddr TheAddress, int TheTimeout,int count)
+			public static CameraSnapshot GetNewSnapshot(CameraAddr TheAddress, int TheTimeout,int TheAttempt)
 			{
 				CameraSnapshot snapshot = new CameraSnapshot();
 				snapshot.state = CameraState.Unknown;
@@ -139,7 +139,7 @@ namespace GarroZo
 
 					HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
 
-					if (TheAddress.HasLoginInfo && count == 0)
+					if (TheAddress.HasLoginInfo && TheAttempt == 0)
 					{
 						CredentialCache myCredentialCache = new CredentialCache();
 						myCredentialCache.Add(uri, "Basic", new NetworkCredential(TheAddress.Username, TheAddress.Password));
@@ -147,7 +147,7 @@ namespace GarroZo
 						request.Credentials = myCredentialCache;
 					}
 
-					if(TheAddress.HasLoginInfo && count == 1)
+					if(TheAddress.HasLoginInfo && TheAttempt == 1)
 					{
 						string usernamePassword = string.Format("{0}:{1}", TheAddress.Username, TheAddress.Password);
 
@@ -189,18 +189,18 @@ namespace GarroZo
 						{
 							//if we don't know length, read the data byte-by-byte and add it to
 							//an ArrayList
-							ArrayList tgt = new ArrayList();
-							int tmp;
+							ArrayList bytes = new ArrayList();
+							int nextByte;
 							do
 							{
-								tmp = stream.ReadByte();
-								if (tmp != -1)
-									tgt.Add((byte)tmp);
+								nextByte = stream.ReadByte();
+								if (nextByte != -1)
+									bytes.Add((byte)nextByte);
 							}
-							while (tmp != -1);
+							while (nextByte != -1);
 
 							//copy the ArrayList data over to snapshot.image
-							snapshot.image = (byte[])tgt.ToArray(typeof(byte));
+							snapshot.image = (byte[])bytes.ToArray(typeof(byte));
 						}
 						response.Close();
 						snapshot.state = CameraState.OK;
@@ -595,7 +595,7 @@ namespace GarroZo
 
 		public CameraSnapshot[] GetSampledSnapshotRange(DateTime TheStartTimeUTC, DateTime TheEndTimeUTC, int SampleCount)
 		{
-			CameraSnapshot[] array = new CameraSnapshot[0];
+			CameraSnapshot[] noSnapshots = new CameraSnapshot[0];
 
 			lock (this)
 			{
@@ -605,13 +605,13 @@ namespace GarroZo
 				try
 				{
 					if (recordCount == 0)
-						return array;
+						return noSnapshots;
 
 					if (SampleCount <= 0)
-						return array;
+						return noSnapshots;
 
 					if (TheStartTimeUTC.CompareTo(TheEndTimeUTC) > 0)
-						return array;
+						return noSnapshots;
 
 					timeFile = File.Open(PrimaryTimeIndexFile, FileMode.Open);
 
@@ -653,7 +653,7 @@ namespace GarroZo
 					if (startPos == -1)
 					{
 						timeFile.Close();
-						return array;
+						return noSnapshots;
 					}
 
 					// binary search for ending time
@@ -689,7 +689,7 @@ namespace GarroZo
 					if (endPos == -1 || endInd < startInd)
 					{
 						timeFile.Close();
-						return array;
+						return noSnapshots;
 					}
 
 					// now we know the exact indices to sample
@@ -709,14 +709,14 @@ namespace GarroZo
 							indices[i] = startInd + (int)Math.Floor(sampleStep * i);
 					}
 
-					ArrayList arrList = new ArrayList();
+					ArrayList snapshots = new ArrayList();
 					int last = -1;
 					asmFile = File.Open(PrimaryAssemblyFile, FileMode.Open);
 					for (int i = 0; i < indices.Length; ++i)
 					{
 						if (indices[i] == last)
 						{
-							arrList.Add(arrList[arrList.Count - 1]);
+							snapshots.Add(snapshots[snapshots.Count - 1]);
 						}
 						else
 						{
@@ -726,7 +726,7 @@ namespace GarroZo
 							int offset = RawInt.DeserializeFromStream(timeFile);
 
 							asmFile.Position = offset;
-							arrList.Add(CameraSnapshot.DeserializeFromStream(asmFile));
+							snapshots.Add(CameraSnapshot.DeserializeFromStream(asmFile));
 
 							last = indices[i];
 						}
@@ -734,7 +734,7 @@ namespace GarroZo
 
 					timeFile.Close();
 					asmFile.Close();
-					return (CameraSnapshot[])arrList.ToArray(typeof(CameraSnapshot));
+					return (CameraSnapshot[])snapshots.ToArray(typeof(CameraSnapshot));
 				}
 				catch (Exception e)
 				{
@@ -747,7 +747,7 @@ namespace GarroZo
 				}
 			}
 
-			return array;
+			return noSnapshots;
 		}
 
 		public CameraSnapshot GetSnapshotByTimeUTC(DateTime TheTimeUTC)
@@ -760,7 +760,7 @@ namespace GarroZo
 
 		public CameraSnapshot[] GetSnapshotRange(DateTime TheStartTimeUTC, DateTime TheEndTimeUTC)
 		{
-			CameraSnapshot[] array = new CameraSnapshot[0];
+			CameraSnapshot[] noSnapshots = new CameraSnapshot[0];
 
 			lock (this)
 			{
@@ -769,10 +769,10 @@ namespace GarroZo
 				try
 				{
 					if (recordCount == 0)
-						return array;
+						return noSnapshots;
 
 					if (TheStartTimeUTC.CompareTo(TheEndTimeUTC) > 0)
-						return array;
+						return noSnapshots;
 
 					stream = File.Open(PrimaryTimeIndexFile, FileMode.Open);
 
@@ -810,7 +810,7 @@ namespace GarroZo
 					if (startPos == -1)
 					{
 						stream.Close();
-						return array;
+						return noSnapshots;
 					}
 
 					// binary search for ending time
@@ -844,19 +844,19 @@ namespace GarroZo
 					if (endPos == -1)
 					{
 						stream.Close();
-						return array;
+						return noSnapshots;
 					}
 
 					stream.Close();
 
 					stream = File.Open(PrimaryAssemblyFile, FileMode.Open);
 					stream.Position = startPos;
-					ArrayList arrList = new ArrayList();
+					ArrayList snapshots = new ArrayList();
 					while(stream.Position <= endPos)
-						arrList.Add(CameraSnapshot.DeserializeFromStream(stream));
+						snapshots.Add(CameraSnapshot.DeserializeFromStream(stream));
 					stream.Close();
 
-					return (CameraSnapshot[])arrList.ToArray(typeof(CameraSnapshot));
+					return (CameraSnapshot[])snapshots.ToArray(typeof(CameraSnapshot));
 				}
 				catch (Exception e)
 				{
@@ -869,7 +869,7 @@ namespace GarroZo
 				}
 			}
 		
-			return array;
+			return noSnapshots;
 		}
 
 		public int Update(int TheTimeout)

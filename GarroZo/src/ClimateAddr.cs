@@ -67,13 +67,13 @@ namespace GarroZo
             return selEmail;
         }
 
-        public void SetSelGraphStatus(bool flag)
+        public void SetSelGraphStatus(bool TheStatus)
         {
-            selGraph = flag;
+            selGraph = TheStatus;
         }
-        public void SetSelEmailStatus(bool flag)
+        public void SetSelEmailStatus(bool TheStatus)
         {
-            selEmail = flag;
+            selEmail = TheStatus;
         }
 		public string WebURI {
 			get { 
@@ -455,7 +455,7 @@ namespace GarroZo
 
                             attribute = textReader.GetAttribute("Username");
                             if (attribute != null)
-                                username = Util.HexStringToByteArray(attribute);
+                                username = Util.HexStringToString(attribute);
                             else
                             {
                                 attribute = textReader.GetAttribute("username");
@@ -465,7 +465,7 @@ namespace GarroZo
 
                             attribute = textReader.GetAttribute("Password");
                             if (attribute != null)
-                                password = Util.HexStringToByteArray(attribute);
+                                password = Util.HexStringToString(attribute);
                             else
                             {
                                 attribute = textReader.GetAttribute("password");
@@ -522,8 +522,8 @@ namespace GarroZo
                         textWriter.WriteAttributeString("port", addr.WebPort.ToString());
                         textWriter.WriteAttributeString("description", addr.Description);
                         textWriter.WriteAttributeString("selEmail", addr.GetSelEmailStatus().ToString());
-                        textWriter.WriteAttributeString("Username", Util.ByteArrayToHexString(addr.Username));
-                        textWriter.WriteAttributeString("Password", Util.ByteArrayToHexString(addr.Password));
+                        textWriter.WriteAttributeString("Username", Util.StringToHexString(addr.Username));
+                        textWriter.WriteAttributeString("Password", Util.StringToHexString(addr.Password));
                         textWriter.WriteAttributeString("left", addr.overview_x.ToString());
                         textWriter.WriteAttributeString("top", addr.overview_y.ToString());
                         textWriter.WriteEndElement();
@@ -598,13 +598,13 @@ namespace GarroZo
                 {
                     Thread.Sleep(100);
 
-                    ArrayList addrList = ClimateAddr.AddrListCopy;
-                    addrList.Sort(new RefreshComparer());
+                    ArrayList sortedAddrs = ClimateAddr.AddrListCopy;
+                    sortedAddrs.Sort(new RefreshComparer());
 
-                    if (addrList.Count == 0)
+                    if (sortedAddrs.Count == 0)
                         continue;
 
-                    ClimateAddr addr = (ClimateAddr)addrList[0];
+                    ClimateAddr addr = (ClimateAddr)sortedAddrs[0];
 
                     int timeout = refreshPeriod;
                     ClimateState state = addr.State;

@@ -1070,8 +1070,8 @@ namespace GarroZo
                     configWriter.WriteAttributeString("emailSSLEnabled", EmailSSLEnabled.ToString());
                     configWriter.WriteAttributeString("emailUsername", EmailUsername);
                     // Stored hex-encoded. LoadConfigFile decodes it with
-                    // Util.HexStringToByteArray, so the two must change together.
-                    configWriter.WriteAttributeString("emailPassword", Util.ByteArrayToHexString(EmailPassword));
+                    // Util.HexStringToString, so the two must change together.
+                    configWriter.WriteAttributeString("emailPassword", Util.StringToHexString(EmailPassword));
                     // When null, the attribute is omitted, and the loader then reads it back as
                     // null.
                     if (EmailFromAddress != null)
@@ -1331,7 +1331,7 @@ namespace GarroZo
                                 EmailSMTPPort = Int32.Parse(configReader.GetAttribute("emailSMTPPort"));
                                 EmailSSLEnabled = Int32.Parse(configReader.GetAttribute("emailSSLEnabled"));
                                 EmailUsername = configReader.GetAttribute("emailUsername");
-                                EmailPassword = Util.HexStringToByteArray(configReader.GetAttribute("emailPassword"));
+                                EmailPassword = Util.HexStringToString(configReader.GetAttribute("emailPassword"));
                                 EmailFromAddress = configReader.GetAttribute("emailFromAddress");
                                 EmailToAddress1 = configReader.GetAttribute("emailToAddress1");
                                 EmailToAddress2 = configReader.GetAttribute("emailToAddress2");

@@ -235,9 +235,9 @@ namespace GarroZo
 
 			// testCode
 			ASCIIEncoding encoder = new ASCIIEncoding();
-			string temp;
-			temp = encoder.GetString(buf);
-			Match match = Regex.Match(temp,Code);
+			string reply;
+			reply = encoder.GetString(buf);
+			Match match = Regex.Match(reply,Code);
 
 			if (!match.Success)
 				return false;
@@ -415,19 +415,19 @@ namespace GarroZo
 		private void Pasv()
 		{
 			byte[] pasvBuff;
-			string returnVal = "";
+			string pasvReply = "";
 			try
 			{
 				SendMsg(commSock, msgPasvStr);
 				RecvData(commSock, out pasvBuff, 64);
 
 				// 227 Entering Passive Mode (127,0,0,1,x,y)
-				returnVal = new ASCIIEncoding().GetString(pasvBuff);
+				pasvReply = new ASCIIEncoding().GetString(pasvBuff);
 
 				// We get back in string format a.b.c.d,x,y where a.b.c.d is IP address
 				// and x and y are the server's port number. Port number is given by
 				// X*256+Y.
-				Match match = Regex.Match(returnVal, @"(\d{1,3},\s*){4}(\d{1,3})\s*,(\d{1,3})");
+				Match match = Regex.Match(pasvReply, @"(\d{1,3},\s*){4}(\d{1,3})\s*,(\d{1,3})");
 
 				// Worked: "(127,0,0,1,4,21)" gives 4 * 256 + 21 = 1045. The host address in the
 				// reply is not used; the data connection always goes to theAddress.
@@ -439,7 +439,7 @@ namespace GarroZo
 				}
 				else
 				{
-					throw new Exception(string.Format("Invalid PASV response: {0}",returnVal));
+					throw new Exception(string.Format("Invalid PASV response: {0}",pasvReply));
 				}
 			
 				// set up sendsocket
@@ -668,9 +668,7 @@ namespace GarroZo
 
 		public string GetTag(bool isFentetor)
 		{
-			string tagStr = string.Empty;
-
-			return tagStr;
+			return string.Empty;
 		}
 
 		// Upload Handler
@@ -728,7 +726,7 @@ namespace GarroZo
 				// caller's variable while the loop runs.
 				SendData(ourSock, Buffer, chunkSize, i * chunkSize);
 				// set a counter here for incremental progress monitoring
-				PercentCompleted = Convert.ToDouble(Convert.ToDouble((i + 1) * chunkSize) / Convert.ToDouble(Buffer.Length) * 100);
+				PercentCompleted = Convert.ToDouble((i + 1) * chunkSize) / Convert.ToDouble(Buffer.Length) * 100;
 			}
 			if (remainder > 0)
 			{

@@ -203,14 +203,14 @@ namespace GarroZo
         /// The hex form servers.xml, cameras.xml and config.xml keep credentials in: CameraAddr's,
         /// with null taken as empty.
         /// </summary>
-        public static string ByteArrayToHexString(string text)
+        public static string StringToHexString(string text)
         {
-            return CameraAddr.ByteArrayToHexString(text ?? String.Empty);
+            return CameraAddr.StringToHexString(text ?? String.Empty);
         }
 
-        public static string HexStringToByteArray(string hex)
+        public static string HexStringToString(string hex)
         {
-            return String.IsNullOrEmpty(hex) ? String.Empty : CameraAddr.HexStringToByteArray(hex);
+            return String.IsNullOrEmpty(hex) ? String.Empty : CameraAddr.HexStringToString(hex);
         }
 
         private const char maskChar = '*';

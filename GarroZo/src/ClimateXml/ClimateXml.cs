@@ -168,67 +168,50 @@ namespace GarroZo.ClimateXml
 
         public int GetFirstSnapshotId()
         {
-            int tmp;
             lock(this)
             {
-                tmp = _dataStore.GetFirstSnapshotId();
+                return _dataStore.GetFirstSnapshotId();
             }
-
-            return tmp;
         }
 
         public int GetLastSnapshotId()
         {
-            int tmp;
             lock(this)
             {
-                tmp = _dataStore.GetLastSnapshotId();
+                return _dataStore.GetLastSnapshotId();
             }
-
-            return tmp;
         }
 
         public int GetPrevSnapshotId(int TheId)
         {
-            int tmp;
             lock(this)
             {
-                tmp = _dataStore.GetPrevSnapshotId(TheId);
+                return _dataStore.GetPrevSnapshotId(TheId);
             }
-
-            return tmp;
         }
 
         public int GetNextSnapshotId(int TheId)
         {
-            int tmp;
             lock(this)
             {
-                tmp = _dataStore.GetNextSnapshotId(TheId);
+                return _dataStore.GetNextSnapshotId(TheId);
             }
-            return tmp;
         }
 
         public ServerSnapshot GetSnapshotById(int TheId)
         {
-            ServerSnapshot tmp;
             lock (this)
             {
-                tmp = _dataStore.GetSnapshotById(TheId);
+                return _dataStore.GetSnapshotById(TheId);
             }
-
-            return tmp;
         }
 
         public int GetClosestIdByTimeStamp(DateTime timeStamp)
         {
-            int tmp;
             lock(this)
             {
-                tmp = _dataStore.GetClosestIdByTimeStamp(timeStamp);
+                return _dataStore.GetClosestIdByTimeStamp(timeStamp);
             }
-
-            return tmp;
         }
 
         public void StreamSensorData(System.IO.StreamWriter TheStreamWriter, int TheStartId, int TheEndId)
@@ -272,14 +255,10 @@ namespace GarroZo.ClimateXml
         {
             get
             {
-                int tmp;
-
                 lock(this)
                 {
-                    tmp = _dataStore.GetRecordCount();
+                    return _dataStore.GetRecordCount();
                 }
-                
-                return tmp;
             }
         }
 

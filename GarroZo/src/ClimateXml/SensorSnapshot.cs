@@ -56,7 +56,7 @@ namespace GarroZo.ClimateXml
                 // Later alarms are not looked at.
                 foreach( var alarm in Alarms )
                 {
-                    if (alarm.State > 0)
+                    if (alarm.State > AlarmState.Clear)
                         return alarm.State;
                 }
                 return AlarmState.Clear;

@@ -9,7 +9,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using IxriLix = GarroZo.ClimateXml.IxriLix;
 using OwlXml = GarroZo.ClimateXml.OwlXml;
-using Logging = GarroZo.Logging.Logger;
 using LogLevel = GarroZo.Logging.LogLevel;
 
 namespace GarroZo.ClimateXml
@@ -123,11 +122,9 @@ namespace GarroZo.ClimateXml
             }
             else // OK
             {
-                string sourceAddress;
                 try
                 {
-                    sourceAddress = TheAddress.WebURI;
-                    DeserializeXml(snapshot, xmlData, sourceAddress);
+                    DeserializeXml(snapshot, xmlData, TheAddress.WebURI);
                 }
                 catch (Exception ex)
                 {
@@ -315,14 +312,14 @@ namespace GarroZo.ClimateXml
                         }
                     }
                 }
-                int id           = Util.TryParseInt(serverAlarm.alarmnum, 0);
+                int alarmNumber  = Util.TryParseInt(serverAlarm.alarmnum, 0);
                 if (!devices[serverAlarm.deviceid].Sensors.ContainsKey(serverAlarm.field))
                     continue;
                 var sensor       = devices[serverAlarm.deviceid].Sensors[serverAlarm.field];
                 double limit     = Util.TryParseDouble(serverAlarm.limit, 0.0);
                 LimitType ltype  = Util.ParseLimitType(serverAlarm.limtype);
                 AlarmState state;
-                string status = serverAlarm.status.ToString().ToLower();
+                string status = serverAlarm.status.ToLower();
                 if (status == "clear" || status == "untripped")
                     state = AlarmState.Clear;
                 else if (status == "tripped" || status == "trip" || status == "alarm" || status == "alarmed")
@@ -330,7 +327,7 @@ namespace GarroZo.ClimateXml
                 else
                     state = Util.DetermineTripState(ltype, limit, sensor, false);
 
-                sensor.AddAlarm(new AlarmEntity(id, serverAlarm.deviceid, 
+                sensor.AddAlarm(new AlarmEntity(alarmNumber, serverAlarm.deviceid, 
                     serverAlarm.field, ltype, limit, 
                     state, Util.ExtractNotifications(serverAlarm), ""));
             }
@@ -386,62 +383,62 @@ namespace GarroZo.ClimateXml
             {
                 var indexList = new List<int>();
 
-                foreach (OwlXml.serverDevicesDeviceField dev in serverDevicesDeviceField)
+                foreach (OwlXml.serverDevicesDeviceField sensorField in serverDevicesDeviceField)
                 {
-                    if (dev.order == null)
+                    if (sensorField.order == null)
                         break; // <field> and <order> go hand in hand so if there is no order we break
-                    else if (int.Parse(dev.order) >= 0)
+                    else if (int.Parse(sensorField.order) >= 0)
                     {
                         useIndexField = true;
-                        if (!indexList.Contains(int.Parse(dev.order)))
-                            indexList.Add(int.Parse(dev.order));
+                        if (!indexList.Contains(int.Parse(sensorField.order)))
+                            indexList.Add(int.Parse(sensorField.order));
                     }
                 }
                 
                 if (!useIndexField)
                 {
-                    foreach (OwlXml.serverDevicesDeviceField dev in serverDevicesDeviceField)
+                    foreach (OwlXml.serverDevicesDeviceField sensorField in serverDevicesDeviceField)
                     {
                         if (parentDevice.ParentServer.ConsoleID.Contains("bb")) // is this a big blue?
                         {
                             if (parentDevice.ParentServer.TemperatureUnit == "F")
                             {
-                                if (dev.key == "Temp")
+                                if (sensorField.key == "Temp")
                                 {
-                                    dev.key = "TempF";
+                                    sensorField.key = "TempF";
                                 }
-                                else if (dev.key == "Dewpt")
+                                else if (sensorField.key == "Dewpt")
                                 {
-                                    dev.key = "DewPtF";
+                                    sensorField.key = "DewPtF";
                                 }
                             }
                             else if (parentDevice.ParentServer.TemperatureUnit == "C")
                             {
-                                if (dev.key == "Temp")
+                                if (sensorField.key == "Temp")
                                 {
-                                    dev.key = "TempC";
+                                    sensorField.key = "TempC";
                                 }
-                                else if (dev.key == "Dewpt")
+                                else if (sensorField.key == "Dewpt")
                                 {
-                                    dev.key = "DewPtC";
+                                    sensorField.key = "DewPtC";
                                 }
                             }
                         }
 
-                        var sensorEntity = new SensorEntity(parentDevice, sensorCount++, dev.key, dev.value, 
-                            dev.niceName, dev.min, dev.max, dev.type, true );
-                        if ((parentDevice.ParentServer.Company.Contains("Pelletro")) && ((dev.key == "PressDiff") ||
-                                (dev.key == "PressErr") || (dev.key == "SetPoint") || (dev.key == "RpmFanA") ||
-                                (dev.key == "RpmFanB") || (dev.key == "CFM") || (dev.key == "MCH") || (dev.key == "DewPtC") ||
-                                (dev.key == "DewPtF") || (dev.key == "TempCreturnA") || (dev.key == "TempFreturnA") ||
-                                (dev.key == "TempCreturnB") || (dev.key == "TempFreturnB") || (dev.key == "CapacityA") ||
-                                (dev.key == "CapacityB")))
+                        var sensorEntity = new SensorEntity(parentDevice, sensorCount++, sensorField.key, sensorField.value, 
+                            sensorField.niceName, sensorField.min, sensorField.max, sensorField.type, true );
+                        if ((parentDevice.ParentServer.Company.Contains("Pelletro")) && ((sensorField.key == "PressDiff") ||
+                                (sensorField.key == "PressErr") || (sensorField.key == "SetPoint") || (sensorField.key == "RpmFanA") ||
+                                (sensorField.key == "RpmFanB") || (sensorField.key == "CFM") || (sensorField.key == "MCH") || (sensorField.key == "DewPtC") ||
+                                (sensorField.key == "DewPtF") || (sensorField.key == "TempCreturnA") || (sensorField.key == "TempFreturnA") ||
+                                (sensorField.key == "TempCreturnB") || (sensorField.key == "TempFreturnB") || (sensorField.key == "CapacityA") ||
+                                (sensorField.key == "CapacityB")))
                         {
 
                             // CoolSys should no enter a sensor - UBIWatchDog1.0 will orver write type to 0 for these sensors 
                             // so the only way to injext them is to inject, thier temperature equivelants
                         }
-                        else if ((dev.type != "0") || (dev.key == "TempF") || (dev.key == "TempC") || (dev.key == "DewPtC") || (dev.key == "DewPtF"))
+                        else if ((sensorField.type != "0") || (sensorField.key == "TempF") || (sensorField.key == "TempC") || (sensorField.key == "DewPtC") || (sensorField.key == "DewPtF"))
                         {
                             var sensorSnapshot = new SensorSnapshot( sensorEntity );
                             sensorSnapshot.Order = -1;
@@ -454,50 +451,50 @@ namespace GarroZo.ClimateXml
                     indexList.Sort();
                     foreach (int index in indexList)
                     {
-                        foreach (OwlXml.serverDevicesDeviceField dev in serverDevicesDeviceField)
+                        foreach (OwlXml.serverDevicesDeviceField sensorField in serverDevicesDeviceField)
                         {
-                            if (index == int.Parse(dev.order))
+                            if (index == int.Parse(sensorField.order))
                             {
                                 if (parentDevice.ParentServer.ConsoleID.Contains("bb")) // is this a big blue
                                 {
                                     if (parentDevice.ParentServer.TemperatureUnit == "F")
                                     {
-                                        if (dev.key == "Temp")
+                                        if (sensorField.key == "Temp")
                                         {
-                                            dev.key = "TempF";
+                                            sensorField.key = "TempF";
                                         }
-                                        else if (dev.key == "Dewpt")
+                                        else if (sensorField.key == "Dewpt")
                                         {
-                                            dev.key = "DewPtF";
+                                            sensorField.key = "DewPtF";
                                         }
                                     }
                                     else if (parentDevice.ParentServer.TemperatureUnit == "C")
                                     {
 
-                                        if (dev.key == "Temp")
+                                        if (sensorField.key == "Temp")
                                         {
-                                            dev.key = "TempC";
+                                            sensorField.key = "TempC";
                                         }
-                                        else if (dev.key == "Dewpt")
+                                        else if (sensorField.key == "Dewpt")
                                         {
-                                            dev.key = "DewPtC";
+                                            sensorField.key = "DewPtC";
                                         }
                                     }
                                 }
-                                var sensorEntity = new SensorEntity(parentDevice, sensorCount++, dev.key, 
-                                                   dev.value, dev.niceName, dev.min, dev.max, dev.type, true);
-                                if ((parentDevice.ParentServer.Company.Contains("Pelletro")) && ((dev.key == "PressDiff") ||
-                                        (dev.key == "PressErr") || (dev.key == "SetPoint") || (dev.key == "RpmFanA") ||
-                                        (dev.key == "RpmFanB") || (dev.key == "CFM") || (dev.key == "MCH") || (dev.key == "DewPtC") ||
-                                        (dev.key == "DewPtF") || (dev.key == "TempCreturnA") || (dev.key == "TempFreturnA") ||
-                                        (dev.key == "TempCreturnB") || (dev.key == "TempFreturnB") || (dev.key == "CapacityA") ||
-                                        (dev.key == "CapacityB")))
+                                var sensorEntity = new SensorEntity(parentDevice, sensorCount++, sensorField.key, 
+                                                   sensorField.value, sensorField.niceName, sensorField.min, sensorField.max, sensorField.type, true);
+                                if ((parentDevice.ParentServer.Company.Contains("Pelletro")) && ((sensorField.key == "PressDiff") ||
+                                        (sensorField.key == "PressErr") || (sensorField.key == "SetPoint") || (sensorField.key == "RpmFanA") ||
+                                        (sensorField.key == "RpmFanB") || (sensorField.key == "CFM") || (sensorField.key == "MCH") || (sensorField.key == "DewPtC") ||
+                                        (sensorField.key == "DewPtF") || (sensorField.key == "TempCreturnA") || (sensorField.key == "TempFreturnA") ||
+                                        (sensorField.key == "TempCreturnB") || (sensorField.key == "TempFreturnB") || (sensorField.key == "CapacityA") ||
+                                        (sensorField.key == "CapacityB")))
                                 {
 
                                     // CoolSys should no enter a sensor - UBIWatchDog1.0 will orver write type to 0 for these sensors 
                                     // so the only way to injext them is to inject, thier temperature equivelants
                                 }
-                                else if ((dev.type != "0") || (dev.key == "TempF") || (dev.key == "TempC") || (dev.key == "DewPtC") || (dev.key == "DewPtF"))
+                                else if ((sensorField.type != "0") || (sensorField.key == "TempF") || (sensorField.key == "TempC") || (sensorField.key == "DewPtC") || (sensorField.key == "DewPtF"))
                                 {
                                     var sensorSnapshot = new SensorSnapshot(sensorEntity);
                                     sensorSnapshot.Order = index;
@@ -520,10 +517,10 @@ namespace GarroZo.ClimateXml
             int sensorCount = 0;
             if (serverDevicesDeviceField != null)
             {
-                foreach (IxriLix.serverDevicesDeviceField dev in serverDevicesDeviceField)
+                foreach (IxriLix.serverDevicesDeviceField sensorField in serverDevicesDeviceField)
                 {
-                    var sensorEntity = new SensorEntity(parentDevice, sensorCount++, dev.key, dev.value,
-                                                        dev.niceName, dev.min, dev.max, dev.type, true );
+                    var sensorEntity = new SensorEntity(parentDevice, sensorCount++, sensorField.key, sensorField.value,
+                                                        sensorField.niceName, sensorField.min, sensorField.max, sensorField.type, true );
                     sensorsList.Add( new SensorSnapshot(sensorEntity) );
                 }
             }
@@ -680,7 +677,7 @@ namespace GarroZo.ClimateXml
             HttpWebResponse response = null;
 
             string theWebURI = TheAddress.WebURI;
-            Match fakeIp = Regex.Match(TheAddress.WebURI.ToString(), "111.111.111.([0-9]*)$");
+            Match fakeIp = Regex.Match(TheAddress.WebURI, "111.111.111.([0-9]*)$");
             if (TheAddress.WebURI.Contains("111.111.111."))
             {
                 if (fakeIp.Success)
