@@ -372,13 +372,13 @@ namespace GarroZo
             var buzzerDelete = AlarmToUpdate.NotificationType.BuzzerList.Count == 1 &&
                                AlarmToUpdate.NotificationType.BuzzerList.ContainsKey(-1);
 
-            var alarmDelete0 = AlarmToUpdate.NotificationType.EmailList.Count == 1 &&
+            var emailDelete = AlarmToUpdate.NotificationType.EmailList.Count == 1 &&
                               AlarmToUpdate.NotificationType.EmailList.ContainsKey(-1);
 
-            var alarmDelete1 = AlarmToUpdate.NotificationType.SnmpTrapList.Count == 1 &&
+            var snmpDelete = AlarmToUpdate.NotificationType.SnmpTrapList.Count == 1 &&
                               AlarmToUpdate.NotificationType.SnmpTrapList.ContainsKey(-1);
 
-            if (buzzerDelete && alarmDelete0 && alarmDelete1) return true;
+            if (buzzerDelete && emailDelete && snmpDelete) return true;
             return false;
         }
 
@@ -413,7 +413,7 @@ namespace GarroZo
                 // "712" with limit 20 gives "/5?C12=20&05=Save+Changes".
                 StringBuilder postString = new StringBuilder(256);
                 postString.Append("/5?");
-                string isLow = string.Empty;
+                string postKey = string.Empty;
                 string postcid = string.Empty;
 
                 if (TargetSensor != null && TargetSensor.Alarms[0] != null && TargetSensor.Alarms[0].Postcid != null)
@@ -427,17 +427,17 @@ namespace GarroZo
                 {
                     if (AlarmToUpdate.LimitType == LimitType.Low)
                     {
-                        if (postcid.StartsWith("7")) { isLow = "C" + postcid.Substring(1) + "="; }
-                        if (postcid.StartsWith("8")) { isLow = "D" + postcid.Substring(1) + "="; }
-                        if (postcid.StartsWith("9")) { isLow = "E" + postcid.Substring(1) + "="; }
-                        if (postcid.StartsWith("A")) { isLow = "F" + postcid.Substring(1) + "="; }
+                        if (postcid.StartsWith("7")) { postKey = "C" + postcid.Substring(1) + "="; }
+                        if (postcid.StartsWith("8")) { postKey = "D" + postcid.Substring(1) + "="; }
+                        if (postcid.StartsWith("9")) { postKey = "E" + postcid.Substring(1) + "="; }
+                        if (postcid.StartsWith("A")) { postKey = "F" + postcid.Substring(1) + "="; }
                     }
                     else
                     {
-                        isLow = postcid + "=";
+                        postKey = postcid + "=";
                     }
                 }
-                postString.Append(isLow);
+                postString.Append(postKey);
                 postString.Append(((int)AlarmToUpdate.Limit).ToString());
                 postString.Append("&05=Save+Changes");
                 return postString.ToString();
@@ -546,8 +546,8 @@ namespace GarroZo
                 body.WriteLine("<td class='alarmMain' style='text-align: left;' nowrap='nowrap' valign=center>");
                 body.WriteLine("<table class='statusIcon' cellpadding=0 cellspacing=0>");
                 body.WriteLine("<tr>");
-                body.WriteLine("<td nowrap='nowrap' class='statusIcon' align=center><img class='statusIcon' src='{0}' alt='{1}'></td>", WebUtility.HtmlEncode(Convert.ToString(DeviceIconRegistry.GetIconFile(this.SensorRecord.ParentDevice))), WebUtility.HtmlEncode(DeviceDescription));
-                body.WriteLine("<td nowrap='nowrap'><a href='{0}' target=_blank>{1} on {2}</a><br><span class='statusDescription'>{3}</span></td>", WebUtility.HtmlEncode(Convert.ToString(this.SensorRecord.ParentDevice.ParentServer.SourceAddress.WebURI)), WebUtility.HtmlEncode(SensorName), WebUtility.HtmlEncode(Convert.ToString(SensorRecord.ParentDevice.Name)), WebUtility.HtmlEncode(Convert.ToString(SensorRecord.ParentDevice.ParentServer.SourceAddress.Name)));
+                body.WriteLine("<td nowrap='nowrap' class='statusIcon' align=center><img class='statusIcon' src='{0}' alt='{1}'></td>", WebUtility.HtmlEncode(DeviceIconRegistry.GetIconFile(this.SensorRecord.ParentDevice)), WebUtility.HtmlEncode(DeviceDescription));
+                body.WriteLine("<td nowrap='nowrap'><a href='{0}' target=_blank>{1} on {2}</a><br><span class='statusDescription'>{3}</span></td>", WebUtility.HtmlEncode(this.SensorRecord.ParentDevice.ParentServer.SourceAddress.WebURI), WebUtility.HtmlEncode(SensorName), WebUtility.HtmlEncode(SensorRecord.ParentDevice.Name), WebUtility.HtmlEncode(SensorRecord.ParentDevice.ParentServer.SourceAddress.Name));
                 body.WriteLine("</tr>");
                 body.WriteLine("</table>");
                 body.WriteLine("</td>");
@@ -652,8 +652,8 @@ namespace GarroZo
                 body.WriteLine("<td class='alarmMain' style='text-align: left;' nowrap='nowrap' valign=center>");
                 body.WriteLine("<table class='statusIcon' cellpadding=0 cellspacing=0>");
                 body.WriteLine("<tr>");
-                body.WriteLine("<td nowrap='nowrap' class='statusIcon' align=center><img class='statusIcon' src='{0}' alt='{1}'></td>", WebUtility.HtmlEncode(Convert.ToString(DeviceIconRegistry.GetIconFile(SensorRecord.ParentDevice))), WebUtility.HtmlEncode(DeviceDescription));
-                body.WriteLine("<td nowrap='nowrap'><a href='{0}' target=_blank>{1} on {2}</a><br><span class='statusDescription'>{3}</span></td>", WebUtility.HtmlEncode(Convert.ToString(SensorRecord.ParentDevice.ParentServer.SourceAddress.WebURI)), WebUtility.HtmlEncode(SensorName), WebUtility.HtmlEncode(Convert.ToString(SensorRecord.ParentDevice.Name)), WebUtility.HtmlEncode(Convert.ToString(SensorRecord.ParentDevice.ParentServer.SourceAddress.Name)));
+                body.WriteLine("<td nowrap='nowrap' class='statusIcon' align=center><img class='statusIcon' src='{0}' alt='{1}'></td>", WebUtility.HtmlEncode(DeviceIconRegistry.GetIconFile(SensorRecord.ParentDevice)), WebUtility.HtmlEncode(DeviceDescription));
+                body.WriteLine("<td nowrap='nowrap'><a href='{0}' target=_blank>{1} on {2}</a><br><span class='statusDescription'>{3}</span></td>", WebUtility.HtmlEncode(SensorRecord.ParentDevice.ParentServer.SourceAddress.WebURI), WebUtility.HtmlEncode(SensorName), WebUtility.HtmlEncode(SensorRecord.ParentDevice.Name), WebUtility.HtmlEncode(SensorRecord.ParentDevice.ParentServer.SourceAddress.Name));
                 body.WriteLine("</tr>");
                 body.WriteLine("</table>");
                 body.WriteLine("</td>");

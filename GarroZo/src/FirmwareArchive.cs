@@ -282,9 +282,9 @@ namespace GarroZo
 				{
 					if (!tagged)
 					{
-						string itemp = "";
-						itemp = new ASCIIEncoding().GetString(header);
-						Match match = Regex.Match(itemp, @"@@@(\d\.\d\d+?\S{0,})@@@(\S.+)@@@");
+						string headerText = "";
+						headerText = new ASCIIEncoding().GetString(header);
+						Match match = Regex.Match(headerText, @"@@@(\d\.\d\d+?\S{0,})@@@(\S.+)@@@");
 						if (match.Success)
 						{
 							// VERSION : @@@(\d\.\d\d(.\d){0,2})
@@ -294,8 +294,8 @@ namespace GarroZo
 							buildStr = match.Groups[2].Value;
 
 							// SUBSTRING AFTER THE FIRST UNDERSCORE
-							int startOfVersion = match.Groups[2].Value.IndexOf('_') + 1;
-							buildStr = match.Groups[2].Value.Substring(startOfVersion, match.Groups[2].Value.Length - startOfVersion);
+							int startOfBuild = match.Groups[2].Value.IndexOf('_') + 1;
+							buildStr = match.Groups[2].Value.Substring(startOfBuild, match.Groups[2].Value.Length - startOfBuild);
 
 							// THE BUILD NAMED AFTER THE THREE DIGITS, WHEN IT IS ONE WE KNOW
 							Match buildMatch = Regex.Match(buildStr, @"^\d{3}_(.+)$");
@@ -393,12 +393,12 @@ namespace GarroZo
 						throw new IOException(string.Format("Failed to read data from file \"{0}\"", entry.Name));
 					}
 					zis2.Close();
-					string temp = "";
-					temp = new ASCIIEncoding().GetString(data);
+					string readmeText = "";
+					readmeText = new ASCIIEncoding().GetString(data);
 					// Worked: "Version 1.02.3" yields "1.2.3", because the int conversion drops
 					// leading zeros. The major part is one digit only, so "Version 12.0.1" does
 					// not match and the archive is rejected.
-					Match match = Regex.Match(temp, @"Version\s+(\d)\.(\d+)\.(\d+)", RegexOptions.IgnoreCase);
+					Match match = Regex.Match(readmeText, @"Version\s+(\d)\.(\d+)\.(\d+)", RegexOptions.IgnoreCase);
 					if (match.Success)
 					{
 						int m1 = Convert.ToInt32(match.Groups[1].Value);
@@ -500,13 +500,13 @@ namespace GarroZo
 					zis2.Close();
 
 					//create another string
-					string temp = "";
+					string readmeText = "";
 
 					//get string of read in data
-					temp = new ASCIIEncoding().GetString(data);
+					readmeText = new ASCIIEncoding().GetString(data);
 
 					//parse string for version data in readme.txt
-					Match match = Regex.Match(temp, @"Version\s+(\d)\.(\d+)\.(\d+)", RegexOptions.IgnoreCase);
+					Match match = Regex.Match(readmeText, @"Version\s+(\d)\.(\d+)\.(\d+)", RegexOptions.IgnoreCase);
 
 					//if success then concatentate data together of format 0.0.0
 					if (match.Success)

@@ -125,7 +125,7 @@ using System.IO;
          TheBytes[2] = (byte)TheStream.ReadByte ();
          TheBytes[3] = (byte)TheStream.ReadByte ();
          // Shifting byte 3 into the top bits restores the sign, so FF FF FF FF reads back as -1.
-         return (int)(TheBytes[3] << 24 | TheBytes[2] << 16 | TheBytes[1] << 8 | TheBytes[0]);
+         return TheBytes[3] << 24 | TheBytes[2] << 16 | TheBytes[1] << 8 | TheBytes[0];
          }
       }
 
@@ -204,8 +204,7 @@ using System.IO;
       UInt16 Year = (UInt16)(TheBytes[1] << 8 | TheBytes[0]);
 
       // Throws if the bytes don't form a valid date, such as a month of 0.
-      DateTime TheDateTime = new DateTime (Year,Month,Day,Hour,Minute,Second);
-      return TheDateTime;
+      return new DateTime (Year,Month,Day,Hour,Minute,Second);
       }
       }
 
@@ -266,7 +265,7 @@ using System.IO;
          {
          // Counts the ASCII bytes plus the terminator, so "abc" takes 4 bytes.
          byte[] TheArray = System.Text.Encoding.ASCII.GetBytes (TheString);
-         return Convert.ToInt32(TheArray.Length) + 1;
+         return TheArray.Length + 1;
          }
 
       public static void Test (string TheString)
@@ -334,7 +333,7 @@ using System.IO;
       public static int Size (string TheString)
          {
          byte[] TheArray = System.Text.Encoding.ASCII.GetBytes ('1'.ToString());
-         return Convert.ToInt32(TheArray.Length) + 1;
+         return TheArray.Length + 1;
          }
 
       public static void SerializeToStream (Stream TheStream, bool booleanValue)

@@ -60,7 +60,7 @@ namespace GarroZo
             string deviceName;
             ClimateXml.ServerSnapshot RepInfo = TheAddress.Xml.LastGoodSnapshot;
             deviceName = "Unknown";
-            if ((RepInfo != null) && (RepInfo.State == 0))
+            if ((RepInfo != null) && (RepInfo.State == ClimateXml.ClimateXmlState.OK))
             {
                 deviceName = RepInfo.Name;
                 if ((TheAddress.Firmware.Version != RepInfo.ProductVersion) && (RepInfo.ProductVersion != ""))

@@ -58,7 +58,7 @@ namespace GarroZo {
 			// Build the sensor list
 			ArrayList sensorList = new ArrayList();
 			List<ClimateXml.SensorSnapshot> sensors = new List<ClimateXml.SensorSnapshot>();
-			Hashtable temp = new Hashtable();
+			Hashtable seenKeys = new Hashtable();
 			// Start at the extremes so the first unit with rows sets both bounds. Units with zero
 			// rows leave them unchanged.
 			DateTime minTime = DateTime.MaxValue;
@@ -99,10 +99,10 @@ namespace GarroZo {
 										continue;
 								}
 								// Every matching snapshot is kept, so one name can appear once per
-								// device. temp and sensorList hold each lower-cased key only once.
+								// device. seenKeys and sensorList hold each lower-cased key only once.
 								sensors.Add(s.Value);
-								if (!temp.ContainsKey(s.Key.ToLower())) {
-									temp.Add(s.Key.ToLower(), 1);
+								if (!seenKeys.ContainsKey(s.Key.ToLower())) {
+									seenKeys.Add(s.Key.ToLower(), 1);
 									sensorList.Add(s.Key.ToLower());
 								}
 							}
@@ -116,17 +116,17 @@ namespace GarroZo {
 			sensorList.Sort();
 			// Falls back to the alphabetically first name when nothing is chosen or when no
 			// selected unit offers the chosen name.
-			if (SelSensor == null || !temp.ContainsKey(SelSensor))
+			if (SelSensor == null || !seenKeys.ContainsKey(SelSensor))
 				SelSensor = (string)sensorList[0];
 
 			// Only include sensors with the selected name
-			ArrayList sensors2 = new ArrayList();
+			ArrayList selectedSensors = new ArrayList();
 			// The comparison is lower-cased because SelSensor is always stored lower-cased. The
 			// list is capped at 20 series, the same limit as the checkboxes.
 			foreach (ClimateXml.SensorSnapshot sn in sensors)
-				if (sn.Name.ToLower() == SelSensor && sensors2.Count < 20)
-					sensors2.Add(sn);
-			if (sensors2.Count == 0 || maxTime == DateTime.MinValue) {
+				if (sn.Name.ToLower() == SelSensor && selectedSensors.Count < 20)
+					selectedSensors.Add(sn);
+			if (selectedSensors.Count == 0 || maxTime == DateTime.MinValue) {
 				body.WriteLine("<p>No sensor history is currently available.</p>");
 				return;
 			}
@@ -161,7 +161,7 @@ namespace GarroZo {
 			};
 			int indx = 0;
 			Hashtable categoryValues = new Hashtable(); // Key = Category; Value = Ordering key
-			foreach (ClimateXml.SensorSnapshot sn in sensors2) {
+			foreach (ClimateXml.SensorSnapshot sn in selectedSensors) {
 				string name;
 				// The label is the host alone when the device name equals the host, otherwise
 				// "device on host".
@@ -208,13 +208,13 @@ namespace GarroZo {
 
 			// Get the sample data
 			int pos = 0;
-			List<Thread> threads = new List<Thread>(sensors2.Count);
+			List<Thread> threads = new List<Thread>(selectedSensors.Count);
 			// GetSamples reads these fields, so they must be assigned before the threads start.
 			_desiredLastTime = desiredLastTime;
 			_desiredFirstTime = desiredFirstTime;
 			_numRows = count;
 			_samples = new Dictionary<ClimateXml.SensorSnapshot, List<double>>();
-			foreach (ClimateXml.SensorSnapshot sn in sensors2) {
+			foreach (ClimateXml.SensorSnapshot sn in selectedSensors) {
 				lock (_samples) {
 					if (!_samples.ContainsKey(sn))
 						_samples.Add(sn, new List<double>());
@@ -376,15 +376,15 @@ namespace GarroZo {
 		/// selected.
 		/// </summary>
 		private static ClimateAddr[] ProcessArguments(IDictionary<string, string> querystringParms) {
-			int maxCheckBoxes = 0;
+			int checkedCount = 0;
 			ClimateAddr[] clAddrSort = ClimateAddr.NameSortedAddrs;
 			if (querystringParms.ContainsKey("methodGet")) {
 				if (querystringParms.ContainsKey("sensor")) {
 					SelSensor = querystringParms["sensor"].ToLower();
 					foreach (ClimateAddr ca in clAddrSort)
-						if (querystringParms.ContainsKey("s" + ca.Id) && maxCheckBoxes < 20) {
+						if (querystringParms.ContainsKey("s" + ca.Id) && checkedCount < 20) {
 							ca.SetSelGraphStatus(true);
-							maxCheckBoxes++;
+							checkedCount++;
 						}
 						else
 							ca.SetSelGraphStatus(false);
@@ -400,15 +400,15 @@ namespace GarroZo {
 					}
 				}
 			}
-			maxCheckBoxes = 0;
+			checkedCount = 0;
 			foreach (ClimateAddr ca in clAddrSort)
 				if (ca.GetSelGraphStatus())
-					maxCheckBoxes++;
-			if (maxCheckBoxes == 0) {
+					checkedCount++;
+			if (checkedCount == 0) {
 				foreach (ClimateAddr ca in clAddrSort)
-					if (maxCheckBoxes < 20) {
+					if (checkedCount < 20) {
 						ca.SetSelGraphStatus(true);
-						maxCheckBoxes++;
+						checkedCount++;
 					}
 			}
 

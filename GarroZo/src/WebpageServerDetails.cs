@@ -110,19 +110,19 @@ namespace GarroZo {
 				} else if (lastFetchedResult != null && lastFetchedResult.Devices != null) {
 					//change sensor's status part
 					bool foundDevice = false;
-					ArrayList activedIndex = new ArrayList();
+					ArrayList shownIndexes = new ArrayList();
 					foreach (KeyValuePair<string, DeviceSnapshot> dv in lastFetchedResult.Devices) {
 						foreach (KeyValuePair<string, SensorSnapshot> sn in dv.Value.Sensors) {
 							string htmlKey = "d" + dv.Value.Index + "-s" + sn.Value.Index;
 							if (querystringParms.ContainsKey(htmlKey)) {
 								sn.Value.Shown = false;
 								foundDevice = true;
-								activedIndex.Add(sn.Value.Index);
+								shownIndexes.Add(sn.Value.Index);
 							}
 						}
 						if (foundDevice) {
 							foreach (KeyValuePair<string, SensorSnapshot> sn in dv.Value.Sensors) {
-								if (activedIndex.Contains(sn.Value.Index)) {
+								if (shownIndexes.Contains(sn.Value.Index)) {
 									sn.Value.Shown = true;
 								} else {
 									sn.Value.Shown = false;

@@ -88,7 +88,7 @@ namespace GarroZo
             // hold each lower-cased key once, so keys differing only in case share one selector
             // entry.
             Hashtable sensorHash = new Hashtable();
-            Boolean onlyMinMaxPropogated = false;
+            Boolean onlyMinMaxPropagated = false;
             // Units with no snapshot yet, or whose last snapshot is not OK, contribute nothing and
             // are left off the page.
             foreach (ClimateAddr climateAddr in ClimateAddr.ClimateAddrs)
@@ -198,7 +198,7 @@ namespace GarroZo
             // header shows the words Min and Max instead of numbers.
             if (selSensor.Contains("io"))
             {
-                onlyMinMaxPropogated = true;
+                onlyMinMaxPropagated = true;
             }
 
             /* Render out the form bits. */
@@ -243,7 +243,7 @@ namespace GarroZo
             body.WriteLine("<th style='border-left: 1px solid black;'>");
             body.WriteLine("<table border=0 width=100%>");
             body.WriteLine("<tr>");
-            if (onlyMinMaxPropogated)
+            if (onlyMinMaxPropagated)
             {
                 body.WriteLine("<td align=left>Min</td>");
             }
@@ -259,7 +259,7 @@ namespace GarroZo
             {
                 body.WriteLine("<td align=center><b><a href='{0}?sensor={1}&sort=valuea'>{2}</a></b></td>", KeyPath, Util.UrlEncode(selSensor), DuckMeasurement.GetMeasurement(selSensor).HumanName);
             }
-            if (onlyMinMaxPropogated)
+            if (onlyMinMaxPropagated)
             {
                 body.WriteLine("<td align=right>Max</td>");
             }
@@ -287,7 +287,7 @@ namespace GarroZo
                 }
 
                 int bar_percent;
-                if (onlyMinMaxPropogated)
+                if (onlyMinMaxPropagated)
                 {
                     // Example: value 25 on a range of 0 to 50 gives (25 - 0) * 100 / 50 = 50
                     // percent. The int cast truncates, so 33.9 becomes 33.
@@ -328,7 +328,7 @@ namespace GarroZo
                 }
 
                 String icon;
-                String labelOverride;
+                String barLabel;
                 // An unavailable device overrides the computed bar: full width, tripped background
                 // and the x icon, with the last known value and its suffix as the label. The
                 // foreground keeps the colour chosen from the alarm state.
@@ -337,12 +337,12 @@ namespace GarroZo
                     bar_percent = 100;
                     bar_bg = Util.trippedBackgroundColor;
                     icon = "static/x-icon.png";
-                    labelOverride = String.Format("<tr><td style='text-align: center;'>DEVICE IS UNPLUGGED, Last known value {0}</td></tr>", sensor.Value + DuckMeasurement.GetMeasurement(sensor.Name.ToLower()).MeasurementSuffix);
+                    barLabel = String.Format("<tr><td style='text-align: center;'>DEVICE IS UNPLUGGED, Last known value {0}</td></tr>", sensor.Value + DuckMeasurement.GetMeasurement(sensor.Name.ToLower()).MeasurementSuffix);
                 }
                 else
                 {
                     icon = DeviceIconRegistry.GetIconFile(sensor.ParentDevice);
-                    labelOverride = String.Format("<tr><td>{0}</td></tr>", sensor.Value);
+                    barLabel = String.Format("<tr><td>{0}</td></tr>", sensor.Value);
                 }
 
                 body.WriteLine("<tr>");
@@ -351,7 +351,7 @@ namespace GarroZo
                 body.WriteLine("<tr>");
                 // The unit column links to the unit's web address and shows its source name. Every
                 // value is HTML-encoded before it is written.
-                body.WriteLine("<td nowrap='nowrap'><a href='{0}' target=_blank>{2}</a></td>", WebUtility.HtmlEncode(Convert.ToString(sensor.ParentDevice.ParentServer.SourceAddress.WebURI)), WebUtility.HtmlEncode(sensor.ParentDevice.Name == sensor.ParentDevice.ParentServer.Host ? sensor.NiceName : sensor.ParentDevice.Name), WebUtility.HtmlEncode(sensor.ParentDevice.ParentServer.SourceAddress.Name));
+                body.WriteLine("<td nowrap='nowrap'><a href='{0}' target=_blank>{2}</a></td>", WebUtility.HtmlEncode(sensor.ParentDevice.ParentServer.SourceAddress.WebURI), WebUtility.HtmlEncode(sensor.ParentDevice.Name == sensor.ParentDevice.ParentServer.Host ? sensor.NiceName : sensor.ParentDevice.Name), WebUtility.HtmlEncode(sensor.ParentDevice.ParentServer.SourceAddress.Name));
                 body.Write("</tr>");
                 body.WriteLine("</table>");
                 body.WriteLine("</td>");
@@ -361,13 +361,13 @@ namespace GarroZo
                 body.WriteLine("<td nowrap='nowrap' class=statusIcon align=center><img class=statusIcon src='{0}' alt='{1}'></td>", WebUtility.HtmlEncode(icon), WebUtility.HtmlEncode(sensor.ParentDevice.Name));
                 // Shows the sensor's nice name when the device carries the host's name, otherwise
                 // the device name.
-                body.WriteLine("<td nowrap='nowrap'><a href='{0}' target=_blank>{1}</a></td>", WebUtility.HtmlEncode(Convert.ToString(sensor.ParentDevice.ParentServer.SourceAddress.WebURI)), WebUtility.HtmlEncode(sensor.ParentDevice.Name == sensor.ParentDevice.ParentServer.Host ? sensor.NiceName : sensor.ParentDevice.Name), WebUtility.HtmlEncode(sensor.ParentDevice.ParentServer.SourceAddress.Name));
+                body.WriteLine("<td nowrap='nowrap'><a href='{0}' target=_blank>{1}</a></td>", WebUtility.HtmlEncode(sensor.ParentDevice.ParentServer.SourceAddress.WebURI), WebUtility.HtmlEncode(sensor.ParentDevice.Name == sensor.ParentDevice.ParentServer.Host ? sensor.NiceName : sensor.ParentDevice.Name), WebUtility.HtmlEncode(sensor.ParentDevice.ParentServer.SourceAddress.Name));
                 body.Write("</tr>");
                 body.WriteLine("</table>");
                 body.WriteLine("</td>");
                 // The bar is a table sized to bar_percent of the cell width, with the label inside
                 // it.
-                body.WriteLine("<td class=statusGraph valign=center><table style='width: {0}%; background: {2}; color: {3}; border: 1px solid black; font-weight: bold;'>{1}</table></td>", bar_percent, labelOverride, bar_bg, bar_color);
+                body.WriteLine("<td class=statusGraph valign=center><table style='width: {0}%; background: {2}; color: {3}; border: 1px solid black; font-weight: bold;'>{1}</table></td>", bar_percent, barLabel, bar_bg, bar_color);
                 body.Write("</tr>");
             }
             body.WriteLine("</table>");
